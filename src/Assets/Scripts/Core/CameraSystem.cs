@@ -1,0 +1,10 @@
+using UnityEngine;
+
+public enum CameraMode
+{
+    TopClose,
+    TopNormal,
+    TopFar,
+    Chase,
+    Hood,
+}

@@ -1,0 +1,3 @@
+using UnityEngine;
+
+public enum RoadSnapSurfaceKind { Ground, Elevated, Tunnel }
