@@ -49,12 +49,12 @@ public class GameManager : MonoBehaviour
                 Debug.Log($"[GameManager] Found coordinates: {coords.Value.lat}, {coords.Value.lon}");
 
                 // Fetch map data
-                var (mapData, _, _, _, _) = await osmFetcher.FetchMapData(coords.Value.lat, coords.Value.lon);
+                var (mapData, _) = await osmFetcher.FetchMapData(coords.Value.lat, coords.Value.lon);
 
                 if (mapData != null && mapRenderer != null)
                 {
                     // Render the map
-                    mapRenderer.RenderMap(mapData, coords.Value.lat, coords.Value.lon);
+                    StartCoroutine(mapRenderer.RenderMap(mapData, coords.Value.lat, coords.Value.lon));
 
                     // Position the car at the center
                     if (carController != null)

@@ -258,7 +258,7 @@ public partial class MapRenderer : MonoBehaviour
             for (int i = 0; i < n; i++)
                 verts.Add(new Vector3(footprint[i].x, topY, footprint[i].z));
 
-            int[] triIndices = TriangulatePolygonXZ(footprint, n);
+            var triIndices = TriangulatePolygonXZ(footprint, n);
             foreach (int idx in triIndices)
             {
                 roofTris.Add(roofStart + idx);

@@ -1,4 +1,4 @@
-// Stand-in for the outside services the game talks to (Nominatim, Overpass API, OpenTopoData SRTM, a satellite tile server, the Mapillary Graph API); not those services.
+// Stand-in for the outside services the game talks to (Nominatim, Overpass API, OpenTopoData SRTM, a satellite tile server, the Mapillary Graph API, the game's dedicated server); not those services.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -10,12 +10,13 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace OSMTA.StandIns
 {
-    /// <summary>Starts the stand-in services on 127.0.0.1 (--port N, default 8765; --data DIR).</summary>
+    /// <summary>Starts the stand-in services on 127.0.0.1 (--port N, default 8765; --data DIR; dedicated server: --relay-port 7777, --https-port 8766, --max-players 4).</summary>
     public static class Program
     {
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
@@ -24,10 +25,11 @@ namespace OSMTA.StandIns
         {
             var app = Build(args);
             app.Start();
-            string url = app.Urls.First();
+            string url = app.Urls.First(u => u.StartsWith("http:"));
             Console.WriteLine("OSMTA stand-in services listening on " + url);
             Console.WriteLine("Point the game at them with:");
-            foreach (string pref in Prefs(url)) Console.WriteLine("  --pref " + pref);
+            var game = app.Services.GetRequiredService<GameServer>();
+            foreach (string pref in Prefs(url).Concat(game.Prefs(app.Urls.First(u => u.StartsWith("https:"))))) Console.WriteLine("  --pref " + pref);
             app.WaitForShutdown();
         }
 
@@ -46,17 +48,27 @@ namespace OSMTA.StandIns
         /// <summary>Builds the app (not started); with --port 0 read the bound address from Urls after StartAsync.</summary>
         public static WebApplication Build(string[] args)
         {
-            int port = 8765;
+            int port = 8765, relayPort = 7777, httpsPort = 8766, maxPlayers = 4;
             string dataDir = Path.Combine(AppContext.BaseDirectory, "data");
             for (int i = 0; i + 1 < args.Length; i++)
             {
                 if (args[i] == "--port") port = int.Parse(args[++i], Inv);
                 else if (args[i] == "--data") dataDir = args[++i];
+                else if (args[i] == "--relay-port") relayPort = int.Parse(args[++i], Inv);
+                else if (args[i] == "--https-port") httpsPort = int.Parse(args[++i], Inv);
+                else if (args[i] == "--max-players") maxPlayers = int.Parse(args[++i], Inv);
             }
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
-            builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port));
+            var game = new GameServer(relayPort, maxPlayers);
+            builder.Services.AddSingleton(game);
+            builder.WebHost.ConfigureKestrel(k =>
+            {
+                k.Listen(IPAddress.Loopback, port);
+                k.Listen(IPAddress.Loopback, httpsPort, l => l.UseHttps(game.Certificate));
+            });
             var app = builder.Build();
+            game.Map(app);
 
             var osm = OsmExtract.Load(Path.Combine(dataDir, "town.osm.json"));
             var dem = Dem.Load(Path.Combine(dataDir, "dem.json"));

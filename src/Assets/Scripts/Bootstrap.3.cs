@@ -551,10 +551,10 @@ public partial class Bootstrap : MonoBehaviour
 
         mapRoot = new GameObject("MapRoot");
         osmFetcher = mapRoot.AddComponent<OSMDataFetcher>();
+        mapRoot.AddComponent<MapillaryBuildingHeightEstimator>();
         mapRenderer = mapRoot.AddComponent<MapRenderer>();
         mapRoot.AddComponent<TerrainElevationFetcher>();
         mapRoot.AddComponent<MapillaryImageSampler>();
-        mapRoot.AddComponent<MapillaryBuildingHeightEstimator>();
         mapRoot.AddComponent<SatelliteTileLoader>();
         mapRoot.AddComponent<MapillaryFacadeProjector>();
         mapRoot.AddComponent<TerrainSectorBuilder>();

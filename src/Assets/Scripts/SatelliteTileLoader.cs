@@ -504,5 +504,6 @@ public class SatelliteTileLoader : MonoBehaviour
     }
 
     static string BuildTileUrl(string template, int z, int x, int y)
-        => template.Replace("{z}", z.ToString()).Replace("{x}", x.ToString()).Replace("{y}", y.ToString());
+        => template.Replace("{z}", z.ToString()).Replace("{x}", x.ToString()).Replace("{y}", y.ToString())
+           .Replace("YOUR_MAPTILER_API_KEY", Uri.EscapeDataString(GameSettings.MapTilerApiKey));
 }

@@ -1,155 +1,176 @@
-// Stand-in for the Unity engine (not Unity's code): written from how src/ calls it.
-// SKELETON: the core helper fills in the real behaviour.
+// Stand-in for the Unity engine (not Unity's code): Object base, destroyed-equals-null, Destroy, Instantiate and Find*ByType.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
+using System.Threading;
 
 namespace UnityEngine
 {
+    /// <summary>Base of every engine object.</summary>
     public class Object
     {
-        public string name;
+        static int nextId;
+        [NonSerialized] readonly int instanceId = Interlocked.Increment(ref nextId);
+        [NonSerialized] internal bool destroyed;
+        [NonSerialized] internal bool dying;
+        string _name = "";
+
+        /// <summary>Object name (a component's name is its GameObject's).</summary>
+        public virtual string name { get { return _name; } set { _name = value; } }
+        /// <summary>Editor visibility flags (kept, no effect).</summary>
         public HideFlags hideFlags;
-        internal bool destroyed;
 
-        public int GetInstanceID() { return 0; }
-        public static bool operator ==(Object a, Object b) { return ReferenceEquals(a, b); }
+        /// <summary>Unique id of this object.</summary>
+        public int GetInstanceID() { return instanceId; }
+        public static bool operator ==(Object a, Object b)
+        {
+            bool an = a is null || a.destroyed, bn = b is null || b.destroyed;
+            return an || bn ? an && bn : ReferenceEquals(a, b);
+        }
         public static bool operator !=(Object a, Object b) { return !(a == b); }
-        public static implicit operator bool(Object o) { return o != null; }
-        public override bool Equals(object other) { return base.Equals(other); }
-        public override int GetHashCode() { return base.GetHashCode(); }
-        public static void Destroy(Object obj) { }
-        public static void Destroy(Object obj, float t) { }
-        public static void DestroyImmediate(Object obj) { }
+        public static implicit operator bool(Object o) { return o is not null && !o.destroyed; }
+        public override bool Equals(object other) { return ReferenceEquals(this, other); }
+        public override int GetHashCode() { return instanceId; }
+        public override string ToString() { return name + " (" + GetType().FullName + ")"; }
+
+        /// <summary>Destroys the object at the end of the frame.</summary>
+        public static void Destroy(Object obj) { Destroy(obj, 0f); }
+        /// <summary>Destroys the object at the end of the frame after t seconds.</summary>
+        public static void Destroy(Object obj, float t)
+        {
+            if (obj) EngineHost.pendingDestroys.Add((obj, Time.time + t));
+        }
+        /// <summary>Destroys the object at once.</summary>
+        public static void DestroyImmediate(Object obj) { DestroyNow(obj); }
+        /// <summary>Keeps the object across scene loads (scenes are not loaded in the stand-in).</summary>
         public static void DontDestroyOnLoad(Object target) { }
-        public static T Instantiate<T>(T original) where T : Object { return original; }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return original; }
-        public static T FindAnyObjectByType<T>() where T : Object { return null; }
-        public static T FindFirstObjectByType<T>() where T : Object { return null; }
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object { return Array.Empty<T>(); }
+
+        internal static void DestroyNow(Object obj)
+        {
+            if (obj is null || obj.destroyed || obj.dying) return;
+            switch (obj)
+            {
+                case GameObject go: go.DestroyTree(); break;
+                case Transform: break;
+                case Component c: c.gameObject.DestroyComponent(c); break;
+                default: obj.destroyed = true; break;
+            }
+        }
+
+        /// <summary>Clones a GameObject (with its hierarchy) or a component's GameObject.</summary>
+        public static T Instantiate<T>(T original) where T : Object { return Instantiate(original, null); }
+        /// <summary>Clones under a parent, keeping the original's local transform.</summary>
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        {
+            GameObject src = original as GameObject ?? ((Component)(Object)original).gameObject;
+            var map = new Dictionary<Object, Object>();
+            GameObject root = CloneTree(src, parent, map);
+            foreach (var pair in map)
+                if (pair.Key is Component) CopyFields(pair.Key, pair.Value, map);
+            root.name = src.name + "(Clone)";
+            if (root.activeInHierarchy) GameObject.Activate(root);
+            return (T)map[original];
+        }
+
+        static GameObject CloneTree(GameObject src, Transform parent, Dictionary<Object, Object> map)
+        {
+            var go = new GameObject(src.name) { layer = src.layer, tag = src.tag };
+            go.activeSelfValue = src.activeSelf;
+            if (src.transform.GetType() != typeof(Transform)) go.ReplaceTransform(src.transform.GetType());
+            map[src] = go;
+            map[src.transform] = go.transform;
+            go.transform.Attach(parent);
+            foreach (var c in src.components)
+            {
+                if (c is Transform || c.destroyed) continue;
+                map[c] = go.AttachNew(c.GetType());
+            }
+            foreach (var child in src.transform.children.ToArray())
+                CloneTree(child.gameObject, go.transform, map);
+            return go;
+        }
+
+        static void CopyFields(object from, object to, Dictionary<Object, Object> map)
+        {
+            for (Type t = from.GetType(); t != typeof(Component) && t != typeof(object); t = t.BaseType)
+            {
+                bool engine = t.Assembly == typeof(Object).Assembly;
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (f.IsNotSerialized || f.IsInitOnly) continue;
+                    if (!engine && !f.IsPublic && !f.IsDefined(typeof(SerializeField), false)) continue;
+                    f.SetValue(to, CloneValue(f.GetValue(from), map));
+                }
+            }
+        }
+
+        static object CloneValue(object v, Dictionary<Object, Object> map)
+        {
+            switch (v)
+            {
+                case null: return null;
+                case Object o: return map.TryGetValue(o, out var m) ? m : o;
+                case Array a:
+                    var arr = (Array)a.Clone();
+                    for (int i = 0; i < arr.Length; i++) arr.SetValue(CloneValue(a.GetValue(i), map), i);
+                    return arr;
+            }
+            Type t = v.GetType();
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                var list = (IList)Activator.CreateInstance(t);
+                foreach (var x in (IList)v) list.Add(CloneValue(x, map));
+                return list;
+            }
+            if (t.IsClass && JsonUtility.IsComposite(t))
+            {
+                object copy = Activator.CreateInstance(t, true);
+                CopyFields(v, copy, map);
+                return copy;
+            }
+            return v;
+        }
+
+        /// <summary>Any live object of type T in the scene (active objects only).</summary>
+        public static T FindAnyObjectByType<T>() where T : Object { return FindFirstObjectByType<T>(); }
+        /// <summary>First live object of type T in the scene (active objects only).</summary>
+        public static T FindFirstObjectByType<T>() where T : Object
+        {
+            foreach (var o in FindAll<T>(false)) return o;
+            return null;
+        }
+        /// <summary>All objects of type T on active GameObjects.</summary>
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object
+        {
+            return FindObjectsByType<T>(FindObjectsInactive.Exclude, mode);
+        }
+        /// <summary>All objects of type T, optionally including inactive GameObjects.</summary>
+        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode mode) where T : Object
+        {
+            var list = new List<T>(FindAll<T>(inactive == FindObjectsInactive.Include));
+            if (mode == FindObjectsSortMode.InstanceID) list.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
+            return list.ToArray();
+        }
+
+        static IEnumerable<T> FindAll<T>(bool includeInactive) where T : Object
+        {
+            var objects = EngineHost.objects;
+            for (int i = 0; i < objects.Count; i++)
+            {
+                GameObject go = objects[i];
+                if (go.destroyed || !(includeInactive || go.activeInHierarchy)) continue;
+                if (go is T g) { yield return g; continue; }
+                foreach (var c in go.components)
+                    if (c is T t && !c.destroyed) yield return t;
+            }
+        }
     }
 
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    /// <summary>Editor visibility flags.</summary>
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideAndDontSave = 61 }
+    /// <summary>Sort order of FindObjectsByType.</summary>
     public enum FindObjectsSortMode { None, InstanceID }
-
-    public sealed class GameObject : Object
-    {
-        public GameObject() { }
-        public GameObject(string name) { }
-        public GameObject(string name, params Type[] components) { }
-        public Transform transform { get; }
-        public int layer { get; set; }
-        public string tag { get; set; }
-        public bool activeSelf { get; }
-        public bool activeInHierarchy { get; }
-        public void SetActive(bool value) { }
-        public T AddComponent<T>() where T : Component { return null; }
-        public Component AddComponent(Type t) { return null; }
-        public T GetComponent<T>() { return default; }
-        public T GetComponentInChildren<T>() { return default; }
-        public T GetComponentInChildren<T>(bool includeInactive) { return default; }
-        public T[] GetComponentsInChildren<T>() { return Array.Empty<T>(); }
-        public T[] GetComponentsInChildren<T>(bool includeInactive) { return Array.Empty<T>(); }
-        public bool TryGetComponent<T>(out T component) { component = default; return false; }
-        public static GameObject Find(string name) { return null; }
-        public static GameObject CreatePrimitive(PrimitiveType type) { return PrimitiveFactory.Create(type); }
-    }
-
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-
-    public class Component : Object
-    {
-        public GameObject gameObject { get; internal set; }
-        public Transform transform { get { return gameObject?.transform; } }
-        public string tag { get; set; }
-        public T GetComponent<T>() { return default; }
-        public T GetComponentInChildren<T>() { return default; }
-        public T GetComponentInParent<T>() { return default; }
-        public T[] GetComponentsInChildren<T>() { return Array.Empty<T>(); }
-        public T[] GetComponentsInChildren<T>(bool includeInactive) { return Array.Empty<T>(); }
-        public bool TryGetComponent<T>(out T component) { component = default; return false; }
-    }
-
-    public class Behaviour : Component
-    {
-        public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled { get; }
-    }
-
-    public class MonoBehaviour : Behaviour
-    {
-        public Coroutine StartCoroutine(IEnumerator routine) { return null; }
-        public void StopCoroutine(Coroutine routine) { }
-        public void StopCoroutine(IEnumerator routine) { }
-        public void StopAllCoroutines() { }
-        public void Invoke(string methodName, float time) { }
-        public void CancelInvoke() { }
-    }
-
-    public class Transform : Component, IEnumerable
-    {
-        public Vector3 position { get; set; }
-        public Vector3 localPosition { get; set; }
-        public Quaternion rotation { get; set; }
-        public Quaternion localRotation { get; set; }
-        public Vector3 eulerAngles { get; set; }
-        public Vector3 localEulerAngles { get; set; }
-        public Vector3 localScale { get; set; }
-        public Vector3 lossyScale { get; }
-        public Vector3 forward { get; set; }
-        public Vector3 right { get; set; }
-        public Vector3 up { get; set; }
-        public Transform parent { get; set; }
-        public Transform root { get; }
-        public int childCount { get; }
-        public Transform GetChild(int index) { return null; }
-        public void SetParent(Transform p) { }
-        public void SetParent(Transform p, bool worldPositionStays) { }
-        public Transform Find(string n) { return null; }
-        public int GetSiblingIndex() { return 0; }
-        public void SetSiblingIndex(int index) { }
-        public void SetAsFirstSibling() { }
-        public void SetAsLastSibling() { }
-        public Vector3 TransformPoint(Vector3 p) { return p; }
-        public Vector3 InverseTransformPoint(Vector3 p) { return p; }
-        public Vector3 TransformDirection(Vector3 d) { return d; }
-        public Vector3 InverseTransformDirection(Vector3 d) { return d; }
-        public void Rotate(Vector3 euler) { }
-        public void Rotate(float x, float y, float z) { }
-        public void LookAt(Vector3 worldPosition) { }
-        public void LookAt(Transform target) { }
-        public void Translate(Vector3 t) { }
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { }
-        public Matrix4x4 localToWorldMatrix { get; }
-        public Matrix4x4 worldToLocalMatrix { get; }
-        public IEnumerator GetEnumerator() { yield break; }
-    }
-
-    public sealed class Coroutine { }
-    public class YieldInstruction { }
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone { get; internal set; }
-        public float progress { get; internal set; }
-        public event System.Action<AsyncOperation> completed;
-    }
-
-    /// <summary>Stand-in host API (not Unity's): the frame loop that player/ and the tests drive.</summary>
-    public static class EngineHost
-    {
-        /// <summary>Destroys every object at once and resets time, input and the quit flag.</summary>
-        public static void Reset() { }
-        /// <summary>Runs one frame of deltaTime seconds.</summary>
-        public static void Step(float deltaTime) { }
-        /// <summary>Set by Application.Quit.</summary>
-        public static bool QuitRequested { get; internal set; }
-        /// <summary>The scene's root objects in creation order.</summary>
-        public static IEnumerable<GameObject> RootObjects { get { yield break; } }
-        /// <summary>Queues an action to run on the main thread at the start of the next frame (thread-safe).</summary>
-        internal static void Post(Action action) { }
-        /// <summary>Raised each frame after input is read and before Update.</summary>
-        internal static event Action EarlyFrame;
-        /// <summary>Raised after the FixedUpdate calls of each fixed step.</summary>
-        internal static event Action FixedStep;
-    }
+    /// <summary>Whether FindObjectsByType includes inactive objects.</summary>
+    public enum FindObjectsInactive { Exclude, Include }
 }

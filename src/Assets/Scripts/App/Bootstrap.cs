@@ -62,6 +62,7 @@ public partial class Bootstrap : MonoBehaviour
         {
             StopAllCoroutines();
             ShowState(GameState.Menu);
+            return; // the skipping key must not also select a menu item
         }
 
         // ---- Menu navigation ----
@@ -102,8 +103,8 @@ public partial class Bootstrap : MonoBehaviour
             else if (cancel) locationOverlay.SetActive(false);
         }
 
-        // Garage navigation
-        if (state == GameState.Menu && garagePanel != null && garagePanel.activeSelf)
+        // Garage navigation (one panel handles a key per frame: the key that closes it must not reach the menu)
+        else if (state == GameState.Menu && garagePanel != null && garagePanel.activeSelf)
         {
             bool left = false, right = false;
             bool select = false, cancel = false;
@@ -152,7 +153,7 @@ public partial class Bootstrap : MonoBehaviour
             else if (cancel) CloseGarage();
         }
 
-        if (state == GameState.Menu && optionsPanel.activeSelf)
+        else if (state == GameState.Menu && optionsPanel.activeSelf)
         {
             bool up = false, down = false, left = false, right = false, select = false, cancel = false;
             if (kb != null)
@@ -422,7 +423,7 @@ public partial class Bootstrap : MonoBehaviour
     }
 
     private GameObject MakeText(Transform parent, string name, string text,
-                                float size, Color color, FontStyles style, Vector2? anchor, Vector2? dims)
+                                float size, Color color, FontStyles style, Vector2? anchor = null, Vector2? dims = null)
     {
         var go = new GameObject(name);
         go.transform.SetParent(parent, false);

@@ -15,7 +15,7 @@ using UnityEngine.Networking;
 /// </summary>
 public class MapillaryImageSampler : MonoBehaviour
 {
-    private const string ImagesEndpoint = "https://graph.mapillary.com/images";
+    private static string ImagesEndpoint => GameSettings.MapillaryApiBaseUrl + "/images";
     private const string CACHE_DIR_NAME = "MapillaryElevCache";
     private const string CACHE_EXT      = ".melev.json";
     private const int    MIN_IMAGES_FOR_TRUST = 6;

@@ -365,8 +365,8 @@ public class MapStreamer : MonoBehaviour
         tileObj.transform.SetParent(transform);
 
         yield return mapRenderer.StartCoroutine(mapRenderer.RenderTileTerrain(mapData, tileObj, elevGrid, quickSatTexture,
-            skipGizmoPolyline: false,
-            tileCenterLat: tileCenterLat, tileCenterLon: tileCenterLon));
+            skeletonMode: false,
+            tileHintLat: tileCenterLat, tileHintLon: tileCenterLon));
         // Align ground + ring neighbours onto one ASL field before roads snap to terrain,
         // so segments spanning two loaded tiles share identical edge samples (no gaps/steps).
         if (GameSettings.UseTerrainElevation && elevGrid != null)
@@ -384,7 +384,7 @@ public class MapStreamer : MonoBehaviour
         Physics.SyncTransforms();
 
         yield return mapRenderer.StartCoroutine(mapRenderer.RenderTileRoads(mapData, tileObj, 
-            skipGizmoPolyline: false, elevationGrid: elevGrid));
+            skeletonMode: false, elevGrid: elevGrid));
 
         loadedTiles[key] = tileObj;
         tileMapDataCache[key] = mapData;
@@ -431,7 +431,7 @@ public class MapStreamer : MonoBehaviour
         Texture2D hiRes = null;
         yield return satelliteLoader.StartCoroutine(
             satelliteLoader.FetchTerrainTileWithRetry(lat, lon, tileSizeDeg,
-                tex => { hiRes = tex; }, maxRetries: 3, retryDelay: 0.6f));
+                tex => { hiRes = tex; }, maxAttempts: 3, retryDelay: 0.6f));
         if (hiRes != null && tileObj != null &&
             tileMapDataCache.TryGetValue(key, out var cachedMap) && cachedMap != null)
         {

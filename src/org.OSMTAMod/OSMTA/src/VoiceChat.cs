@@ -38,12 +38,8 @@ public class VoiceChatManager : MonoBehaviour
 
     private void Awake()
     {
-        if (Instance != null && Instance != this)
-        {
-            Destroy(gameObject);
-            return;
-        }
-
+        // The newest manager wins: a new NetworkManager is created in the same frame
+        // the previous one is destroyed (deferred), so the old Instance is still set here.
         Instance = this;
         playbackSource = gameObject.AddComponent<AudioSource>();
         playbackSource.playOnAwake = false;

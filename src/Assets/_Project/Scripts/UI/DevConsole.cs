@@ -878,7 +878,6 @@ public class DevConsole : MonoBehaviour
 
         var t = typeof(MapStreamer);
         var loadedField = t.GetField("loadedTiles", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-        var loadingField = t.GetField("loadingTiles", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
         var queueField = t.GetField("requestQueue", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
 
         if (loadedField != null)
@@ -887,12 +886,7 @@ public class DevConsole : MonoBehaviour
             if (loaded != null)
                 Log($"  Loaded tiles: {loaded.Count}");
         }
-        if (loadingField != null)
-        {
-            var loading = loadingField.GetValue(mapStreamer) as System.Collections.ICollection;
-            if (loading != null)
-                Log($"  Loading tiles: {loading.Count}");
-        }
+        Log($"  Loading tiles: {mapStreamer.LoadingTileCount}");
         if (queueField != null)
         {
             var queue = queueField.GetValue(mapStreamer) as System.Collections.ICollection;

@@ -22,7 +22,7 @@ using UnityEngine.Networking;
 public class MapillaryBuildingHeightEstimator : MonoBehaviour
 {
     // ── Config ───────────────────────────────────────────────────────────────
-    const string ImagesEndpoint = "https://graph.mapillary.com/images";
+    static string ImagesEndpoint => GameSettings.MapillaryApiBaseUrl + "/images";
     const string CACHE_DIR_NAME = "BuildingHeightCache";
     const string CACHE_EXT      = ".bheight.json";
 

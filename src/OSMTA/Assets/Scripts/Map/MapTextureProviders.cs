@@ -11,7 +11,7 @@ using UnityEngine.Networking;
 /// </summary>
 public class MapillarySource : IMapTextureSource
 {
-    const string ImagesEndpoint = "https://graph.mapillary.com/images";
+    static string ImagesEndpoint => GameSettings.MapillaryApiBaseUrl + "/images";
 
     public async Task<Texture2D> GetFacadeAsync(long osmId, int faceIndex, double faceLat, double faceLon, float faceBearing)
     {

@@ -246,7 +246,7 @@ public partial class MapRenderer : MonoBehaviour
         public float Width;
         public float Elevation;
     }
-    private enum RoadTexStyle { Major, Minor }
+    private enum RoadTexStyle { Major, Minor, lane1 }
     private enum SurfaceType { Grass, Sidewalk, Concrete, Brick }
     private struct WallFaceData
     {

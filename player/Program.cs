@@ -1,0 +1,149 @@
+// The start of OSMTA outside Unity: does what the Unity player would do for this one-scene game and no more.
+// It creates the Bootstrap GameObject, runs the engine stand-in's frames at real time (about 60 a second),
+// and feeds keyboard and gamepad input from standard input, one command a line:
+//   press KEY | hold KEY SECONDS | type TEXT | wait SECONDS | ui | scene | quit
+// Arguments: --pref KEY=VALUE sets a PlayerPrefs value before the game starts (e.g. the services' addresses).
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+public static class Program
+{
+    public static int Main(string[] args)
+    {
+        for (int i = 0; i < args.Length; i++)
+        {
+            if (args[i] != "--pref" || i + 1 >= args.Length) continue;
+            string[] kv = args[++i].Split('=', 2);
+            SetPref(kv[0], kv.Length > 1 ? kv[1] : "");
+        }
+
+        var commands = new BlockingCollection<string>();
+        new Thread(() =>
+        {
+            string line;
+            while ((line = Console.In.ReadLine()) != null)
+                commands.Add(line);
+            commands.CompleteAdding();
+        }) { IsBackground = true }.Start();
+
+        new GameObject("Bootstrap").AddComponent<Bootstrap>();
+
+        var clock = Stopwatch.StartNew();
+        double last = 0, busyUntil = 0;
+        string releaseKey = null;
+        while (!EngineHost.QuitRequested)
+        {
+            double now = clock.Elapsed.TotalSeconds;
+            if (releaseKey != null && now >= busyUntil)
+            {
+                InputHost.SetKey(releaseKey, false);
+                releaseKey = null;
+            }
+            else if (releaseKey == null && now >= busyUntil)
+            {
+                if (commands.TryTake(out string cmd))
+                    busyUntil = Run(cmd.Trim(), now, ref releaseKey);
+                else if (commands.IsCompleted)
+                    break;
+            }
+            EngineHost.Step((float)Math.Min(0.1, Math.Max(1.0 / 60.0, now - last)));
+            last = now;
+            double spare = 1.0 / 60.0 - (clock.Elapsed.TotalSeconds - now);
+            if (spare > 0) Thread.Sleep(TimeSpan.FromSeconds(spare));
+        }
+        return 0;
+    }
+
+    /// <summary>Runs one input command; returns the time until which the next command waits.</summary>
+    static double Run(string cmd, double now, ref string releaseKey)
+    {
+        string[] parts = cmd.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length == 0) return now;
+        string arg = parts.Length > 1 ? parts[1] : "";
+        switch (parts[0])
+        {
+            case "press":
+                if (!InputHost.SetKey(arg, true)) { Console.WriteLine($"[player] unknown key: {arg}"); return now; }
+                releaseKey = arg;
+                return now;
+            case "hold":
+                string[] h = arg.Split(' ');
+                if (h.Length != 2 || !InputHost.SetKey(h[0], true)) { Console.WriteLine($"[player] usage: hold KEY SECONDS"); return now; }
+                releaseKey = h[0];
+                return now + Seconds(h[1]);
+            case "type":
+                InputHost.Type(arg);
+                return now;
+            case "wait":
+                return now + Seconds(arg);
+            case "ui":
+                foreach (var root in EngineHost.RootObjects) PrintUi(root.transform);
+                return now;
+            case "scene":
+                PrintScene();
+                return now;
+            case "quit":
+                Application.Quit();
+                return now;
+            default:
+                Console.WriteLine($"[player] unknown command: {cmd}");
+                return now;
+        }
+    }
+
+    static double Seconds(string s)
+    {
+        return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0;
+    }
+
+    static void SetPref(string key, string value)
+    {
+        if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int iv)) PlayerPrefs.SetInt(key, iv);
+        else if (float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float fv)) PlayerPrefs.SetFloat(key, fv);
+        else PlayerPrefs.SetString(key, value);
+    }
+
+    /// <summary>Prints every active UI text below t, in hierarchy order (input fields as [field: text]).</summary>
+    static void PrintUi(Transform t)
+    {
+        if (!t.gameObject.activeInHierarchy) return;
+        var field = t.GetComponent<TMP_InputField>();
+        if (field != null)
+        {
+            Console.WriteLine($"[ui] [{t.name}: {field.text}]");
+            return;
+        }
+        var text = t.GetComponent<TMP_Text>();
+        if (text != null && text.enabled && !string.IsNullOrWhiteSpace(text.text))
+            Console.WriteLine("[ui] " + text.text.Replace("\n", " | "));
+        for (int i = 0; i < t.childCount; i++)
+            PrintUi(t.GetChild(i));
+    }
+
+    /// <summary>Prints the counts of active GameObjects by name prefix and the player car's position.</summary>
+    static void PrintScene()
+    {
+        var counts = new SortedDictionary<string, int>(StringComparer.Ordinal);
+        void Walk(Transform t)
+        {
+            if (!t.gameObject.activeInHierarchy) return;
+            string n = t.name ?? "";
+            int cut = n.IndexOfAny("_ (0123456789-".ToCharArray());
+            string prefix = cut > 0 ? n.Substring(0, cut) : n;
+            counts[prefix] = counts.TryGetValue(prefix, out int c) ? c + 1 : 1;
+            for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i));
+        }
+        foreach (var root in EngineHost.RootObjects) Walk(root.transform);
+        Console.WriteLine("[scene] " + string.Join(" ", counts.Select(kv => $"{kv.Key}={kv.Value}")));
+        var car = GameObject.Find("PlayerCar");
+        Console.WriteLine(car != null ? $"[scene] PlayerCar at {car.transform.position}" : "[scene] no PlayerCar");
+    }
+}

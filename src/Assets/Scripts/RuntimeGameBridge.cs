@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Added to MapRoot by Bootstrap; nothing in the game uses it, so its purpose cannot be inferred and it is empty.
+/// </summary>
+public class RuntimeGameBridge : MonoBehaviour
+{
+}

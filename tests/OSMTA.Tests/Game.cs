@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Drives the game as the player does: Bootstrap in the engine stand-in, frames stepped, keys pressed, UI read.</summary>
+public sealed class Game : IDisposable
+{
+    public const float Dt = 1f / 60f;
+    public readonly string DataDir;
+    /// <summary>No test reaches beyond this machine: every server address points at a closed local port unless a test sets it.</summary>
+    public const string Closed = "http://127.0.0.1:9";
+
+    public Game(string dataDir = null, params (string key, string value)[] prefs)
+    {
+        DataDir = dataDir ?? Directory.CreateTempSubdirectory("osmta-test-").FullName;
+        Environment.SetEnvironmentVariable("OSMTA_DATA", DataDir);
+        EngineHost.Reset();
+        foreach (string key in new[] { "OverpassInterpreterUrl", "OverpassStatusUrl", "NominatimSearchUrl", "ElevationApiUrl",
+                                       "SatelliteTileServer", "MapillaryApiBaseUrl", "DedicatedServerHttpBaseUrl" })
+            PlayerPrefs.SetString(key, Closed);
+        PlayerPrefs.SetString("DedicatedServerEndpoint", "127.0.0.1:9");
+        foreach (var (key, value) in prefs)
+            PlayerPrefs.SetString(key, value);
+        new GameObject("Bootstrap").AddComponent<Bootstrap>();
+        Frames(2);
+    }
+
+    /// <summary>Starts the game again on the same data folder, as a restart would.</summary>
+    public Game Restart()
+    {
+        return new Game(DataDir);
+    }
+
+    public void Frames(int n)
+    {
+        for (int i = 0; i < n; i++)
+            EngineHost.Step(Dt);
+    }
+
+    public void Seconds(float s)
+    {
+        Frames(Mathf.CeilToInt(s / Dt));
+    }
+
+    /// <summary>Runs frames until the condition holds or the timeout passes; returns whether it held.</summary>
+    public bool Until(Func<bool> condition, float timeoutSeconds = 30f)
+    {
+        var end = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > end) return false;
+            EngineHost.Step(Dt);
+        }
+        return true;
+    }
+
+    public void Press(string key)
+    {
+        Assert.True(InputHost.SetKey(key, true), key);
+        Frames(1);
+        InputHost.SetKey(key, false);
+        Frames(1);
+    }
+
+    public void Type(string text)
+    {
+        InputHost.Type(text);
+        Frames(1);
+    }
+
+    /// <summary>Every active UI text, in hierarchy order.</summary>
+    public List<string> Ui()
+    {
+        var texts = new List<string>();
+        void Walk(Transform t)
+        {
+            if (!t.gameObject.activeInHierarchy) return;
+            var text = t.GetComponent<TMP_Text>();
+            if (text != null && !string.IsNullOrEmpty(text.text)) texts.Add(text.text);
+            for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i));
+        }
+        foreach (var root in EngineHost.RootObjects) Walk(root.transform);
+        return texts;
+    }
+
+    public bool Shows(string text)
+    {
+        return Ui().Any(t => t.Contains(text));
+    }
+
+    public static GameObject Find(string name)
+    {
+        return GameObject.Find(name);
+    }
+
+    public void Dispose()
+    {
+        EngineHost.Reset();
+    }
+}
