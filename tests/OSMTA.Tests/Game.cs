@@ -6,6 +6,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
+using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -96,6 +97,22 @@ public sealed class Game : IDisposable
         return Ui().Any(t => t.Contains(text));
     }
 
+    /// <summary>From the main menu: DRIVE, type the place, Enter; runs frames until the game or the menu shows again.</summary>
+    public bool Drive(string place, float timeoutSeconds = 120f)
+    {
+        Press("enter");
+        Type(place);
+        Press("enter");
+        return Until(() => Shows("km/h") || Shows("Could not"), timeoutSeconds) && Shows("km/h");
+    }
+
+    /// <summary>Skips the intro to the main menu.</summary>
+    public Game AtMenu()
+    {
+        Press("space");
+        return this;
+    }
+
     public static GameObject Find(string name)
     {
         return GameObject.Find(name);
@@ -104,5 +121,28 @@ public sealed class Game : IDisposable
     public void Dispose()
     {
         EngineHost.Reset();
+    }
+}
+
+/// <summary>The services' stand-in, started once in this process on free local ports.</summary>
+public static class StandIns
+{
+    static WebApplication app;
+    static (string, string)[] prefs;
+
+    /// <summary>The PlayerPrefs that point the game at the running stand-in.</summary>
+    public static (string key, string value)[] Prefs
+    {
+        get
+        {
+            if (app == null)
+            {
+                app = OSMTA.StandIns.Program.Build(new[] { "--port", "0", "--relay-port", "0", "--https-port", "0" });
+                app.StartAsync().GetAwaiter().GetResult();
+                string url = app.Urls.First(u => u.StartsWith("http:"));
+                prefs = OSMTA.StandIns.Program.Prefs(url).Select(p => p.Split('=', 2)).Select(kv => (kv[0], kv[1])).ToArray();
+            }
+            return prefs;
+        }
     }
 }

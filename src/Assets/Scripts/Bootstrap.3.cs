@@ -576,6 +576,7 @@ public partial class Bootstrap : MonoBehaviour
         CarVisualFactory.BuildSelected(carObject, paint);
 
         carController = carObject.AddComponent<CarController>();
+        carObject.AddComponent<RouteNavigator>();
         carObject.SetActive(false);
         mapRoot.SetActive(false);
     }

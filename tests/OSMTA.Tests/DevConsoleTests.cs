@@ -1,0 +1,205 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+/// <summary>One loaded Durbanville drive shared by the dev console, capture mode and route navigator checks.</summary>
+public sealed class DrivingGame : IDisposable
+{
+    public readonly Game Game;
+    public readonly List<string> Logs = new List<string>();
+
+    public DrivingGame()
+    {
+        Game = new Game(null, StandIns.Prefs).AtMenu();
+        Assert.True(Game.Drive("Durbanville"));
+        Application.logMessageReceived += (m, s, t) => Logs.Add(m);
+    }
+
+    public void Dispose()
+    {
+        Game.Dispose();
+    }
+}
+
+/// <summary>Issue 7: dev console keys and commands, capture mode, route navigator.</summary>
+public class DevConsoleTests : IClassFixture<DrivingGame>
+{
+    readonly DrivingGame d;
+    readonly Game game;
+
+    public DevConsoleTests(DrivingGame d)
+    {
+        this.d = d;
+        game = d.Game;
+    }
+
+    static TMP_InputField Field => Game.Find("ConsoleInput").GetComponent<TMP_InputField>();
+    static string LogText => Game.Find("DevConsolePanel").transform.Find("Scroll/Content").GetComponent<TMP_Text>().text;
+    static bool IsOpen => Game.Find("DevConsolePanel") != null && DevConsole.Instance.IsOpen;
+
+    void Toggle()
+    {
+        game.Press("backquote");
+        game.Frames(2);
+    }
+
+    /// <summary>Runs one command in the open console; returns what it added to the console's log.</summary>
+    string Run(string command)
+    {
+        string before = LogText;
+        game.Type(command);
+        game.Press("enter");
+        game.Frames(10);
+        return LogText.Substring(before.Length);
+    }
+
+    [Fact]
+    public void BackquoteOpensEnterRunsArrowsWalkHistoryEscapeCloses()
+    {
+        Toggle();
+        Assert.True(IsOpen);
+        Assert.True(game.Shows("Dev console ready"));
+        Assert.Contains("hello one", Run("log hello one"));
+        Run("log hello two");
+        game.Press("upArrow");
+        Assert.Equal("log hello two", Field.text);
+        game.Press("upArrow");
+        Assert.Equal("log hello one", Field.text);
+        game.Press("downArrow");
+        Assert.Equal("log hello two", Field.text);
+        game.Press("downArrow");
+        Assert.Equal("", Field.text);
+        game.Press("upArrow");
+        game.Press("enter");
+        game.Frames(10);
+        Assert.Equal(2, LogText.Split("[LOG]</color> hello two").Length - 1);
+        Toggle();
+        game.Seconds(1);
+        Assert.False(IsOpen);
+        Assert.False(game.Shows("Dev console ready"));
+        Toggle();
+        Assert.True(IsOpen);
+        game.Press("escape");
+        game.Seconds(1);
+        Assert.False(IsOpen);
+        Assert.False(game.Shows("PAUSED"));
+        GameSettings.ShowDevConsole = false;
+        Toggle();
+        Assert.False(IsOpen);
+        GameSettings.ShowDevConsole = true;
+    }
+
+    [Fact]
+    public void EachCommandPrintsItsResult()
+    {
+        Toggle();
+        Assert.Contains("Available commands", Run("help"));
+        Assert.Contains("TimeScale: 1.00", Run("stats"));
+        Assert.Contains("Loaded tiles: 1", Run("tiles"));
+        Assert.Contains("Cached tiles: 1", Run("cache"));
+        string elevDir = Path.Combine(game.DataDir, "ElevationCache");
+        Assert.NotEmpty(Directory.GetFiles(elevDir));
+        Assert.Contains("Removed 1 elevation cache file(s)", Run("clearelev"));
+        Assert.Empty(Directory.GetFiles(elevDir));
+        Assert.Matches("Road: .+ (Road|Street)", Run("pos"));
+        Assert.Contains("Multiplayer not active", Run("net"));
+        Assert.Contains("VoiceChatManager not available", Run("voice"));
+        Assert.Contains("GC collected", Run("gc"));
+        Assert.Contains("FPS: 60", Run("fps"));
+        Assert.Contains("Time.timeScale set to 2.00", Run("timescale 2"));
+        Assert.Equal(2f, Time.timeScale);
+        Assert.Contains("Quality set to 0 (Low)", Run("quality 0"));
+        Assert.Contains("Quality set to 2 (High)", Run("quality 2"));
+        Assert.Equal(2, QualitySettings.GetQualityLevel());
+        Assert.Contains("Pixel art mode: <color=#AAFFAA>ON", Run("pixelart"));
+        Assert.True(GameSettings.PixelArtMode);
+        Assert.Contains("resolution set to 64px", Run("pixelres 64"));
+        Assert.Equal(64, GameSettings.PixelArtResolution);
+        Assert.Contains("ON", Run("maplogs"));
+        Assert.Contains("OFF", Run("maplogs"));
+        Assert.Contains("Applied seam fix around tile", Run("fixseams"));
+        Assert.Contains("[LOG]</color> hello", Run("log hello"));
+        Assert.Contains("Unknown command: bogus", Run("bogus"));
+        Run("clear");
+        Assert.DoesNotContain("Available commands", LogText);
+        Run("timescale 1");
+        Toggle();
+    }
+
+    [Fact]
+    public void BadValuesAreRefusedAndOutOfRangeOnesClamped()
+    {
+        Toggle();
+        Assert.Contains("Usage: timescale", Run("timescale fast"));
+        Assert.Contains("Usage: timescale", Run("timescale"));
+        Assert.Equal(1f, Time.timeScale);
+        Assert.Contains("set to 10.00", Run("timescale 50"));
+        Assert.Equal(10f, Time.timeScale);
+        Run("timescale 1");
+        int res = GameSettings.PixelArtResolution;
+        Assert.Contains("Usage: pixelres", Run("pixelres 2"));
+        Assert.Equal(res, GameSettings.PixelArtResolution);
+        Assert.Contains("Usage: log", Run("log"));
+        Toggle();
+    }
+
+    [Fact]
+    public void KTogglesCaptureModeWithPeriodicStateLogAndCtrlKTakesAScreenshot()
+    {
+        string dir = Path.Combine(game.DataDir, "Captures");
+        d.Logs.Clear();
+        InputHost.SetKey("leftCtrl", true);
+        game.Press("k");
+        InputHost.SetKey("leftCtrl", false);
+        game.Frames(1);
+        Assert.Single(Directory.GetFiles(dir, "capture_*.png"));
+        Assert.DoesNotContain(d.Logs, l => l.Contains("CAPTURE ON"));
+        game.Press("k");
+        Assert.Contains(d.Logs, l => l.Contains("CAPTURE ON"));
+        string state = d.Logs.Single(l => l.StartsWith("[CaptureMode] ● GPS="));
+        Assert.Matches(@"GPS=-33\.8\d+, 18\.6\d+", state);
+        Assert.Contains("Elevation source: OK", state);
+        Assert.Matches(@"Tiles: [1-9]\d* loaded", state);
+        game.Seconds(15.5f);
+        Assert.Equal(2, d.Logs.Count(l => l.StartsWith("[CaptureMode] ● GPS=")));
+        game.Press("k");
+        Assert.Contains(d.Logs, l => l.Contains("CAPTURE OFF"));
+        game.Seconds(15.5f);
+        Assert.Equal(2, d.Logs.Count(l => l.StartsWith("[CaptureMode] ● GPS=")));
+    }
+
+    [Fact]
+    public void RouteNavigatorDrawsRouteAutopilotsToWaypointsWCancelsAndClearRemoves()
+    {
+        var car = Game.Find("PlayerCar").transform;
+        var nav = car.GetComponent<RouteNavigator>();
+        var line = Game.Find("RouteLineRenderer").GetComponent<LineRenderer>();
+        Vector3 ahead = car.forward;
+        nav.SetRoute(new List<Vector3> { car.position + ahead * 12f, car.position + ahead * 25f });
+        Assert.Equal(3, line.positionCount);
+        Assert.NotNull(Game.Find("WP_0"));
+        Assert.NotNull(Game.Find("WP_1"));
+        nav.AutopilotEnabled = true;
+        Assert.True(game.Until(() => !nav.IsActive, 60));
+        Assert.False(nav.AutopilotEnabled);
+        Assert.Equal(0, line.positionCount);
+        Assert.Null(Game.Find("WP_1"));
+
+        nav.SetRoute(new List<Vector3> { car.position + car.forward * 200f });
+        nav.AutopilotEnabled = true;
+        game.Seconds(1);
+        Assert.True(car.GetComponent<CarController>().GetSpeedKmh() > 5f);
+        game.Press("w");
+        Assert.False(nav.AutopilotEnabled);
+        Assert.True(nav.IsActive);
+        nav.ClearRoute();
+        game.Frames(1);
+        Assert.Equal(0, line.positionCount);
+        Assert.Null(Game.Find("WP_0"));
+    }
+}
