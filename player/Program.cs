@@ -1,7 +1,7 @@
 // The start of OSMTA outside Unity: does what the Unity player would do for this one-scene game and no more.
 // It creates the Bootstrap GameObject, runs the engine stand-in's frames at real time (about 60 a second),
-// and feeds keyboard and gamepad input from standard input, one command a line:
-//   press KEY | hold KEY SECONDS | type TEXT | wait SECONDS | ui | scene | quit
+// and feeds keyboard, gamepad and mouse-click input from standard input, one command a line:
+//   press KEY | hold KEY SECONDS | type TEXT | click LABEL | wait SECONDS | ui | scene | quit
 // Arguments: --pref KEY=VALUE sets a PlayerPrefs value before the game starts (e.g. the services' addresses).
 using System;
 using System.Collections.Concurrent;
@@ -13,6 +13,7 @@ using System.Threading;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.UI;
 
 public static class Program
 {
@@ -22,7 +23,7 @@ public static class Program
         {
             if (args[i] != "--pref" || i + 1 >= args.Length) continue;
             string[] kv = args[++i].Split('=', 2);
-            SetPref(kv[0], kv.Length > 1 ? kv[1] : "");
+            PlayerPrefs.SetString(kv[0], kv.Length > 1 ? kv[1] : "");
         }
 
         var commands = new BlockingCollection<string>();
@@ -84,6 +85,11 @@ public static class Program
                 return now;
             case "wait":
                 return now + Seconds(arg);
+            case "click":
+                var button = FindButton(arg);
+                if (button == null) Console.WriteLine($"[player] no active button: {arg}");
+                else button.onClick.Invoke();
+                return now;
             case "ui":
                 foreach (var root in EngineHost.RootObjects) PrintUi(root.transform);
                 return now;
@@ -104,11 +110,14 @@ public static class Program
         return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0;
     }
 
-    static void SetPref(string key, string value)
+    /// <summary>The mouse: the first active, interactable button whose label contains the text.</summary>
+    static Button FindButton(string label)
     {
-        if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int iv)) PlayerPrefs.SetInt(key, iv);
-        else if (float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float fv)) PlayerPrefs.SetFloat(key, fv);
-        else PlayerPrefs.SetString(key, value);
+        foreach (var root in EngineHost.RootObjects)
+            foreach (var b in root.GetComponentsInChildren<Button>())
+                if (b.interactable && b.GetComponentsInChildren<TMP_Text>().Any(t => t.text.Contains(label, StringComparison.OrdinalIgnoreCase)))
+                    return b;
+        return null;
     }
 
     /// <summary>Prints every active UI text below t, in hierarchy order (input fields as [field: text]).</summary>

@@ -183,7 +183,7 @@ namespace OSMTA.StandIns
                 }
                 catch (Exception e) when (e is IOException || e is JsonException || e is KeyNotFoundException || e is InvalidOperationException)
                 {
-                    Console.WriteLine($"relay: player {player.Id} dropped: {e}");
+                    Console.WriteLine($"relay: player {player.Id} dropped: {e.Message}");
                 }
                 Leave(player);
                 player.Out.Writer.TryComplete();

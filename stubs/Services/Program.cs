@@ -41,6 +41,7 @@ namespace OSMTA.StandIns
             $"NominatimSearchUrl={baseUrl}/search",
             $"ElevationApiUrl={baseUrl}/v1/srtm30m",
             $"SatelliteTileServer={baseUrl}/tiles/{{z}}/{{x}}/{{y}}.png",
+            $"EsriImageryUrl={baseUrl}/tiles/{{z}}/{{x}}/{{y}}.png",
             $"MapillaryApiBaseUrl={baseUrl}",
             "MapillaryAccessToken=standin-token",
         };

@@ -25,7 +25,7 @@ public sealed class Game : IDisposable
         Environment.SetEnvironmentVariable("OSMTA_DATA", DataDir);
         EngineHost.Reset();
         foreach (string key in new[] { "OverpassInterpreterUrl", "OverpassStatusUrl", "NominatimSearchUrl", "ElevationApiUrl",
-                                       "SatelliteTileServer", "MapillaryApiBaseUrl", "DedicatedServerHttpBaseUrl" })
+                                       "SatelliteTileServer", "EsriImageryUrl", "MapTilerSatelliteUrl", "MapillaryApiBaseUrl", "DedicatedServerHttpBaseUrl" })
             PlayerPrefs.SetString(key, Closed);
         PlayerPrefs.SetString("DedicatedServerEndpoint", "127.0.0.1:9");
         foreach (var (key, value) in prefs)

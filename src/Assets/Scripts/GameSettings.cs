@@ -124,6 +124,12 @@ public static class GameSettings
     public static string SatelliteTileServer => GetString(nameof(SatelliteTileServer), "");
     /// <summary>MapTiler API key ("" = not used).</summary>
     public static string MapTilerApiKey => GetString(nameof(MapTilerApiKey), "");
+    /// <summary>MapTiler satellite tile template, used when MapTilerApiKey is set.</summary>
+    public static string MapTilerSatelliteUrl => GetString(nameof(MapTilerSatelliteUrl),
+        "https://api.maptiler.com/tiles/satellite/{z}/{x}/{y}.jpg?key=YOUR_MAPTILER_API_KEY");
+    /// <summary>Esri World Imagery tile template, the last satellite fallback.</summary>
+    public static string EsriImageryUrl => GetString(nameof(EsriImageryUrl),
+        "https://services.arcgisonline.com/arcgis/rest/services/World_Imagery/MapServer/tile/{z}/{y}/{x}");
     /// <summary>Mapillary Graph API base URL.</summary>
     public static string MapillaryApiBaseUrl => GetString(nameof(MapillaryApiBaseUrl), "https://graph.mapillary.com");
     /// <summary>Mapillary access token ("" = no Mapillary).</summary>

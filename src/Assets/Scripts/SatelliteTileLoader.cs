@@ -10,10 +10,8 @@ using UnityEngine.Networking;
 /// </summary>
 public class SatelliteTileLoader : MonoBehaviour
 {
-    private const string MAPTILER_SATELLITE_URL =
-        "https://api.maptiler.com/tiles/satellite/{z}/{x}/{y}.jpg?key=YOUR_MAPTILER_API_KEY";
-    private const string ESRI_IMAGERY_URL =
-        "https://services.arcgisonline.com/arcgis/rest/services/World_Imagery/MapServer/tile/{z}/{y}/{x}";
+    private static string MAPTILER_SATELLITE_URL => GameSettings.MapTilerSatelliteUrl;
+    private static string ESRI_IMAGERY_URL => GameSettings.EsriImageryUrl;
 
     private const int TILE_ZOOM = 18;
     private const int TERRAIN_TILE_ZOOM = 19;

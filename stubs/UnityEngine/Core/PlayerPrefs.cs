@@ -1,4 +1,5 @@
 // Stand-in for the Unity engine (not Unity's code): PlayerPrefs persisted to PlayerPrefs.json under persistentDataPath.
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -45,7 +46,11 @@ namespace UnityEngine
 
         static T Get<T>(string key, T defaultValue)
         {
-            return Values.TryGetValue(key, out object v) && v is T t ? t : defaultValue;
+            if (!Values.TryGetValue(key, out object v)) return defaultValue;
+            if (v is T t) return t;
+            // A value set from outside the game (the player's --pref) may be stored as text.
+            try { return (T)Convert.ChangeType(v, typeof(T), CultureInfo.InvariantCulture); }
+            catch (Exception) { return defaultValue; }
         }
 
         /// <summary>Stores an int.</summary>
@@ -77,7 +82,14 @@ namespace UnityEngine
         public static void Save()
         {
             var dict = Values;
-            using var stream = File.Create(loadedFile);
+            string tmp = loadedFile + ".tmp";
+            using (var stream = File.Create(tmp))
+                WriteValues(stream, dict);
+            File.Move(tmp, loadedFile, true);
+        }
+
+        static void WriteValues(Stream stream, Dictionary<string, object> dict)
+        {
             using var w = new Utf8JsonWriter(stream, new JsonWriterOptions { Indented = true });
             w.WriteStartObject();
             foreach (var pair in dict)
