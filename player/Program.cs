@@ -55,7 +55,7 @@ public static class Program
                 else if (commands.IsCompleted)
                     break;
             }
-            EngineHost.Step((float)Math.Min(0.1, Math.Max(1.0 / 60.0, now - last)));
+            EngineHost.Step((float)Math.Min(1.0 / 3.0, Math.Max(1.0 / 60.0, now - last))); // Unity clamps deltaTime at 1/3 s
             last = now;
             double spare = 1.0 / 60.0 - (clock.Elapsed.TotalSeconds - now);
             if (spare > 0) Thread.Sleep(TimeSpan.FromSeconds(spare));

@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -140,7 +141,9 @@ public static class StandIns
                 app = OSMTA.StandIns.Program.Build(new[] { "--port", "0", "--relay-port", "0", "--https-port", "0" });
                 app.StartAsync().GetAwaiter().GetResult();
                 string url = app.Urls.First(u => u.StartsWith("http:"));
-                prefs = OSMTA.StandIns.Program.Prefs(url).Select(p => p.Split('=', 2)).Select(kv => (kv[0], kv[1])).ToArray();
+                var server = app.Services.GetRequiredService<OSMTA.StandIns.GameServer>();
+                prefs = OSMTA.StandIns.Program.Prefs(url).Concat(server.Prefs(app.Urls.First(u => u.StartsWith("https:"))))
+                    .Select(p => p.Split('=', 2)).Select(kv => (kv[0], kv[1])).ToArray();
             }
             return prefs;
         }
