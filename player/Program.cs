@@ -1,7 +1,7 @@
 // The start of OSMTA outside Unity: does what the Unity player would do for this one-scene game and no more.
 // It creates the Bootstrap GameObject, runs the engine stand-in's frames at real time (about 60 a second),
 // and feeds keyboard, gamepad and mouse-click input from standard input, one command a line:
-//   press KEY | hold KEY SECONDS | type TEXT | click LABEL | wait SECONDS | ui | scene | quit
+//   press KEY | hold KEY SECONDS (KEY may be a chord: leftCtrl+k) | type TEXT | click LABEL | wait SECONDS | ui | scene | quit
 // Arguments: --pref KEY=VALUE sets a PlayerPrefs value before the game starts (e.g. the services' addresses).
 using System;
 using System.Collections.Concurrent;
@@ -45,7 +45,7 @@ public static class Program
             double now = clock.Elapsed.TotalSeconds;
             if (releaseKey != null && now >= busyUntil)
             {
-                InputHost.SetKey(releaseKey, false);
+                SetKeys(releaseKey, false);
                 releaseKey = null;
             }
             else if (releaseKey == null && now >= busyUntil)
@@ -72,12 +72,12 @@ public static class Program
         switch (parts[0])
         {
             case "press":
-                if (!InputHost.SetKey(arg, true)) { Console.WriteLine($"[player] unknown key: {arg}"); return now; }
+                if (!SetKeys(arg, true)) { Console.WriteLine($"[player] unknown key: {arg}"); return now; }
                 releaseKey = arg;
                 return now;
             case "hold":
                 string[] h = arg.Split(' ');
-                if (h.Length != 2 || !InputHost.SetKey(h[0], true)) { Console.WriteLine($"[player] usage: hold KEY SECONDS"); return now; }
+                if (h.Length != 2 || !SetKeys(h[0], true)) { Console.WriteLine($"[player] usage: hold KEY SECONDS"); return now; }
                 releaseKey = h[0];
                 return now + Seconds(h[1]);
             case "type":
@@ -103,6 +103,12 @@ public static class Program
                 Console.WriteLine($"[player] unknown command: {cmd}");
                 return now;
         }
+    }
+
+    /// <summary>Sets a key or a chord such as leftCtrl+k; false if a name is unknown.</summary>
+    static bool SetKeys(string chord, bool down)
+    {
+        return chord.Split('+').All(k => InputHost.SetKey(k, down));
     }
 
     static double Seconds(string s)

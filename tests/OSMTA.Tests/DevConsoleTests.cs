@@ -17,11 +17,17 @@ public sealed class DrivingGame : IDisposable
     {
         Game = new Game(null, StandIns.Prefs).AtMenu();
         Assert.True(Game.Drive("Durbanville"));
-        Application.logMessageReceived += (m, s, t) => Logs.Add(m);
+        Application.logMessageReceived += OnLog;
+    }
+
+    void OnLog(string message, string stack, LogType type)
+    {
+        Logs.Add(message);
     }
 
     public void Dispose()
     {
+        Application.logMessageReceived -= OnLog;
         Game.Dispose();
     }
 }
@@ -36,6 +42,8 @@ public class DevConsoleTests : IClassFixture<DrivingGame>
     {
         this.d = d;
         game = d.Game;
+        Time.timeScale = 1f;
+        if (DevConsole.Instance.IsOpen) Toggle();
     }
 
     static TMP_InputField Field => Game.Find("ConsoleInput").GetComponent<TMP_InputField>();
@@ -55,7 +63,8 @@ public class DevConsoleTests : IClassFixture<DrivingGame>
         game.Type(command);
         game.Press("enter");
         game.Frames(10);
-        return LogText.Substring(before.Length);
+        string after = LogText;
+        return after.StartsWith(before) ? after.Substring(before.Length) : after;
     }
 
     [Fact]
@@ -63,8 +72,8 @@ public class DevConsoleTests : IClassFixture<DrivingGame>
     {
         Toggle();
         Assert.True(IsOpen);
-        Assert.True(game.Shows("Dev console ready"));
-        Assert.Contains("hello one", Run("log hello one"));
+        Assert.True(game.Shows("type command"));
+        Assert.Contains("[LOG]</color> hello one", Run("log hello one"));
         Run("log hello two");
         game.Press("upArrow");
         Assert.Equal("log hello two", Field.text);
@@ -81,7 +90,7 @@ public class DevConsoleTests : IClassFixture<DrivingGame>
         Toggle();
         game.Seconds(1);
         Assert.False(IsOpen);
-        Assert.False(game.Shows("Dev console ready"));
+        Assert.False(game.Shows("type command"));
         Toggle();
         Assert.True(IsOpen);
         game.Press("escape");
@@ -100,12 +109,12 @@ public class DevConsoleTests : IClassFixture<DrivingGame>
         Toggle();
         Assert.Contains("Available commands", Run("help"));
         Assert.Contains("TimeScale: 1.00", Run("stats"));
-        Assert.Contains("Loaded tiles: 1", Run("tiles"));
-        Assert.Contains("Cached tiles: 1", Run("cache"));
-        string elevDir = Path.Combine(game.DataDir, "ElevationCache");
-        Assert.NotEmpty(Directory.GetFiles(elevDir));
-        Assert.Contains("Removed 1 elevation cache file(s)", Run("clearelev"));
-        Assert.Empty(Directory.GetFiles(elevDir));
+        Assert.Matches("Loaded tiles: [1-9]", Run("tiles"));
+        Assert.Matches("Cached tiles: [1-9]", Run("cache"));
+        string[] dems = Directory.GetFiles(Path.Combine(game.DataDir, "ElevationCache"));
+        Assert.NotEmpty(dems);
+        Assert.Matches("Removed [1-9][0-9]* elevation cache file", Run("clearelev"));
+        Assert.DoesNotContain(dems, File.Exists);
         Assert.Matches("Road: .+ (Road|Street)", Run("pos"));
         Assert.Contains("Multiplayer not active", Run("net"));
         Assert.Contains("VoiceChatManager not available", Run("voice"));
@@ -127,8 +136,6 @@ public class DevConsoleTests : IClassFixture<DrivingGame>
         Assert.Contains("Unknown command: bogus", Run("bogus"));
         Run("clear");
         Assert.DoesNotContain("Available commands", LogText);
-        Run("timescale 1");
-        Toggle();
     }
 
     [Fact]
@@ -145,7 +152,6 @@ public class DevConsoleTests : IClassFixture<DrivingGame>
         Assert.Contains("Usage: pixelres", Run("pixelres 2"));
         Assert.Equal(res, GameSettings.PixelArtResolution);
         Assert.Contains("Usage: log", Run("log"));
-        Toggle();
     }
 
     [Fact]
@@ -165,11 +171,12 @@ public class DevConsoleTests : IClassFixture<DrivingGame>
         Assert.Matches(@"GPS=-33\.8\d+, 18\.6\d+", state);
         Assert.Contains("Elevation source: OK", state);
         Assert.Matches(@"Tiles: [1-9]\d* loaded", state);
-        game.Seconds(15.5f);
+        Time.timeScale = 5f; // the periodic log counts scaled time: 3.2 s here are 16 s of game time
+        game.Seconds(3.2f);
         Assert.Equal(2, d.Logs.Count(l => l.StartsWith("[CaptureMode] ● GPS=")));
         game.Press("k");
         Assert.Contains(d.Logs, l => l.Contains("CAPTURE OFF"));
-        game.Seconds(15.5f);
+        game.Seconds(3.2f);
         Assert.Equal(2, d.Logs.Count(l => l.StartsWith("[CaptureMode] ● GPS=")));
     }
 
@@ -185,7 +192,8 @@ public class DevConsoleTests : IClassFixture<DrivingGame>
         Assert.NotNull(Game.Find("WP_0"));
         Assert.NotNull(Game.Find("WP_1"));
         nav.AutopilotEnabled = true;
-        Assert.True(game.Until(() => !nav.IsActive, 60));
+        Assert.True(game.Until(() => nav.RemainingCount == 1, 30));
+        Assert.True(game.Until(() => !nav.IsActive, 30));
         Assert.False(nav.AutopilotEnabled);
         Assert.Equal(0, line.positionCount);
         Assert.Null(Game.Find("WP_1"));

@@ -58,7 +58,7 @@ public class RouteNavigator : MonoBehaviour
     {
         _waypoints.Clear();
         _nextIdx = 0;
-        ClearVisuals();
+        RebuildVisuals();
         Debug.Log("[RouteNavigator] Route cleared");
     }
 
