@@ -199,8 +199,15 @@ public partial class Bootstrap : MonoBehaviour
     {
         GameSettings.IsMultiplayer = false;
         GameSettings.IsHost = false;
+        ShowLocationOverlay("");
+    }
+
+    /// <summary>Shows the location overlay over the menu with a message (empty for none).</summary>
+    private void ShowLocationOverlay(string message)
+    {
+        if (state != GameState.Menu) ShowState(GameState.Menu);
         locationOverlay.SetActive(true);
-        locationMessage.text = "";
+        locationMessage.text = message;
         RefreshLocationHistory();
         locationInput.Select();
         locationInput.ActivateInputField();
@@ -425,9 +432,7 @@ public partial class Bootstrap : MonoBehaviour
             {
                 Debug.LogWarning($"[Bootstrap] Location not found: {location}");
                 _loadInProgress = false;
-                ShowState(GameState.Menu);
-                OnMenuDrive();
-                locationMessage.text = $"Could not find \"{location}\".";
+                ShowLocationOverlay($"Could not find \"{location}\".");
                 yield break;
             }
             (lat, lon) = geo.Result.Value;
@@ -446,9 +451,7 @@ public partial class Bootstrap : MonoBehaviour
         if (mapData == null)
         {
             _loadInProgress = false;
-            ShowState(GameState.Menu);
-            OnMenuDrive();
-            locationMessage.text = "Could not download map data. Check the connection and try again.";
+            ShowLocationOverlay("Could not download map data. Check the connection and try again.");
             yield break;
         }
 
