@@ -110,7 +110,12 @@ public class DevConsoleTests : IClassFixture<DrivingGame>
         Assert.Contains("Available commands", Run("help"));
         Assert.Contains("TimeScale: 1.00", Run("stats"));
         Assert.Matches("Loaded tiles: [1-9]", Run("tiles"));
-        Assert.Matches("Cached tiles: [1-9]", Run("cache"));
+        string masks = Path.Combine(GameSettings.CacheMapAssetsRoot, "AutonomousMaskCache");
+        Assert.True(game.Until(() => Directory.Exists(Path.Combine(masks, "roof")) && Directory.Exists(Path.Combine(masks, "tree")), 120));
+        string cache = Run("cache");
+        Assert.Matches("Cached tiles: [1-9]", cache);
+        Assert.Contains($"Roof mask cache: {Directory.GetFiles(Path.Combine(masks, "roof"), "*.png").Length}", cache);
+        Assert.Contains($"Tree mask cache: {Directory.GetFiles(Path.Combine(masks, "tree"), "*.png").Length}", cache);
         string[] dems = Directory.GetFiles(Path.Combine(game.DataDir, "ElevationCache"));
         Assert.NotEmpty(dems);
         Assert.Matches("Removed [1-9][0-9]* elevation cache file", Run("clearelev"));

@@ -73,7 +73,7 @@ public class SignageRenderer : MonoBehaviour
         Vector3 pB = _footprint[b];
         
         Vector3 mid = (pA + pB) * 0.5f;
-        Vector3 signCenter = new Vector3(mid.x, _baseHeight + SignElevation, mid.z);
+        Vector3 signCenter = new Vector3(mid.x, mid.y + _baseHeight + SignElevation, mid.z);
         
         Vector3 edgeDir = (pB - pA).normalized;
         // Perpendicular normal of the edge in the XZ plane

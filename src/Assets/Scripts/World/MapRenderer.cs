@@ -38,6 +38,12 @@ public partial class MapRenderer : MonoBehaviour
 
                 // ── Render intersection meshes ──
                 RenderIntersections(intersections, mapData, roadsParent.transform);
+
+                // ── Area features (parks, water, forest, tree nodes) and road props ──
+                RenderAreaFeatures(mapData, groundParent.transform);
+                PlaceRoadProps(mapData, groundParent.transform);
+                PlaceMapillaryRoadProps(groundParent.transform);
+
                 if (roofOutlineOnlyMode)
                 {
                         RemoveRoofOutlinesUnderTransform(buildingsParent != null ? buildingsParent.transform : null);
@@ -269,6 +275,11 @@ public partial class MapRenderer : MonoBehaviour
 
                 // ── Render intersection meshes ──
                 RenderIntersections(intersections, mapData, tileParent.transform);
+
+                // ── Area features (parks, water, forest, tree nodes) and road props ──
+                RenderAreaFeatures(mapData, tileParent.transform);
+                PlaceRoadProps(mapData, tileParent.transform);
+                PlaceMapillaryRoadProps(tileParent.transform);
 
                 // Skip building render only in explicit skeleton mode.
                 if (!skeletonMode)

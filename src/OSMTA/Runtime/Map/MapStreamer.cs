@@ -31,6 +31,7 @@ public class MapStreamer : MonoBehaviour
     private double centerLon;
     private SimpleNetworkManager subscribedNetworkManager;
     private bool isShuttingDown;
+    private bool centreSatelliteUpgradeStarted;
 
     public int LoadedTileCount => loadedTiles.Count;   // Count is fine — Unity "fake null" details don't matter here
     public int LoadingTileCount => loadingTiles.Count;
@@ -382,6 +383,11 @@ public class MapStreamer : MonoBehaviour
             }
         }
         Physics.SyncTransforms();
+        if (!centreSatelliteUpgradeStarted && satelliteLoader != null && GameSettings.UseTerrainSatelliteTextures)
+        {
+            centreSatelliteUpgradeStarted = true;
+            StartCoroutine(UpgradeCentreSatelliteAsync());
+        }
 
         yield return mapRenderer.StartCoroutine(mapRenderer.RenderTileRoads(mapData, tileObj, 
             skeletonMode: false, elevGrid: elevGrid));
@@ -437,6 +443,30 @@ public class MapStreamer : MonoBehaviour
         {
             double halfTile = tileSizeDeg * 0.5;
             mapRenderer.UpgradeTileSatelliteTexture(tileObj, hiRes, cachedMap,
+                lat - halfTile, lon - halfTile, lat + halfTile, lon + halfTile);
+        }
+    }
+
+    /// <summary>
+    /// Fetches the high-resolution satellite crop of the centre (seed) tile once the ring starts stitching,
+    /// and hands it to the renderer for the centre ground.
+    /// </summary>
+    private IEnumerator UpgradeCentreSatelliteAsync()
+    {
+        double halfTile = tileSize * 0.5;
+        double lat = Math.Floor(centerLat / tileSize) * tileSize + halfTile;
+        double lon = Math.Floor(centerLon / tileSize) * tileSize + halfTile;
+        var fetchTask = fetcher.FetchMapData(lat, lon, halfTile);
+        while (!fetchTask.IsCompleted)
+            yield return null;
+
+        Texture2D hiRes = null;
+        yield return satelliteLoader.StartCoroutine(
+            satelliteLoader.FetchTerrainTileWithRetry(lat, lon, tileSize,
+                tex => { hiRes = tex; }, maxAttempts: 3, retryDelay: 0.6f));
+        if (hiRes != null && !fetchTask.IsFaulted && fetchTask.Result.mapData != null)
+        {
+            mapRenderer.UpgradeCentreGroundSatellite(hiRes, fetchTask.Result.mapData,
                 lat - halfTile, lon - halfTile, lat + halfTile, lon + halfTile);
         }
     }

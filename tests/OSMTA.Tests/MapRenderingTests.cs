@@ -1,0 +1,201 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using Xunit;
+
+/// <summary>Issue 4: the rendered map (ground, roads, bridge, tunnel, buildings, areas, props), roof and tree masks, exact buildings.</summary>
+public class MapRenderingTests
+{
+    static List<Transform> All(string prefix)
+    {
+        var found = new List<Transform>();
+        void Walk(Transform t)
+        {
+            if (!t.gameObject.activeInHierarchy) return;
+            if (t.name.StartsWith(prefix)) found.Add(t);
+            for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i));
+        }
+        foreach (var root in EngineHost.RootObjects) Walk(root.transform);
+        return found;
+    }
+
+    static int Count(string prefix) => All(prefix).Count;
+
+    static MapRenderer Renderer =>
+        UnityEngine.Object.FindObjectsByType<MapRenderer>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single();
+
+    /// <summary>Sets one of MapRenderer's inspector fields, as the Unity inspector would.</summary>
+    static void Inspector(string field, object value) =>
+        typeof(MapRenderer).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Renderer, value);
+
+    /// <summary>The satellite image on a ground object, or null while it shows the plain fallback colour.</summary>
+    static Texture2D Satellite(string ground) =>
+        All(ground).FirstOrDefault()?.GetComponentInChildren<MeshRenderer>().sharedMaterial.GetTexture("_BaseMap") as Texture2D;
+
+    static int MaskFiles(Game game, string kind) =>
+        Directory.GetFiles(Path.Combine(game.DataDir, "MapAssets", "AutonomousMaskCache", kind), "*.png").Length;
+
+    static float Height(Transform t) => t.GetComponent<MeshFilter>().sharedMesh.bounds.size.y;
+
+    [Fact]
+    public void SeedAndStreamedTilesShowSatelliteGroundRoadsBridgeTunnelBuildingsAreasAndProps()
+    {
+        using (var game = new Game(null, StandIns.Prefs).AtMenu())
+        {
+            Inspector("useAutonomousRoofDetector", false);
+            Assert.True(game.Drive("Wellington Road"));
+            Assert.True(Count("Road_") > 3);
+            Assert.True(Count("Intersection_") > 0);
+            Assert.True(Count("CentreLine") > 0);
+            Assert.True(Count("BridgeSupport_2000004") > 0);
+            Assert.True(Count("PinBuilding_") > 5);
+            Assert.True(Count("Tree_10006") > 0);   // OSM tree nodes
+            Assert.True(Count("Lamp_20000") > 0);   // lamps along the roads
+            Assert.True(Count("Tree_20000") > 0);   // roadside trees
+
+            // The tunnel is in the tile north of the seed; the seed and that tile then get their hi-res satellite images.
+            Assert.True(game.Until(() => Count("TunnelWallL_2000009") > 0, 60));
+            Assert.True(game.Until(() => Satellite("GroundTerrain")?.width > 1000 && Satellite("TileGround")?.width > 1000, 120));
+        }
+
+        using (var park = new Game(null, StandIns.Prefs).AtMenu())
+        {
+            Inspector("useAutonomousRoofDetector", false);
+            Assert.True(park.Drive("Rust-en-Vrede Park"));
+            Assert.True(Count("Area_2000024") > 0);  // park
+            Assert.True(Count("Area_2000025") > 0);  // water
+            Assert.True(Count("Tree_2000024") > 0);  // park trees
+        }
+    }
+
+    /// <summary>What the mask log lines matching <paramref name="what"/> say they found, summed.</summary>
+    static int Found(List<string> logs, string what) =>
+        logs.Where(l => l.Contains(what)).Sum(l => int.Parse(Regex.Match(l, @": (\d+) found").Groups[1].Value));
+
+    [Fact]
+    public void RoofAndTreeMasksAreCountedWrittenAndReadBackOnTheNextStart()
+    {
+        var logs = new List<string>();
+        Application.LogCallback keep = (text, trace, type) => logs.Add(text);
+        Application.logMessageReceived += keep;
+        try
+        {
+            using var game = new Game(null, StandIns.Prefs).AtMenu();
+            Assert.True(game.Drive("Wellington Road"));
+            // The seed's ground and the first streamed tile run both detectors on their hi-res satellite images.
+            Assert.True(game.Until(() => logs.Any(l => l.Contains("tree mask built for GroundTerrain")) &&
+                                         logs.Any(l => l.Contains("tree mask built for TileGround")), 180));
+            Assert.Equal(Found(logs, "roof mask built"), Renderer.TotalRoofsDetected);
+            Assert.Equal(Found(logs, "tree mask built"), Renderer.TotalTreesDetected);
+            int seedRoofs = Found(logs, "roof mask built for GroundTerrain"), seedTrees = Found(logs, "tree mask built for GroundTerrain");
+            Assert.True(seedRoofs > 0 && seedTrees > 0);
+            Assert.True(MaskFiles(game, "roof") > 0 && MaskFiles(game, "tree") > 0);
+
+            logs.Clear();
+            using var again = new Game(game.DataDir, StandIns.Prefs).AtMenu();
+            Assert.True(again.Drive("Wellington Road"));
+            Assert.Equal(seedRoofs, Found(logs, "roof mask cache hit for GroundTerrain"));
+            Assert.Equal(seedTrees, Found(logs, "tree mask cache hit for GroundTerrain"));
+            Assert.Equal(seedRoofs, Renderer.TotalRoofsDetected);
+        }
+        finally
+        {
+            Application.logMessageReceived -= keep;
+        }
+    }
+
+    [Fact]
+    public void ExactBuildingsStandAtTheirHeightsWithRoofsAndABrandSign()
+    {
+        using var game = new Game(null, StandIns.Prefs).AtMenu();
+        Inspector("usePinBuildingPrototype", false);
+        Assert.True(game.Drive("Durbanville"));
+        game.Frames(2);
+        Assert.Equal(0, Count("PinBuilding_"));
+        var checkers = All("ExactBuilding_2000030").Single();   // height=8
+        var townHall = All("ExactBuilding_2000033").Single();   // height=12
+        var clicks = All("ExactBuilding_2000031").Single();     // 2 retail levels
+        Assert.Equal(8f, Height(checkers), 1);
+        Assert.Equal(12f, Height(townHall), 1);
+        Assert.Equal(6.8f, Height(clicks), 1);
+        var walls = checkers.GetComponent<MeshFilter>().sharedMesh;
+        Assert.Equal(walls.subMeshCount, checkers.GetComponent<MeshRenderer>().sharedMaterials.Length);  // each wall + the roof cap
+        Assert.True(Count("Parapet_2000030") > 0);
+        var sign = checkers.Find("Sign_Checkers");
+        Assert.InRange(sign.position.y, walls.bounds.min.y, walls.bounds.max.y);
+        Assert.NotNull(clicks.Find("Sign_Clicks"));
+        Assert.Null(townHall.Find("Sign_"));    // no brand, no sign
+    }
+
+    /// <summary>A 512 px aerial picture at the satellite tiles' scale (~0.25 m a pixel): noisy grass, a road, roofs, tree crowns.</summary>
+    static Texture2D Aerial(IEnumerable<(int x, int y, int w, int h, uint rgb)> rects, IEnumerable<(int x, int y)> trees)
+    {
+        const int size = 512;
+        var rnd = new System.Random(1);
+        var px = new Color32[size * size];
+        Color32 C(uint c, int noise)
+        {
+            int d = noise > 0 ? rnd.Next(2 * noise + 1) - noise : 0;
+            return new Color32((byte)Math.Clamp((int)(c >> 16 & 255) + d, 0, 255), (byte)Math.Clamp((int)(c >> 8 & 255) + d, 0, 255),
+                (byte)Math.Clamp((int)(c & 255) + d, 0, 255), 255);
+        }
+        for (int i = 0; i < px.Length; i++) px[i] = C(0x8C9A5E, 8);
+        foreach (var (x0, y0, w, h, rgb) in rects)
+            for (int y = y0; y < y0 + h; y++)
+                for (int x = x0; x < x0 + w; x++) px[y * size + x] = C(rgb, 0);
+        foreach (var (cx, cy) in trees)
+            for (int y = cy - 10; y <= cy + 10; y++)
+                for (int x = cx - 10; x <= cx + 10; x++)
+                    if ((x - cx) * (x - cx) + (y - cy) * (y - cy) <= 100) px[y * size + x] = C(0x2A4F20, 20);
+        var tex = new Texture2D(size, size);
+        tex.SetPixels32(px);
+        tex.Apply();
+        return tex;
+    }
+
+    static bool Marked(Texture2D mask, int x, int y) => mask.GetPixels32()[y * mask.width + x].a > 0;
+
+    [Fact]
+    public void DetectorsMarkDrawnRoofsAndTreeCrownsButNotRoadGrassOrRoofsUnderTheRoadMask()
+    {
+        using var game = new Game();
+        var roofs = new[] { (60, 60, 48, 36, 0xB0573Au), (200, 70, 40, 40, 0x8C8C8Cu), (340, 330, 56, 34, 0xB0573Au), (100, 380, 44, 32, 0x6A6A6Au) };
+        var road = (0, 240, 512, 40, 0x5E5E5Eu);
+        var trees = new[] { (420, 80), (450, 150), (300, 180) };
+        var aerial = Aerial(roofs.Append(road), trees);
+        MethodInfo Detector(string name) => typeof(MapRenderer).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance);
+        (int count, Texture2D mask) Roofs(Texture2D roadMask)
+        {
+            var args = new object[] { aerial, roadMask, 0.0625, null, 0 };
+            Detector("TryBuildAutonomousRoofMaskTexture").Invoke(Renderer, args);
+            return ((int)args[4], (Texture2D)args[3]);
+        }
+
+        var (roofCount, roofMask) = Roofs(null);
+        Assert.Equal(4, roofCount);
+        Assert.All(roofs, r => Assert.True(Marked(roofMask, r.Item1 + r.Item3 / 2, r.Item2 + r.Item4 / 2)));
+        Assert.False(Marked(roofMask, 250, 260));   // road
+        Assert.False(Marked(roofMask, 10, 10));     // grass
+        Assert.False(Marked(roofMask, 420, 80));    // tree crown
+
+        // The road mask baked from the map keeps a roof-like patch on the road out of the roofs.
+        var onRoad = new Color32[512 * 512];
+        for (int y = 60; y < 96; y++)
+            for (int x = 60; x < 108; x++) onRoad[y * 512 + x] = new Color32(255, 255, 255, 255);
+        var roadMask = new Texture2D(512, 512);
+        roadMask.SetPixels32(onRoad);
+        Assert.Equal(3, Roofs(roadMask).count);
+
+        var treeArgs = new object[] { aerial, null, 0 };
+        Detector("TryBuildAutonomousTreeMaskTexture").Invoke(Renderer, treeArgs);
+        var treeMask = (Texture2D)treeArgs[1];
+        Assert.Equal(3, (int)treeArgs[2]);
+        Assert.All(trees, t => Assert.True(Marked(treeMask, t.Item1, t.Item2)));
+        Assert.False(Marked(treeMask, 84, 78));     // roof
+        Assert.False(Marked(treeMask, 10, 10));     // grass
+    }
+}
