@@ -87,7 +87,7 @@ public class TerrainElevationFetcher : MonoBehaviour
         {
             if (File.Exists(cachePath))
             {
-                ElevationGrid cached = DeserializeGrid(File.ReadAllText(cachePath), south, west, north, east);
+                ElevationGrid cached = MapillaryImageSampler.DeserializeGrid(File.ReadAllText(cachePath), south, west, north, east);
                 if (cached != null)
                 {
                     LastError = null;
@@ -98,7 +98,7 @@ public class TerrainElevationFetcher : MonoBehaviour
             var (grid, error) = await FetchFromService(south, west, north, east);
             if (grid != null)
             {
-                File.WriteAllText(cachePath, SerializeGrid(grid));
+                File.WriteAllText(cachePath, MapillaryImageSampler.SerializeGrid(grid));
                 Debug.Log($"[ElevFetcher] DEM {south:F4},{west:F4} → {grid.MinSampledHeight():F1}..{grid.MaxSampledHeight():F1} m");
                 LastError = null;
                 return (grid, false);
@@ -220,41 +220,5 @@ public class TerrainElevationFetcher : MonoBehaviour
     {
         var ci = CultureInfo.InvariantCulture;
         return $"dem{GRID_SIZE}_{south.ToString("F5", ci)}_{west.ToString("F5", ci)}_{north.ToString("F5", ci)}_{east.ToString("F5", ci)}";
-    }
-
-    private static string SerializeGrid(ElevationGrid g)
-    {
-        var sb = new StringBuilder();
-        sb.Append("{\"size\":").Append(g.Size).Append(",\"heights\":[");
-        for (int r = 0; r < g.Size; r++)
-            for (int c = 0; c < g.Size; c++)
-            {
-                if (r > 0 || c > 0) sb.Append(',');
-                sb.Append(g.Heights[r, c].ToString("F2", CultureInfo.InvariantCulture));
-            }
-        sb.Append("]}");
-        return sb.ToString();
-    }
-
-    private static ElevationGrid DeserializeGrid(string json, double south, double west, double north, double east)
-    {
-        Match sizeMatch = Regex.Match(json, @"""size""\s*:\s*(\d+)");
-        int arrStart = json.IndexOf('['), arrEnd = json.LastIndexOf(']');
-        if (!sizeMatch.Success || arrStart < 0 || arrEnd < arrStart)
-            return null;
-
-        int size = int.Parse(sizeMatch.Groups[1].Value, CultureInfo.InvariantCulture);
-        string[] parts = json.Substring(arrStart + 1, arrEnd - arrStart - 1).Split(',');
-        if (parts.Length != size * size)
-            return null;
-
-        var grid = new ElevationGrid(size, south, west, north, east);
-        for (int i = 0; i < parts.Length; i++)
-        {
-            if (!float.TryParse(parts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out float h))
-                return null;
-            grid.Heights[i / size, i % size] = h;
-        }
-        return grid;
     }
 }

@@ -235,7 +235,7 @@ public class MapillaryImageSampler : MonoBehaviour
         return $"mapelev_{rs}_{rw}_{rn}_{re}";
     }
 
-    private static string SerializeGrid(TerrainElevationFetcher.ElevationGrid g)
+    internal static string SerializeGrid(TerrainElevationFetcher.ElevationGrid g)
     {
         var sb = new StringBuilder();
         sb.Append("{\"size\":").Append(g.Size).Append(",\"heights\":[");
@@ -249,7 +249,7 @@ public class MapillaryImageSampler : MonoBehaviour
         return sb.ToString();
     }
 
-    private static TerrainElevationFetcher.ElevationGrid DeserializeGrid(
+    internal static TerrainElevationFetcher.ElevationGrid DeserializeGrid(
         string json, double south, double west, double north, double east)
     {
         var sizeM = System.Text.RegularExpressions.Regex.Match(json, @"""size""\s*:\s*(\d+)");
