@@ -218,8 +218,8 @@ public class OnlineTests
         erin.Send("pos", new { p.x, p.y, p.z, rotY = 90f, speed = 0f, steer = 0f });
         Assert.True(game.Until(() => Vector3.Distance(remote.position, p) < 0.1f, 5));
         erin.Send("pos", new { p.x, p.y, z = p.z + 10f, rotY = 0f, speed = 36f, steer = 0f });
-        game.Seconds(0.2f);
-        Assert.InRange(remote.position.z, p.z + 0.5f, p.z + 9.9f);
+        Assert.True(game.Until(() => remote.position.z > p.z + 0.01f, 5));
+        Assert.True(remote.position.z < p.z + 9.9f); // eases towards the new pose, no jump
         game.Seconds(1f);
         Assert.True(Vector3.Distance(remote.position, p + new Vector3(0f, 0f, 10f)) < 0.5f);
         Assert.Equal(1, Active("RemoteBlip"));

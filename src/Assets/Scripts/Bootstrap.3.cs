@@ -555,13 +555,14 @@ public partial class Bootstrap : MonoBehaviour
         mapRenderer = mapRoot.AddComponent<MapRenderer>();
         mapRoot.AddComponent<TerrainElevationFetcher>();
         mapRoot.AddComponent<MapillaryImageSampler>();
-        mapRoot.AddComponent<SatelliteTileLoader>();
-        mapRoot.AddComponent<MapillaryFacadeProjector>();
+        // Set here too (MapStreamer.Initialize sets them after the seed render) so the seed's buildings get photos.
+        mapRenderer.SetSatelliteLoader(mapRoot.AddComponent<SatelliteTileLoader>());
+        mapRenderer.SetFacadeProjector(mapRoot.AddComponent<MapillaryFacadeProjector>());
         mapRoot.AddComponent<TerrainSectorBuilder>();
         mapRoot.AddComponent<RuntimeGameBridge>();
         mapStreamer = mapRoot.AddComponent<MapStreamer>();
 
-        if (GameSettings.MapServerEnabled)
+        if (GameSettings.MapServerEnabled && FindAnyObjectByType<EmbeddedMapServer>() == null) // rebuilt on quit to menu; one server holds the port
         {
             var serverGo = new GameObject("EmbeddedMapServer");
             serverGo.AddComponent<EmbeddedMapServer>();

@@ -61,8 +61,6 @@ public class MapillaryFacadeProjector : MonoBehaviour
         if (!GameSettings.UseFacadePhotos) return;
         if (renderer == null || faceData == null || faceData.Count == 0) return;
 
-        _chain.SetFallbackColors(wallColor, roofColor);
-
         var queue = priority > 0 ? _priorityQueue : _queue;
         for (int i = 0; i < faceData.Count; i++)
         {
@@ -123,6 +121,7 @@ public class MapillaryFacadeProjector : MonoBehaviour
 
     IEnumerator ProcessJob(FacadeJob job)
     {
+        _chain.SetFallbackColors(job.WallColor, job.WallColor); // roofs do not use the chain's fallback
         Task<Texture2D> task = _chain.GetFacadeAsync(
             job.OsmId, job.FaceIndex,
             job.FaceData.Lat, job.FaceData.Lon,

@@ -169,6 +169,7 @@ public class MapTextureChain
 
     public async Task<Texture2D> GetFacadeAsync(long osmId, int face, double lat, double lon, float bearing)
     {
+        var fallback = _fallback; // the colours set for this job, not the next one's
         var tex = await _disk.GetFacadeAsync(osmId, face, lat, lon, bearing);
         if (tex != null) return tex;
 
@@ -178,7 +179,7 @@ public class MapTextureChain
         tex = await _mapillary.GetFacadeAsync(osmId, face, lat, lon, bearing); // fallback: Mapillary CDN
         if (tex != null) { DiskCacheSource.SaveFacade(osmId, face, tex); return tex; }
 
-        return _fallback != null ? await _fallback.GetFacadeAsync(osmId, face, lat, lon, bearing) : null;
+        return fallback != null ? await fallback.GetFacadeAsync(osmId, face, lat, lon, bearing) : null;
     }
 
     public async Task<Texture2D> GetRoofAsync(long osmId, double s, double w, double n, double e)
@@ -189,7 +190,7 @@ public class MapTextureChain
         tex = await _server.GetRoofAsync(osmId, s, w, n, e);
         if (tex != null) { DiskCacheSource.SaveRoof(osmId, tex); return tex; }
 
-        return _fallback != null ? await _fallback.GetRoofAsync(osmId, s, w, n, e) : null;
+        return null; // the projector falls back to a satellite crop; the roof keeps its colour if that fails too
     }
 }
 
