@@ -114,6 +114,29 @@ public sealed class Game : IDisposable
         return this;
     }
 
+    /// <summary>Active objects whose name starts with the prefix, in hierarchy order.</summary>
+    public static List<Transform> Active(string prefix)
+    {
+        var found = new List<Transform>();
+        void Walk(Transform t)
+        {
+            if (!t.gameObject.activeInHierarchy) return;
+            if (t.name.StartsWith(prefix)) found.Add(t);
+            for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i));
+        }
+        foreach (var root in EngineHost.RootObjects) Walk(root.transform);
+        return found;
+    }
+
+    /// <summary>The mouse: clicks the first active, interactable button whose label contains the text.</summary>
+    public void Click(string label)
+    {
+        EngineHost.RootObjects.SelectMany(r => r.GetComponentsInChildren<Button>())
+            .First(b => b.interactable && b.GetComponentsInChildren<TMP_Text>().Any(t => t.text.Contains(label)))
+            .onClick.Invoke();
+        Frames(2);
+    }
+
     public static GameObject Find(string name)
     {
         return GameObject.Find(name);

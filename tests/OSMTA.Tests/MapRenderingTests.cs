@@ -10,18 +10,7 @@ using Xunit;
 /// <summary>Issue 4: the rendered map (ground, roads, bridge, tunnel, buildings, areas, props), roof and tree masks, exact buildings.</summary>
 public class MapRenderingTests
 {
-    static List<Transform> All(string prefix)
-    {
-        var found = new List<Transform>();
-        void Walk(Transform t)
-        {
-            if (!t.gameObject.activeInHierarchy) return;
-            if (t.name.StartsWith(prefix)) found.Add(t);
-            for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i));
-        }
-        foreach (var root in EngineHost.RootObjects) Walk(root.transform);
-        return found;
-    }
+    static List<Transform> All(string prefix) => Game.Active(prefix);
 
     static int Count(string prefix) => All(prefix).Count;
 

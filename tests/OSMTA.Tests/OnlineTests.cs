@@ -84,14 +84,7 @@ public class OnlineTests
         return game;
     }
 
-    /// <summary>The mouse: clicks the first active button whose label contains the text.</summary>
-    static void Click(Game game, string label)
-    {
-        EngineHost.RootObjects.SelectMany(r => r.GetComponentsInChildren<Button>())
-            .First(b => b.interactable && b.gameObject.activeInHierarchy && b.GetComponentsInChildren<TMP_Text>().Any(t => t.text.Contains(label)))
-            .onClick.Invoke();
-        game.Frames(2);
-    }
+    static void Click(Game game, string label) => game.Click(label);
 
     static string LobbyCode(Game game)
     {
@@ -124,18 +117,7 @@ public class OnlineTests
         return (game, peer);
     }
 
-    static int Active(string name)
-    {
-        int n = 0;
-        void Walk(Transform t)
-        {
-            if (!t.gameObject.activeInHierarchy) return;
-            if (t.name.StartsWith(name)) n++;
-            for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i));
-        }
-        foreach (var root in EngineHost.RootObjects) Walk(root.transform);
-        return n;
-    }
+    static int Active(string name) => Game.Active(name).Count;
 
     [Fact]
     public void HostShowsACodeListedAndJoinedByAPeerAndTheGameJoinsAPeersLobbyFromTheList()

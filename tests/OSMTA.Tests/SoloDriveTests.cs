@@ -6,18 +6,7 @@ using Xunit;
 /// <summary>Issue 3: geocode, load and render the map, drive, stream tiles, cache, cameras, maps, pause.</summary>
 public class SoloDriveTests
 {
-    static int Count(string prefix)
-    {
-        int n = 0;
-        void Walk(Transform t)
-        {
-            if (!t.gameObject.activeInHierarchy) return;
-            if (t.name.StartsWith(prefix)) n++;
-            for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i));
-        }
-        foreach (var root in EngineHost.RootObjects) Walk(root.transform);
-        return n;
-    }
+    static int Count(string prefix) => Game.Active(prefix).Count;
 
     static Transform Car => Game.Find("PlayerCar").transform;
 

@@ -36,8 +36,7 @@ public class StreetPhotoTests
             Assert.True(game.Drive("Durbanville"));
             return game;
         }
-        void Click(string label) => EngineHost.RootObjects.SelectMany(r => r.GetComponentsInChildren<Button>())
-            .First(b => b.interactable && b.gameObject.activeInHierarchy && b.GetComponentInChildren<TMP_Text>().text.Contains(label)).onClick.Invoke();
+        void Click(string label) => game.Click(label);
         game.Press("downArrow");
         game.Press("enter");
         Click("HOST GAME");
