@@ -126,12 +126,13 @@ namespace OSMTA.StandIns
         public double Importance, Lat, Lon;
         public double[] Boundingbox;
 
-        /// <summary>True when every query word occurs in the display name and one of them in the name (case-insensitive), as Nominatim asks.</summary>
+        /// <summary>True when every query word is a whole word of the display name and one of them of the name (case-insensitive), as Nominatim asks.</summary>
         public bool Matches(string query)
         {
-            string[] words = (query ?? "").ToLowerInvariant().Split(new[] { ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
-            string name = Name.ToLowerInvariant(), text = name + " " + Display_name.ToLowerInvariant();
+            string[] words = Words(query), name = Words(Name), text = name.Concat(Words(Display_name)).ToArray();
             return words.Length > 0 && words.All(text.Contains) && words.Any(name.Contains);
         }
+
+        static string[] Words(string text) => (text ?? "").ToLowerInvariant().Split(new[] { ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
     }
 }

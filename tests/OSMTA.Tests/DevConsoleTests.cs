@@ -186,10 +186,11 @@ public class DevConsoleTests : IClassFixture<DrivingGame>
     }
 
     [Fact]
-    public void RouteNavigatorDrawsRouteAutopilotsToWaypointsWCancelsAndClearRemoves()
+    public void RouteNavigatorDrawsRouteAutopilotsToWaypointsStopsWhenDoneOrClearedAndWCancels()
     {
         var car = Game.Find("PlayerCar").transform;
         var nav = car.GetComponent<RouteNavigator>();
+        var controller = car.GetComponent<CarController>();
         var line = Game.Find("RouteLineRenderer").GetComponent<LineRenderer>();
         Vector3 ahead = car.forward;
         nav.SetRoute(new List<Vector3> { car.position + ahead * 12f, car.position + ahead * 25f });
@@ -202,17 +203,23 @@ public class DevConsoleTests : IClassFixture<DrivingGame>
         Assert.False(nav.AutopilotEnabled);
         Assert.Equal(0, line.positionCount);
         Assert.Null(Game.Find("WP_1"));
+        Assert.True(game.Until(() => controller.GetSpeedKmh() < 1f, 15));
 
         nav.SetRoute(new List<Vector3> { car.position + car.forward * 200f });
         nav.AutopilotEnabled = true;
         game.Seconds(1);
-        Assert.True(car.GetComponent<CarController>().GetSpeedKmh() > 5f);
-        game.Press("w");
-        Assert.False(nav.AutopilotEnabled);
-        Assert.True(nav.IsActive);
+        Assert.True(controller.GetSpeedKmh() > 5f);
         nav.ClearRoute();
         game.Frames(1);
         Assert.Equal(0, line.positionCount);
         Assert.Null(Game.Find("WP_0"));
+        Assert.True(game.Until(() => controller.GetSpeedKmh() < 1f, 15));
+
+        nav.SetRoute(new List<Vector3> { car.position + car.forward * 200f });
+        nav.AutopilotEnabled = true;
+        game.Seconds(1);
+        game.Press("w");
+        Assert.False(nav.AutopilotEnabled);
+        Assert.True(nav.IsActive);
     }
 }

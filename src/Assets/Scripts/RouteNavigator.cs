@@ -59,6 +59,7 @@ public class RouteNavigator : MonoBehaviour
         _waypoints.Clear();
         _nextIdx = 0;
         RebuildVisuals();
+        if (_car != null) _car.ClearAutopilotInputs();
         Debug.Log("[RouteNavigator] Route cleared");
     }
 
@@ -89,6 +90,7 @@ public class RouteNavigator : MonoBehaviour
             {
                 Debug.Log("[RouteNavigator] Route complete!");
                 AutopilotEnabled = false;
+                if (_car != null) _car.ClearAutopilotInputs();
                 return;
             }
             wp = _waypoints[_nextIdx];
