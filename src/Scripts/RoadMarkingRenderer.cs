@@ -108,8 +108,8 @@ public static class RoadMarkingRenderer {
         float accumulated = 0f;
 
         for (int i = 0; i < centerline.Count - 1; i++) {
-            Vector3 a = new Vector3(centerline[i].x,     lift, centerline[i].z);
-            Vector3 b = new Vector3(centerline[i+1].x,   lift, centerline[i+1].z);
+            Vector3 a = new Vector3(centerline[i].x,     centerline[i].y + lift, centerline[i].z);
+            Vector3 b = new Vector3(centerline[i+1].x,   centerline[i+1].y + lift, centerline[i+1].z);
 
             Vector3 dir = (b - a).normalized;
             // Perpendicular to the travel direction, in XZ plane
@@ -175,7 +175,7 @@ public static class RoadMarkingRenderer {
             if (!mapData.Nodes.TryGetValue(nodeId, out _)) continue;
             if (i >= centerline.Count) continue;
 
-            Vector3 crossingCentre = new Vector3(centerline[i].x, lift, centerline[i].z);
+            Vector3 crossingCentre = new Vector3(centerline[i].x, centerline[i].y + lift, centerline[i].z);
 
             // Determine travel direction at this node
             Vector3 travelDir;

@@ -30,6 +30,13 @@ public class MapRenderingTests
 
     static float Height(Transform t) => t.GetComponent<MeshFilter>().sharedMesh.bounds.size.y;
 
+    static Bounds Box(Transform t) => t.GetComponent<MeshRenderer>().bounds;
+
+    /// <summary>The heights where a ray straight down at p meets colliders named like one of the names.</summary>
+    static float[] Hits(Vector3 p, params string[] names) =>
+        Physics.RaycastAll(new Vector3(p.x, 1000f, p.z), Vector3.down, 2000f)
+            .Where(h => names.Any(h.collider.name.StartsWith)).Select(h => h.point.y).ToArray();
+
     [Fact]
     public void SeedAndStreamedTilesShowSatelliteGroundRoadsBridgeTunnelBuildingsAreasAndProps()
     {
@@ -48,6 +55,23 @@ public class MapRenderingTests
 
             // The tunnel is in the tile north of the seed; the seed and that tile then get their hi-res satellite images.
             Assert.True(game.Until(() => Count("TunnelWallL_2000009") > 0, 60));
+
+            // One ground from the seed's centre to each streamed tile's, no hole, no overlap; markings on their road, piers on the ground,
+            // tunnel walls beside the tunnel road at its height.
+            Vector3 seed = Box(All("GroundTerrain").Single()).center;
+            foreach (var tile in All("TileGround"))
+                for (float t = 0.05f; t < 1f; t += 0.1f)
+                    Assert.Single(Hits(Vector3.Lerp(seed, Box(tile).center, t), "GroundTerrain", "TileGround"));
+            foreach (var marking in All("CentreLine").Concat(All("Zebra_")))
+            {
+                var v = marking.GetComponent<MeshFilter>().sharedMesh.vertices;
+                Vector3 p = marking.TransformPoint((v[0] + v[1] + v[2] + v[3]) * 0.25f);   // the first dash or stripe
+                Assert.Contains(Hits(p, "Road_", "Intersection_"), y => Mathf.Abs(y - p.y) < 2f);   // a crossing at a bridge's end reaches the road below
+            }
+            foreach (var pier in All("BridgeSupport_"))
+                Assert.Equal(Hits(Box(pier).center, "GroundTerrain", "TileGround").Single(), Box(pier).min.y, 1.5);   // piers stand at the deck's end points' ground
+            var tunnel = Box(All("Road_2000009").Single());
+            Assert.All(All("TunnelWall"), w => Assert.True(Box(w).min.y < tunnel.max.y && Box(w).max.y > tunnel.min.y));
             Assert.True(game.Until(() => Satellite("GroundTerrain")?.width > 1000 && Satellite("TileGround")?.width > 1000, 120));
         }
 

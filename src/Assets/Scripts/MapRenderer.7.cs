@@ -535,7 +535,7 @@ public partial class MapRenderer : MonoBehaviour
             {
                 float t = (p + 0.5f) / pierCount;
                 Vector3 position = Vector3.Lerp(start, end, t);
-                position.y = supportTop * 0.5f;
+                position.y += supportTop * 0.5f;
 
                 var support = CreateLightPrimitive(PrimitiveType.Cube, $"BridgeSupport_{road.Id}_{i}_{p}", parent);
                 support.name = $"BridgeSupport_{road.Id}_{i}_{p}";
@@ -577,7 +577,7 @@ public partial class MapRenderer : MonoBehaviour
     {
         var wall = CreateLightPrimitive(PrimitiveType.Cube, name, parent);
         wall.name = name;
-        position.y = y;
+        position.y += y;
         wall.transform.position = position;
         wall.transform.rotation = Quaternion.LookRotation(dir, Vector3.up);
         wall.transform.localScale = scale;

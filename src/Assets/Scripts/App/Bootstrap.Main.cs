@@ -479,13 +479,13 @@ public partial class Bootstrap : MonoBehaviour
         }
 
         SetLoadingProgress(0.7f, "Building the world...");
-        yield return mapRenderer.StartCoroutine(mapRenderer.RenderMap(mapData, lat, lon, elevGrid, satTex));
+        yield return mapRenderer.StartCoroutine(mapRenderer.RenderMap(mapData, tileLat, tileLon, elevGrid, satTex));
 
         var seed = new GameObject("SeedTile");
         seed.transform.SetParent(mapRoot.transform, false);
         mapStreamer.RegisterPrerenderedTile($"{tx}_{tz}", seed);
-        mapStreamer.MarkInitialTilesLoaded(lat, lon, half);
-        mapStreamer.Initialize(carObject.transform, osmFetcher, mapRenderer, lat, lon);
+        mapStreamer.MarkInitialTilesLoaded(tileLat, tileLon, half);
+        mapStreamer.Initialize(carObject.transform, osmFetcher, mapRenderer, tileLat, tileLon);
 
         SetLoadingProgress(0.9f, "Placing your car...");
         var (spawnPos, spawnRot) = mapRenderer.GetSpawnPoint();
