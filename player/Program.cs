@@ -2,6 +2,7 @@
 // It creates the Bootstrap GameObject, runs the engine stand-in's frames at real time (about 60 a second),
 // and feeds keyboard, gamepad and mouse-click input from standard input, one command a line:
 //   press KEY | hold KEY SECONDS (KEY may be a chord: leftCtrl+k) | type TEXT | click LABEL | wait SECONDS | ui | scene | quit
+//   set COMPONENT FIELD VALUE: the Inspector's part, sets a serialized field of the first such component, active or not
 // Arguments: --pref KEY=VALUE sets a PlayerPrefs value before the game starts (e.g. the services' addresses).
 using System;
 using System.Collections.Concurrent;
@@ -9,6 +10,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using TMPro;
 using UnityEngine;
@@ -90,6 +92,9 @@ public static class Program
                 if (button == null) Console.WriteLine($"[player] no active button: {arg}");
                 else button.onClick.Invoke();
                 return now;
+            case "set":
+                Console.WriteLine("[player] " + SetField(arg.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries)));
+                return now;
             case "ui":
                 foreach (var root in EngineHost.RootObjects) PrintUi(root.transform);
                 return now;
@@ -109,6 +114,26 @@ public static class Program
     static bool SetKeys(string chord, bool down)
     {
         return chord.Split('+').All(k => InputHost.SetKey(k, down));
+    }
+
+    /// <summary>The Inspector: sets FIELD of the first COMPONENT in the scene (active or not) to VALUE; says what it set or why not.</summary>
+    static string SetField(string[] a)
+    {
+        if (a.Length != 3) return "usage: set COMPONENT FIELD VALUE";
+        var component = EngineHost.RootObjects.SelectMany(r => r.GetComponentsInChildren<Component>(true)).FirstOrDefault(c => c.GetType().Name == a[0]);
+        if (component == null) return $"no component {a[0]} in the scene";
+        var field = component.GetType().GetField(a[1], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        if (field == null || !(field.IsPublic || field.IsDefined(typeof(SerializeField)))) return $"{a[0]} has no serialized field {a[1]}";
+        try
+        {
+            Type type = field.FieldType;
+            field.SetValue(component, type.IsEnum ? Enum.Parse(type, a[2], true) : Convert.ChangeType(a[2], type, CultureInfo.InvariantCulture));
+        }
+        catch (Exception e) when (e is FormatException || e is InvalidCastException || e is ArgumentException || e is OverflowException)
+        {
+            return $"{a[2]} is not a {field.FieldType.Name} for {a[0]}.{a[1]}";
+        }
+        return $"set {a[0]}.{a[1]} = {field.GetValue(component)}";
     }
 
     static double Seconds(string s)
