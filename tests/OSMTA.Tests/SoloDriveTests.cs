@@ -81,7 +81,7 @@ public class SoloDriveTests
         using var game = Driving();
         Assert.True(game.Until(() => Count("Tile_") >= 3, 120));
         var first = Game.Find("MapRoot").GetComponentsInChildren<Transform>().Where(t => t.name.StartsWith("Tile_")).Select(t => t.gameObject).ToList();
-        Car.position += new Vector3(0f, 0f, 2500f);
+        Car.position += new Vector3(0f, 0f, 3000f);   // more than the unload radius (3 tiles) from every first tile
         Assert.True(game.Until(() => first.All(t => t == null) && Count("Tile_") > 0, 180));
     }
 
