@@ -124,14 +124,14 @@ public static class Program
         if (component == null) return $"no component {a[0]} in the scene";
         var field = component.GetType().GetField(a[1], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
         if (field == null || !(field.IsPublic || field.IsDefined(typeof(SerializeField)))) return $"{a[0]} has no serialized field {a[1]}";
+        Type type = field.FieldType;
         try
         {
-            Type type = field.FieldType;
             field.SetValue(component, type.IsEnum ? Enum.Parse(type, a[2], true) : Convert.ChangeType(a[2], type, CultureInfo.InvariantCulture));
         }
         catch (Exception e) when (e is FormatException || e is InvalidCastException || e is ArgumentException || e is OverflowException)
         {
-            return $"{a[2]} is not a {field.FieldType.Name} for {a[0]}.{a[1]}";
+            return $"{a[2]} is not a {type.Name} for {a[0]}.{a[1]}";
         }
         return $"set {a[0]}.{a[1]} = {field.GetValue(component)}";
     }

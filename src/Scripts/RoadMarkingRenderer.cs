@@ -54,9 +54,9 @@ public static class RoadMarkingRenderer {
     //  ----------
     //  parent          Road GameObject transform (markings become child objects).
     //  road            OSM way record (provides lanes, oneway, highway type).
-    //  centerline      World-space centre-line points on the XZ plane.
+    //  centerline      World-space centre-line points (their Y is the ground height under the road).
     //  roadWidth       Calculated surface width in metres.
-    //  surfaceY        World Y coordinate of the road surface.
+    //  surfaceY        Height of the road surface above the centre-line points.
     //  intersectionNodeIds  Set of OSM node IDs that are road intersections.
     //  mapData         Loaded map data — queried for node lookups.
     //
