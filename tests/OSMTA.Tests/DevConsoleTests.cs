@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -112,10 +113,13 @@ public class DevConsoleTests : IClassFixture<DrivingGame>
         Assert.Matches("Loaded tiles: [1-9]", Run("tiles"));
         string masks = Path.Combine(GameSettings.CacheMapAssetsRoot, "AutonomousMaskCache");
         Assert.True(game.Until(() => Directory.Exists(Path.Combine(masks, "roof")) && Directory.Exists(Path.Combine(masks, "tree")), 120));
+        int Files(string kind) => Directory.GetFiles(Path.Combine(masks, kind), "*.png").Length;
+        int Said(string cache, string what) => int.Parse(Regex.Match(cache, what + @" mask cache: (\d+)").Groups[1].Value);
+        int roofs = Files("roof"), trees = Files("tree");
         string cache = Run("cache");
         Assert.Matches("Cached tiles: [1-9]", cache);
-        Assert.Contains($"Roof mask cache: {Directory.GetFiles(Path.Combine(masks, "roof"), "*.png").Length}", cache);
-        Assert.Contains($"Tree mask cache: {Directory.GetFiles(Path.Combine(masks, "tree"), "*.png").Length}", cache);
+        Assert.InRange(Said(cache, "Roof"), roofs, Files("roof"));   // masks may still be written while the command runs
+        Assert.InRange(Said(cache, "Tree"), trees, Files("tree"));
         string[] dems = Directory.GetFiles(Path.Combine(game.DataDir, "ElevationCache"));
         Assert.NotEmpty(dems);
         Assert.Matches("Removed [1-9][0-9]* elevation cache file", Run("clearelev"));
