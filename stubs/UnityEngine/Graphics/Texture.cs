@@ -1,8 +1,9 @@
-// Stand-in for the Unity engine (not Unity's code): Texture, Texture2D with real pixels (PNG/JPEG through StbImageSharp), RenderTexture and Sprite holders.
+// Stand-in for the Unity engine (not Unity's code): Texture, Texture2D with real pixels (PNG/JPEG decoded through StbImageSharp, PNG written with the framework's zlib), RenderTexture and Sprite holders.
 using System;
+using System.Buffers.Binary;
 using System.IO;
+using System.IO.Compression;
 using StbImageSharp;
-using StbImageWriteSharp;
 
 namespace UnityEngine
 {
@@ -123,23 +124,66 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>Encodes the pixels as PNG (RGB for RGB24, else RGBA).</summary>
+        /// <summary>Encodes the pixels as PNG (RGB for RGB24, else RGBA): unfiltered rows deflated by the framework's zlib at its fastest level.</summary>
         public byte[] EncodeToPNG()
         {
             bool rgb = format == TextureFormat.RGB24;
             int comps = rgb ? 3 : 4;
-            var data = new byte[width * height * comps];
+            var data = new byte[height * (1 + width * comps)];
             int k = 0;
             for (int y = height - 1; y >= 0; y--)
+            {
+                data[k++] = 0;   // row filter: none
                 for (int x = 0; x < width; x++)
                 {
                     Color32 c = _pixels[y * width + x];
                     data[k++] = c.r; data[k++] = c.g; data[k++] = c.b;
                     if (!rgb) data[k++] = c.a;
                 }
+            }
+            using var idat = new MemoryStream();
+            using (var z = new ZLibStream(idat, CompressionLevel.Fastest, true))
+                z.Write(data, 0, data.Length);
+            var header = new byte[13];
+            BinaryPrimitives.WriteInt32BigEndian(header, width);
+            BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
+            header[8] = 8;                      // bits per channel
+            header[9] = (byte)(rgb ? 2 : 6);    // colour type: RGB or RGBA
             using var ms = new MemoryStream();
-            new ImageWriter().WritePng(data, width, height, rgb ? StbImageWriteSharp.ColorComponents.RedGreenBlue : StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms);
+            ms.Write(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A });
+            WriteChunk(ms, "IHDR", header);
+            WriteChunk(ms, "IDAT", idat.ToArray());
+            WriteChunk(ms, "IEND", Array.Empty<byte>());
             return ms.ToArray();
+        }
+
+        private static uint[] _crcTable;
+
+        /// <summary>One PNG chunk: length, type, data and the CRC-32 of type and data.</summary>
+        private static void WriteChunk(Stream s, string type, byte[] body)
+        {
+            if (_crcTable == null)
+            {
+                var table = new uint[256];
+                for (uint n = 0; n < 256; n++)
+                {
+                    uint c = n;
+                    for (int b = 0; b < 8; b++) c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
+                    table[n] = c;
+                }
+                _crcTable = table;
+            }
+            var head = new byte[8];
+            BinaryPrimitives.WriteInt32BigEndian(head, body.Length);
+            for (int i = 0; i < 4; i++) head[4 + i] = (byte)type[i];
+            uint crc = 0xFFFFFFFFu;
+            for (int i = 4; i < 8; i++) crc = _crcTable[(crc ^ head[i]) & 0xFF] ^ (crc >> 8);
+            foreach (byte b in body) crc = _crcTable[(crc ^ b) & 0xFF] ^ (crc >> 8);
+            var tail = new byte[4];
+            BinaryPrimitives.WriteUInt32BigEndian(tail, crc ^ 0xFFFFFFFFu);
+            s.Write(head);
+            s.Write(body);
+            s.Write(tail);
         }
     }
 
