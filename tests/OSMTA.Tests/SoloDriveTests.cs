@@ -139,6 +139,10 @@ public class SoloDriveTests
         game.Press("enter");
         Assert.False(game.Shows("PAUSED"));
         Assert.True(game.Shows("km/h"));
+        game.Press("gamepad/start");
+        Assert.True(game.Shows("PAUSED"));   // the start press that opens the menu does not also choose RESUME
+        game.Press("gamepad/start");
+        Assert.False(game.Shows("PAUSED"));
         game.Press("escape");
         game.Press("s");
         game.Press("enter");

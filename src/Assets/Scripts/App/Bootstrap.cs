@@ -296,6 +296,7 @@ public partial class Bootstrap : MonoBehaviour
             Debug.Log("[Bootstrap] ESC consumed by TextInput — skipping game menu.");
             escape = false;
         }
+        bool pauseOpened = false;
         if (state == GameState.Game && escape)
         {
             if (_paused)
@@ -306,12 +307,13 @@ public partial class Bootstrap : MonoBehaviour
             else
             {
                 ShowPauseMenu();
+                pauseOpened = true; // the press that opens the menu (gamepad start) must not also choose an item
                 Debug.Log("[Bootstrap] ESC → pause menu opened.");
             }
         }
 
         // Pause menu navigation
-        if (_paused && state == GameState.Game && !GameplayInput.TextInputActive)
+        if (_paused && !pauseOpened && state == GameState.Game && !GameplayInput.TextInputActive)
         {
             bool up = false, down = false, select = false;
             if (kb != null)
