@@ -88,6 +88,11 @@ public class DevConsoleTests : IClassFixture<DrivingGame>
         game.Press("enter");
         game.Frames(10);
         Assert.Equal(2, LogText.Split("[LOG]</color> hello two").Length - 1);
+        game.Type("log hello three");
+        Field.onSubmit.Invoke(Field.text);   // in Unity the field may take the Enter (and submit) before the console's Update
+        game.Press("enter");
+        game.Frames(10);
+        Assert.Equal(1, LogText.Split("[LOG]</color> hello three").Length - 1);
         Toggle();
         game.Seconds(1);
         Assert.False(IsOpen);

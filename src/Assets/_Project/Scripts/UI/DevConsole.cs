@@ -66,9 +66,12 @@ public class DevConsole : MonoBehaviour
         EnsureEventSystem();
         BuildUI();
 
-        slideHeight = panelRect.sizeDelta.y;
-        panelRect.anchoredPosition = new Vector2(0, slideHeight);
-        targetY = slideHeight;
+        if (panelRect != null) // no canvas yet: EnsureUI builds the panel when the console opens
+        {
+            slideHeight = panelRect.sizeDelta.y;
+            panelRect.anchoredPosition = new Vector2(0, slideHeight);
+            targetY = slideHeight;
+        }
 
         TryHookKeyboardTextInput();
     }
@@ -224,6 +227,7 @@ public class DevConsole : MonoBehaviour
             if (inputField.isFocused || !string.IsNullOrWhiteSpace(inputField.text))
             {
                 SubmitCommand(inputField.text);
+                queuedSubmitCommand = null; // the field's own submit of the same Enter would run it twice
                 inputField.text = "";
                 FocusInputField();
             }
