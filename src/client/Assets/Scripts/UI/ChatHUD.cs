@@ -252,6 +252,7 @@ public class ChatHUD : MonoBehaviour
         {
             var cGo = GameObject.Find("UICanvas");
             if (cGo != null) canvas = cGo.GetComponent<Canvas>();
+            if (canvas != null) transform.SetParent(canvas.transform, false);
         }
         if (canvas == null) { enabled = false; return; }
 
