@@ -1,8 +1,12 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 public static class CarVisualFactory
 {
     private const float PREFAB_SCALE = 3f;
+
+    // One URP copy per prefab material, shared by every build of the style (not a new one per build).
+    private static readonly Dictionary<Material, Material> _urpCopies = new Dictionary<Material, Material>();
 
     private static Shader _urpLit;
     private static Shader UrpLit
@@ -81,6 +85,9 @@ public static class CarVisualFactory
         BoxCollider bc = carRoot.GetComponent<BoxCollider>();
         if (bc != null)
         {
+            // Renderer bounds are world axis-aligned: measure them with the root unrotated, in its own axes.
+            Quaternion rootRotation = carRoot.transform.rotation;
+            carRoot.transform.rotation = Quaternion.identity;
             Bounds bounds = new Bounds(Vector3.zero, Vector3.zero);
             bool first = true;
             foreach (Renderer r in instance.GetComponentsInChildren<Renderer>())
@@ -92,8 +99,10 @@ public static class CarVisualFactory
             {
                 Vector3 localCenter = carRoot.transform.InverseTransformPoint(bounds.center);
                 bc.center = localCenter;
-                bc.size = bounds.size;
+                Vector3 rootScale = carRoot.transform.lossyScale;
+                bc.size = new Vector3(bounds.size.x / rootScale.x, bounds.size.y / rootScale.y, bounds.size.z / rootScale.z);
             }
+            carRoot.transform.rotation = rootRotation;
         }
 
         return true;
@@ -120,7 +129,9 @@ public static class CarVisualFactory
                 if (shaderName.StartsWith("Universal Render Pipeline") || shaderName.StartsWith("Sprites/"))
                     continue;
 
+                if (_urpCopies.TryGetValue(old, out Material copy) && copy != null) { mats[i] = copy; changed = true; continue; }
                 Material newMat = new Material(UrpLit);
+                _urpCopies[old] = newMat;
                 newMat.name = old.name + "_URP";
 
                 if (old.HasProperty("_MainTex") && old.mainTexture != null)
