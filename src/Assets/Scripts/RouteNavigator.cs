@@ -195,13 +195,13 @@ public class RouteNavigator : MonoBehaviour
     private void ClearVisuals()
     {
         foreach (GameObject m in _markers)
-            if (m) Destroy(m);
+            if (m) { Destroy(m.GetComponent<MeshRenderer>().sharedMaterial); Destroy(m); }
         _markers.Clear();
     }
 
     void OnDestroy()
     {
         ClearVisuals();
-        if (_line) Destroy(_line.gameObject);
+        if (_line) { Destroy(_line.sharedMaterial); Destroy(_line.gameObject); }
     }
 }
