@@ -157,7 +157,7 @@ public class CaptureMode : MonoBehaviour
     void TakeScreenshot()
     {
         if (!Directory.Exists(ScreenshotDir)) Directory.CreateDirectory(ScreenshotDir);
-        string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+        string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss_fff");
         string path = Path.Combine(ScreenshotDir, $"capture_{stamp}.png");
         ScreenCapture.CaptureScreenshot(path);
         Debug.Log("[CaptureMode] Screenshot → " + path);

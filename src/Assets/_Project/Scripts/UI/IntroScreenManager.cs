@@ -49,6 +49,7 @@ public class IntroScreenManager : MonoBehaviour
         yield return new WaitForSeconds(holdDuration);
 
         // Fade out everything
+        StartCoroutine(FadeCanvasGroup(subtitleGroup, 1f, 0f, fadeOutDuration));
         yield return StartCoroutine(FadeCanvasGroup(logoGroup, 1f, 0f, fadeOutDuration));
 
         // Small pause, then load the main menu
