@@ -110,10 +110,12 @@ public static class Program
         }
     }
 
-    /// <summary>Sets a key or a chord such as leftCtrl+k; false if a name is unknown.</summary>
+    /// <summary>Sets a key or a chord such as leftCtrl+k; false, with no key set down, if a name is unknown.</summary>
     static bool SetKeys(string chord, bool down)
     {
-        return chord.Split('+').All(k => InputHost.SetKey(k, down));
+        string[] keys = chord.Split('+');
+        // Releasing a key that is not held changes nothing, so every name is checked before any key goes down.
+        return keys.All(k => InputHost.SetKey(k, false)) && (!down || keys.All(k => InputHost.SetKey(k, true)));
     }
 
     /// <summary>The Inspector: sets FIELD of the first COMPONENT in the scene (active or not) to VALUE; says what it set or why not.</summary>
