@@ -495,7 +495,7 @@ public class OSMDataFetcher : MonoBehaviour
             return false;
         foreach (char c in key)
         {
-            if (!char.IsAsciiLetterOrDigit(c) && c != '_' && c != '-')
+            if ((c > 127 || !char.IsLetterOrDigit(c)) && c != '_' && c != '-')
                 return false;
         }
         return true;
