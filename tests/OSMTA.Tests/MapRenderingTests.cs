@@ -211,4 +211,16 @@ public class MapRenderingTests
         Assert.False(Marked(treeMask, 84, 78));     // roof
         Assert.False(Marked(treeMask, 10, 10));     // grass
     }
+
+    [Fact]
+    public void ASatelliteCropWhoseSourceTilesFailIsNeitherReturnedNorCached()
+    {
+        using var game = new Game();   // every tile server is a closed port
+        var loader = new GameObject("Sat").AddComponent<SatelliteTileLoader>();
+        Texture2D crop = new Texture2D(1, 1);
+        loader.StartCoroutine(loader.FetchTerrainTile(-33.8325, 18.6475, 0.001, tex => crop = tex));
+        Assert.True(game.Until(() => crop == null || crop.width > 1));
+        Assert.Null(crop);
+        Assert.Empty(Directory.GetFiles(Path.Combine(game.DataDir, "MapAssets", "SatelliteCache"), "terr5_*"));
+    }
 }

@@ -179,8 +179,16 @@ public class SatelliteTileLoader : MonoBehaviour
             }
         }
 
+        // A failed source tile would leave a blank patch in the crop, cached for good: no crop, so the caller retries.
+        foreach (Texture2D t in tiles) {
+            if (t != null) continue;
+            foreach (Texture2D f in tiles) if (f != null) Destroy(f);
+            onComplete?.Invoke(null);
+            yield break;
+        }
+
         // Stitch into one large pixel grid, northmost row first.
-        int tileW = 256, tileH = 256; // default for any still-null tile slot
+        int tileW = 256, tileH = 256; // replaced by the first tile's size
         for (int ty = 0; ty < numY && tileW == 256; ty++)
             for (int tx = 0; tx < numX; tx++)
                 if (tiles[ty, tx] != null) { tileW = tiles[ty, tx].width; tileH = tiles[ty, tx].height; break; }
