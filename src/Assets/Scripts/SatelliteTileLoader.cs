@@ -356,6 +356,7 @@ public class SatelliteTileLoader : MonoBehaviour
         int cropH   = Mathf.Max(1, cropY2 - cropY);
 
         Color[] px  = fullTile.GetPixels(cropX, texH - cropY2, cropW, cropH);
+        Destroy(fullTile);
         var result  = new Texture2D(cropW, cropH, TextureFormat.RGB24, false);
         result.filterMode = FilterMode.Bilinear; result.anisoLevel = 4;
         result.SetPixels(px); result.Apply();
