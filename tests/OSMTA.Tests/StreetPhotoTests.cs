@@ -108,6 +108,20 @@ public class StreetPhotoTests
     }
 
     [Fact]
+    public void ThePhotosRooflineIsMeasuredFromItsTopRow()
+    {
+        // A 100 px photo: bright sky over the top 30 rows, a dark wall below (pixel rows start at the bottom, as in Unity).
+        var px = new Color32[100 * 100];
+        for (int i = 0; i < px.Length; i++)
+            px[i] = i / 100 >= 70 ? new Color32(200, 220, 255, 255) : new Color32(60, 50, 40, 255);
+        var photo = new Texture2D(100, 100);
+        photo.SetPixels32(px);
+        photo.Apply();
+        var detect = typeof(MapillaryBuildingHeightEstimator).GetMethod("DetectRooflineFraction", BindingFlags.NonPublic | BindingFlags.Static);
+        Assert.InRange((float)detect.Invoke(null, new object[] { photo }), 0.25f, 0.35f);
+    }
+
+    [Fact]
     public void TheMapServerServesTheCacheWhileTheGameRunsAndASecondGameGetsTheTextureFromIt()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);

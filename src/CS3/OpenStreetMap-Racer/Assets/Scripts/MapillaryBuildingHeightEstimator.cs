@@ -201,14 +201,15 @@ public class MapillaryBuildingHeightEstimator : MonoBehaviour
         int yMax = h * 7 / 10;
 
         // For each column in the centre strip, record the highest row
-        // (lowest y) with a strong horizontal edge.
+        // (lowest y) with a strong horizontal edge. y counts from the top;
+        // the pixel rows start at the bottom.
         var candidateRows = new List<int>();
 
         for (int x = xMin; x < xMax; x++)
         {
             for (int y = yMin; y < yMax; y++)
             {
-                if (vrtGrad[y * w + x] > EDGE_THRESHOLD)
+                if (vrtGrad[(h - 1 - y) * w + x] > EDGE_THRESHOLD)
                 {
                     candidateRows.Add(y);
                     break; // Take the highest strong edge per column
