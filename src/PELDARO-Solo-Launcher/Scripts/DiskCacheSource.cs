@@ -31,10 +31,12 @@ public class DiskCacheSource : IMapTextureSource
         }
     }
 
-    public static string FacadePath(long osmId, int face) =>
-        Path.Combine(FacadeCacheDir, $"{osmId}_{face}.png");
-    public static string RoofPath(long osmId) =>
-        Path.Combine(RoofCacheDir, $"{osmId}.png");
+    /// <summary>The facade's PNG in dir, by default FacadeCacheDir.</summary>
+    public static string FacadePath(long osmId, int face, string dir = null) =>
+        Path.Combine(dir ?? FacadeCacheDir, $"{osmId}_{face}.png");
+    /// <summary>The roof's PNG in dir, by default RoofCacheDir.</summary>
+    public static string RoofPath(long osmId, string dir = null) =>
+        Path.Combine(dir ?? RoofCacheDir, $"{osmId}.png");
 
     // ── Save (called after each live capture) ─────────────────────────────────
 

@@ -15,12 +15,19 @@ public class EmbeddedMapServer : MonoBehaviour
     private HttpListener _listener;
     private Thread       _listenerThread;
     private bool         _running;
+    // Read on the main thread in Start: the engine's data path and settings are not readable from the request threads.
+    private int          _port;
+    private string       _facadeDir;
+    private string       _roofDir;
 
     void Start()
     {
         if (!GameSettings.MapServerEnabled) return;
 
         int port = GameSettings.MapServerPort;
+        _port      = port;
+        _facadeDir = DiskCacheSource.FacadeCacheDir;
+        _roofDir   = DiskCacheSource.RoofCacheDir;
         _listener = new HttpListener();
         _listener.Prefixes.Add($"http://*:{port}/");
 
@@ -77,9 +84,9 @@ public class EmbeddedMapServer : MonoBehaviour
             if (segments.Length == 2 && segments[1] == "status")
             {
                 SendJson(ctx,
-                    $"{{\"status\":\"ok\",\"port\":{GameSettings.MapServerPort}," +
-                    $"\"facadeCount\":{CountFiles(DiskCacheSource.FacadeCacheDir)}," +
-                    $"\"roofCount\":{CountFiles(DiskCacheSource.RoofCacheDir)}}}");
+                    $"{{\"status\":\"ok\",\"port\":{_port}," +
+                    $"\"facadeCount\":{CountFiles(_facadeDir)}," +
+                    $"\"roofCount\":{CountFiles(_roofDir)}}}");
                 return;
             }
 
@@ -88,7 +95,7 @@ public class EmbeddedMapServer : MonoBehaviour
                 long.TryParse(segments[2], out long fOsmId) &&
                 int.TryParse(segments[3], out int fFace))
             {
-                ServeFile(ctx, DiskCacheSource.FacadePath(fOsmId, fFace));
+                ServeFile(ctx, DiskCacheSource.FacadePath(fOsmId, fFace, _facadeDir));
                 return;
             }
 
@@ -96,7 +103,7 @@ public class EmbeddedMapServer : MonoBehaviour
             if (segments.Length >= 3 && segments[0] == "api" && segments[1] == "roof" &&
                 long.TryParse(segments[2], out long rOsmId))
             {
-                ServeFile(ctx, DiskCacheSource.RoofPath(rOsmId));
+                ServeFile(ctx, DiskCacheSource.RoofPath(rOsmId, _roofDir));
                 return;
             }
 
