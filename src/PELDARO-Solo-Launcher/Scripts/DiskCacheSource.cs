@@ -85,9 +85,9 @@ public class DiskCacheSource : IMapTextureSource
             var tex = new Texture2D(2, 2, TextureFormat.RGB24, false);
             tex.filterMode = FilterMode.Bilinear;
             tex.anisoLevel = 4;
-            return tex.LoadImage(bytes)
-                ? Task.FromResult(tex)
-                : Task.FromResult<Texture2D>(null);
+            if (tex.LoadImage(bytes)) return Task.FromResult(tex);
+            UnityEngine.Object.Destroy(tex);
+            return Task.FromResult<Texture2D>(null);
         }
         catch { return Task.FromResult<Texture2D>(null); }
     }
