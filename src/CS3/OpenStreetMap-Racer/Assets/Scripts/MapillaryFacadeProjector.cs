@@ -144,7 +144,7 @@ public class MapillaryFacadeProjector : MonoBehaviour
         Task<Texture2D> diskTask = _chain.GetRoofAsync(osmId, s, w, n, e);
         yield return new WaitUntil(() => diskTask.IsCompleted);
 
-        if (diskTask.Result != null && renderer != null)
+        if (!diskTask.IsFaulted && diskTask.Result != null && renderer != null)
         {
             ApplyToSubmesh(renderer, roofIdx, diskTask.Result);
             yield break;
