@@ -247,35 +247,36 @@ public partial class MapRenderer : MonoBehaviour
         RecalculateAutonomousTreeTotals();
 
         // The texture is tracked for the satellite cap composite even when the overlay is not drawn.
-        if (!drawTreeMasks) return;
-
-        GameObject treeMaskObj = new GameObject("AutoTreeMaskOverlay");
-        treeMaskObj.transform.SetParent(maskHost, false);
-        treeMaskObj.transform.localPosition = new Vector3(0f, roofOutlineYBias * 0.45f, 0f);
-        treeMaskObj.transform.localRotation = Quaternion.identity;
-        treeMaskObj.transform.localScale = Vector3.one;
-        treeMaskObj.layer = maskHost.gameObject.layer;
-
-        MeshFilter maskFilter = treeMaskObj.AddComponent<MeshFilter>();
-        maskFilter.sharedMesh = mesh;
-        MeshRenderer maskRenderer = treeMaskObj.AddComponent<MeshRenderer>();
-        maskRenderer.sharedMaterial = GetTreeMaskMaterial();
-        maskRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-        maskRenderer.receiveShadows = false;
-
-        MaterialPropertyBlock props = new MaterialPropertyBlock();
-        if (maskRenderer.sharedMaterial != null && maskRenderer.sharedMaterial.HasProperty("_MainTex"))
+        if (drawTreeMasks)
         {
-            props.SetTexture("_MainTex", maskTexture);
+            GameObject treeMaskObj = new GameObject("AutoTreeMaskOverlay");
+            treeMaskObj.transform.SetParent(maskHost, false);
+            treeMaskObj.transform.localPosition = new Vector3(0f, roofOutlineYBias * 0.45f, 0f);
+            treeMaskObj.transform.localRotation = Quaternion.identity;
+            treeMaskObj.transform.localScale = Vector3.one;
+            treeMaskObj.layer = maskHost.gameObject.layer;
+
+            MeshFilter maskFilter = treeMaskObj.AddComponent<MeshFilter>();
+            maskFilter.sharedMesh = mesh;
+            MeshRenderer maskRenderer = treeMaskObj.AddComponent<MeshRenderer>();
+            maskRenderer.sharedMaterial = GetTreeMaskMaterial();
+            maskRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            maskRenderer.receiveShadows = false;
+
+            MaterialPropertyBlock props = new MaterialPropertyBlock();
+            if (maskRenderer.sharedMaterial != null && maskRenderer.sharedMaterial.HasProperty("_MainTex"))
+            {
+                props.SetTexture("_MainTex", maskTexture);
+            }
+            if (maskRenderer.sharedMaterial != null && maskRenderer.sharedMaterial.HasProperty("_BaseMap"))
+            {
+                props.SetTexture("_BaseMap", maskTexture);
+            }
+            Color maskTint = GetTreeMaskTintColor();
+            props.SetColor("_Color", maskTint);
+            props.SetColor("_BaseColor", maskTint);
+            maskRenderer.SetPropertyBlock(props);
         }
-        if (maskRenderer.sharedMaterial != null && maskRenderer.sharedMaterial.HasProperty("_BaseMap"))
-        {
-            props.SetTexture("_BaseMap", maskTexture);
-        }
-        Color maskTint = GetTreeMaskTintColor();
-        props.SetColor("_Color", maskTint);
-        props.SetColor("_BaseColor", maskTint);
-        maskRenderer.SetPropertyBlock(props);
 
         // Tree mask arrived — if showDetectionOnSatelliteCap, repaint the cap immediately.
         if (showDetectionOnSatelliteCap)
@@ -309,12 +310,16 @@ public partial class MapRenderer : MonoBehaviour
     private void ApplySatelliteCapToHost(Transform maskHost, Mesh terrainMesh, TerrainTextureContext context,
                                          Texture2D roofMaskTex = null, Texture2D treeMaskTex = null)
     {
-        // Tear down any existing cap and composite texture.
+        // Tear down any existing cap, its material and composite texture.
         for (int i = maskHost.childCount - 1; i >= 0; i--)
         {
             Transform child = maskHost.GetChild(i);
             if (child.name == SatelliteCapName)
+            {
+                MeshRenderer oldCapRenderer = child.GetComponent<MeshRenderer>();
+                if (oldCapRenderer != null) Destroy(oldCapRenderer.sharedMaterial);
                 Destroy(child.gameObject);
+            }
         }
         if (_compositeCapTextureByHost.TryGetValue(maskHost, out Texture2D oldComposite))
         {
