@@ -31,10 +31,12 @@ public class DiskCacheSource : IMapTextureSource
         }
     }
 
-    public static string FacadePath(long osmId, int face) =>
-        Path.Combine(FacadeCacheDir, $"{osmId}_{face}.png");
-    public static string RoofPath(long osmId) =>
-        Path.Combine(RoofCacheDir, $"{osmId}.png");
+    /// <summary>The facade's PNG in dir, by default FacadeCacheDir.</summary>
+    public static string FacadePath(long osmId, int face, string dir = null) =>
+        Path.Combine(dir ?? FacadeCacheDir, $"{osmId}_{face}.png");
+    /// <summary>The roof's PNG in dir, by default RoofCacheDir.</summary>
+    public static string RoofPath(long osmId, string dir = null) =>
+        Path.Combine(dir ?? RoofCacheDir, $"{osmId}.png");
 
     // ── Save (called after each live capture) ─────────────────────────────────
 
@@ -83,9 +85,9 @@ public class DiskCacheSource : IMapTextureSource
             var tex = new Texture2D(2, 2, TextureFormat.RGB24, false);
             tex.filterMode = FilterMode.Bilinear;
             tex.anisoLevel = 4;
-            return tex.LoadImage(bytes)
-                ? Task.FromResult(tex)
-                : Task.FromResult<Texture2D>(null);
+            if (tex.LoadImage(bytes)) return Task.FromResult(tex);
+            UnityEngine.Object.Destroy(tex);
+            return Task.FromResult<Texture2D>(null);
         }
         catch { return Task.FromResult<Texture2D>(null); }
     }
