@@ -148,6 +148,7 @@ public partial class MapRenderer : MonoBehaviour
 
         Vector3 axisU = ResolveRoofAxis(building, footprint, n);
         Vector3 axisV = new Vector3(-axisU.z, 0f, axisU.x);
+        FootprintHalfExtents(footprint, n, centroid, axisU, axisV, out float halfU, out float halfV);
 
         List<CombineInstance> combine = new List<CombineInstance>(pinsX * pinsZ);
         int seed = (int)(building.Id % int.MaxValue);
@@ -169,8 +170,8 @@ public partial class MapRenderer : MonoBehaviour
                     continue;
 
                 Vector3 local = new Vector3(cx, 0f, cz) - new Vector3(centroid.x, 0f, centroid.z);
-                float u = Mathf.Clamp01((Vector3.Dot(local, axisU) / (width * 0.5f) + 1f) * 0.5f);
-                float v = Mathf.Clamp01((Vector3.Dot(local, axisV) / (depth * 0.5f) + 1f) * 0.5f);
+                float u = Mathf.Clamp01((Vector3.Dot(local, axisU) / halfU + 1f) * 0.5f);
+                float v = Mathf.Clamp01((Vector3.Dot(local, axisV) / halfV + 1f) * 0.5f);
 
                 float profile = EvaluatePinRoofProfile(kind, u, v);
                 float noise = (Hash(x, z, seed) - 0.5f) * 0.12f;
@@ -322,6 +323,7 @@ public partial class MapRenderer : MonoBehaviour
 
         Vector3 axisU = ResolveRoofAxis(building, footprint, n);
         Vector3 axisV = new Vector3(-axisU.z, 0f, axisU.x);
+        FootprintHalfExtents(footprint, n, center, axisU, axisV, out float halfU, out float halfV);
 
         PinRoofKind kind = InferPinRoofKind(building, bounds.size.x, bounds.size.z, height, roofExtraHeight);
         float addThickness = kind == PinRoofKind.Flat
@@ -335,19 +337,19 @@ public partial class MapRenderer : MonoBehaviour
         for (int z = 0; z < pinsZ; z++)
         {
             float tz = pinsZ > 1 ? (float)z / (pinsZ - 1) : 0.5f;
-            float cz = Mathf.Lerp(bounds.min.z, bounds.max.z, tz);
+            float cz = Mathf.Lerp(bounds.min.z + pinDepth * 0.5f, bounds.max.z - pinDepth * 0.5f, tz);
 
             for (int x = 0; x < pinsX; x++)
             {
                 float tx = pinsX > 1 ? (float)x / (pinsX - 1) : 0.5f;
-                float cx = Mathf.Lerp(bounds.min.x, bounds.max.x, tx);
+                float cx = Mathf.Lerp(bounds.min.x + pinWidth * 0.5f, bounds.max.x - pinWidth * 0.5f, tx);
 
                 if (!PointInsidePolygonXZ(new Vector3(cx, baseY, cz), footprint))
                     continue;
 
                 Vector3 local = new Vector3(cx - center.x, 0f, cz - center.z);
-                float u = Mathf.Clamp01((Vector3.Dot(local, axisU) / Mathf.Max(0.5f, bounds.size.x * 0.5f) + 1f) * 0.5f);
-                float v = Mathf.Clamp01((Vector3.Dot(local, axisV) / Mathf.Max(0.5f, bounds.size.z * 0.5f) + 1f) * 0.5f);
+                float u = Mathf.Clamp01((Vector3.Dot(local, axisU) / halfU + 1f) * 0.5f);
+                float v = Mathf.Clamp01((Vector3.Dot(local, axisV) / halfV + 1f) * 0.5f);
 
                 float profile = EvaluatePinRoofProfile(kind, u, v);
                 float noise = (Hash(x, z, seed) - 0.5f) * noiseY;
@@ -444,6 +446,7 @@ public partial class MapRenderer : MonoBehaviour
 
         Vector3 axisU = ResolveRoofAxis(building, footprint, n);
         Vector3 axisV = new Vector3(-axisU.z, 0f, axisU.x);
+        FootprintHalfExtents(footprint, n, centroid, axisU, axisV, out float halfU, out float halfV);
 
         PinRoofKind kind = InferPinRoofKind(building, width, depth, height, roofExtraHeight);
         float apexRise = Mathf.Clamp(height * 0.055f, 0.3f, 2.1f);
@@ -473,8 +476,8 @@ public partial class MapRenderer : MonoBehaviour
                     continue;
 
                 Vector3 local = new Vector3(cx, baseY, cz) - centroid;
-                float localU = Mathf.Clamp01((Vector3.Dot(local, axisU) / (width * 0.5f) + 1f) * 0.5f);
-                float localV = Mathf.Clamp01((Vector3.Dot(local, axisV) / (depth * 0.5f) + 1f) * 0.5f);
+                float localU = Mathf.Clamp01((Vector3.Dot(local, axisU) / halfU + 1f) * 0.5f);
+                float localV = Mathf.Clamp01((Vector3.Dot(local, axisV) / halfV + 1f) * 0.5f);
 
                 float profile = kind == PinRoofKind.Flat ? 0f : EvaluatePinRoofProfile(kind, localU, localV);
                 float noise = (Hash(gx, gy, (int)(building.Id % int.MaxValue)) - 0.5f) * 0.08f;
@@ -544,6 +547,22 @@ public partial class MapRenderer : MonoBehaviour
         }
 
         return best;
+    }
+
+    /// <summary>
+    /// Half extents of the footprint along the roof axes from its centre (at least half a metre),
+    /// the spans that roof profile coordinates are normalized by.
+    /// </summary>
+    static void FootprintHalfExtents(List<Vector3> footprint, int n, Vector3 center, Vector3 axisU, Vector3 axisV, out float halfU, out float halfV)
+    {
+        halfU = 0.5f;
+        halfV = 0.5f;
+        for (int i = 0; i < n; i++)
+        {
+            Vector3 d = footprint[i] - center;
+            halfU = Mathf.Max(halfU, Mathf.Abs(Vector3.Dot(d, axisU)));
+            halfV = Mathf.Max(halfV, Mathf.Abs(Vector3.Dot(d, axisV)));
+        }
     }
 
     /// <summary>
@@ -745,7 +764,7 @@ public partial class MapRenderer : MonoBehaviour
     }
 
     /// <summary>
-    /// Standard even-odd point-in-polygon test on the XZ plane.
+    /// Standard even-odd point-in-polygon test on the XZ plane; a point on an edge (within a millimetre) counts as inside.
     /// </summary>
     static bool PointInPolygonXZ(List<Vector3> polygon, int count, float x, float z)
     {
@@ -757,6 +776,10 @@ public partial class MapRenderer : MonoBehaviour
             float zi = polygon[i].z;
             float xj = polygon[j].x;
             float zj = polygon[j].z;
+            float t = Mathf.Clamp01(((x - xi) * (xj - xi) + (z - zi) * (zj - zi)) / Mathf.Max(1e-8f, (xj - xi) * (xj - xi) + (zj - zi) * (zj - zi)));
+            float dx = xi + (xj - xi) * t - x, dz = zi + (zj - zi) * t - z;
+            if (dx * dx + dz * dz < 1e-6f)
+                return true;
             if (((zi > z) != (zj > z)) && (x < (xj - xi) * (z - zi) / (zj - zi) + xi))
                 inside = !inside;
             j = i;

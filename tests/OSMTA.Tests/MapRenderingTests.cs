@@ -144,6 +144,38 @@ public class MapRenderingTests
         Assert.Null(townHall.Find("Sign_"));    // no brand, no sign
     }
 
+    [Fact]
+    public void PinBuildingsAndRoofAddonsKeepTheirRoofShapeWhenTurnedAndTheAddonCoversTheFootprint()
+    {
+        using var game = new Game();
+        var house = new OSMWay { Id = 7, Building = "house", RoofShape = "gabled" };
+        // A 30 x 10 m footprint, along X and turned a quarter and a twelfth round its centre.
+        List<Vector3> Footprint(float turn) => new[] { new Vector3(-15, 0, -5), new Vector3(15, 0, -5), new Vector3(15, 0, 5), new Vector3(-15, 0, 5) }
+            .Select(p => Quaternion.Euler(0f, turn, 0f) * p + new Vector3(100f, 0f, 50f)).ToList();
+        Mesh Build(string name, List<Vector3> footprint) => (Mesh)typeof(MapRenderer).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(Renderer, new object[] { house, footprint, 0f, 6f, 2f });
+        float MeanY(Mesh mesh) => mesh.vertices.Average(v => v.y);
+
+        foreach (string builder in new[] { "BuildPinBuildingMesh", "BuildPinRoofMesh" })
+        {
+            float along = MeanY(Build(builder, Footprint(0f)));
+            Assert.Equal(along, MeanY(Build(builder, Footprint(90f))), 0.1f);   // the gable keeps its rise, not flattened at the ends
+            Assert.Equal(along, MeanY(Build(builder, Footprint(30f))), 0.1f);
+        }
+
+        // The roof addon's grid reaches the footprint's last row and column: its triangles cover all 300 m².
+        var roof = Build("BuildPinRoofMesh", Footprint(0f));
+        var v = roof.vertices;
+        var tris = roof.triangles;
+        float area = 0f;
+        for (int i = 0; i < tris.Length; i += 3)
+        {
+            Vector3 a = v[tris[i]], b = v[tris[i + 1]], c = v[tris[i + 2]];
+            area += Mathf.Abs((b.x - a.x) * (c.z - a.z) - (c.x - a.x) * (b.z - a.z)) * 0.5f;
+        }
+        Assert.Equal(300f, area, 0.5f);
+    }
+
     /// <summary>A 512 px aerial picture at the satellite tiles' scale (~0.25 m a pixel): noisy grass, a road, roofs, tree crowns.</summary>
     static Texture2D Aerial(IEnumerable<(int x, int y, int w, int h, uint rgb)> rects, IEnumerable<(int x, int y)> trees)
     {
