@@ -134,13 +134,23 @@ public partial class MapRenderer : MonoBehaviour
         go.transform.rotation = Quaternion.Euler(0f, rotY, 0f);
         go.transform.position = new Vector3(center.x, minY, center.z);
 
-        // Scale to footprint — stretched to fit OSM lot boundary
+        // Scale to footprint — stretched to fit OSM lot boundary, measured across (local X) and along (local Z) the longest edge
         float actualW = Mathf.Max(actualSize.x, 0.5f);
         float actualH = Mathf.Max(actualSize.y, 0.5f);
         float actualD = Mathf.Max(actualSize.z, 0.5f);
 
-        float scaleXZ = fpWidth / actualW;
-        float scaleZ = fpDepth / actualD;
+        Vector3 localZ = go.transform.rotation * Vector3.forward, localX = go.transform.rotation * Vector3.right;
+        float minA = float.MaxValue, maxA = float.MinValue, minB = float.MaxValue, maxB = float.MinValue;
+        foreach (var p in footprint)
+        {
+            minA = Mathf.Min(minA, Vector3.Dot(p, localX)); maxA = Mathf.Max(maxA, Vector3.Dot(p, localX));
+            minB = Mathf.Min(minB, Vector3.Dot(p, localZ)); maxB = Mathf.Max(maxB, Vector3.Dot(p, localZ));
+        }
+        float lotWidth = maxA - minA;
+        float lotDepth = maxB - minB;
+
+        float scaleXZ = lotWidth / actualW;
+        float scaleZ = lotDepth / actualD;
         float scaleY = height / actualH;
 
         // Guardrail: if footprint is far larger than the prefab,
@@ -160,7 +170,7 @@ public partial class MapRenderer : MonoBehaviour
         float roofY = go.transform.position.y + actualSize.y * go.transform.localScale.y * 0.5f;
 
         // Add custom roof accent for variety
-        AddPrefabRoofAccent(building, center, edgeDir, fpWidth, fpDepth, roofY, parent);
+        AddPrefabRoofAccent(building, center, edgeDir, lotWidth, lotDepth, roofY, parent);
 
         return true;
     }
