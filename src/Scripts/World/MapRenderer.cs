@@ -345,13 +345,12 @@ public partial class MapRenderer : MonoBehaviour
 	private void CreateWindowShutter(Vector3 windowPos, Vector3 dir, Vector3 outward, float height, float width, Transform parent, long buildingId, int edgeIndex, int bay)
 	{
 		var shutterColor = new Color(0.46f, 0.38f, 0.28f);
-		var sideDir = Vector3.Cross(Vector3.up, dir);
 		float pan = width * 0.32f;
 		for (int side = -1; side <= 1; side += 2)
 		{
 			var shutter = CreateLightPrimitive(PrimitiveType.Cube, $"WindowShutter_{buildingId}_{edgeIndex}_{bay}_{side}", parent);
 			shutter.name = $"WindowShutter_{buildingId}_{edgeIndex}_{bay}_{side}";
-			shutter.transform.position = windowPos + sideDir * pan * side + outward * 0.02f;
+			shutter.transform.position = windowPos + dir * pan * side + outward * 0.02f;
 			shutter.transform.rotation = Quaternion.LookRotation(dir, Vector3.up);
 			shutter.transform.localScale = new Vector3(0.05f, height * 0.92f, width * 0.18f);
 			shutter.GetComponent<MeshRenderer>().material = CloneMat(matBuilding, shutterColor);

@@ -20,8 +20,8 @@ public partial class MapRenderer : MonoBehaviour
             Vector3 dirOut = (next - v).normalized;
             if ((v - prev).magnitude < 1.8f || (next - v).magnitude < 1.8f) continue;
 
-            Vector3 normal = -(dirIn + dirOut).normalized;
-            if (normal == Vector3.zero) normal = Vector3.Cross(Vector3.up, dirOut);
+            Vector3 normal = (dirIn - dirOut).normalized;
+            if (normal == Vector3.zero) normal = GetOutwardNormalForEdge(footprint, i);
 
             GameObject pilaster = CreateLightPrimitive(PrimitiveType.Cube, $"Pilaster_{building.Id}_{i}", parent);
             pilaster.name = $"Pilaster_{building.Id}_{i}";
