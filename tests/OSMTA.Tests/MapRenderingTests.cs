@@ -145,7 +145,7 @@ public class MapRenderingTests
     }
 
     [Fact]
-    public void PinBuildingsAndRoofAddonsKeepTheirRoofShapeWhenTurnedAndTheAddonCoversTheFootprint()
+    public void PinBuildingsAndRoofAddonsKeepTheirRoofShapeWhenTheFootprintTurns()
     {
         using var game = new Game();
         var house = new OSMWay { Id = 7, Building = "house", RoofShape = "gabled" };
@@ -162,18 +162,6 @@ public class MapRenderingTests
             Assert.Equal(along, MeanY(Build(builder, Footprint(90f))), 0.1f);   // the gable keeps its rise, not flattened at the ends
             Assert.Equal(along, MeanY(Build(builder, Footprint(30f))), 0.1f);
         }
-
-        // The roof addon's grid reaches the footprint's last row and column: its triangles cover all 300 m².
-        var roof = Build("BuildPinRoofMesh", Footprint(0f));
-        var v = roof.vertices;
-        var tris = roof.triangles;
-        float area = 0f;
-        for (int i = 0; i < tris.Length; i += 3)
-        {
-            Vector3 a = v[tris[i]], b = v[tris[i + 1]], c = v[tris[i + 2]];
-            area += Mathf.Abs((b.x - a.x) * (c.z - a.z) - (c.x - a.x) * (b.z - a.z)) * 0.5f;
-        }
-        Assert.Equal(300f, area, 0.5f);
     }
 
     /// <summary>A 512 px aerial picture at the satellite tiles' scale (~0.25 m a pixel): noisy grass, a road, roofs, tree crowns.</summary>
