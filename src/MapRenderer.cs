@@ -232,13 +232,17 @@ public partial class MapRenderer : MonoBehaviour
             verts.Add(new Vector3(footprint[i].x, topY, footprint[i].z));
         }
 
-        // Wall quads.
+        // Wall quads, wound to face outward whichever way the footprint runs.
+        float area = 0f;
+        for (int i = 0; i < n; i++)
+            area += footprint[(i + 1) % n].x * footprint[i].z - footprint[i].x * footprint[(i + 1) % n].z;
         for (int i = 0; i < n; i++)
         {
-            int next = (i + 1) % n;
+            int next = area > 0f ? i : (i + 1) % n;
+            int cur = area > 0f ? (i + 1) % n : i;
 
-            int bi = i * 2;
-            int ti = i * 2 + 1;
+            int bi = cur * 2;
+            int ti = cur * 2 + 1;
             int bn = next * 2;
             int tn = next * 2 + 1;
 

@@ -272,10 +272,14 @@ public partial class MapRenderer : MonoBehaviour
 
         mesh = new Mesh { name = "BuildingPerFace" };
 
-        // ── Wall faces (one submesh per wall segment) ─────────────────────
-        for (int i = 0; i < n; i++)
+        // ── Wall faces (one submesh per wall segment), each seen from outside whichever way the footprint runs ──
+        float area = 0f;
+        for (int k = 0; k < n; k++)
+            area += footprint[(k + 1) % n].x * footprint[k].z - footprint[k].x * footprint[(k + 1) % n].z;
+        for (int w = 0; w < n; w++)
         {
-            int j = (i + 1) % n;
+            int i = area > 0f ? (w + 1) % n : w;
+            int j = area > 0f ? w : (w + 1) % n;
 
             Vector3 bl = new Vector3(footprint[i].x, wallBaseY,          footprint[i].z);
             Vector3 tl = new Vector3(footprint[i].x, wallBaseY + height,  footprint[i].z);
@@ -304,7 +308,7 @@ public partial class MapRenderer : MonoBehaviour
 
             // Compute outward bearing (normal of the wall face)
             Vector3 wallDir = (footprint[j] - footprint[i]).normalized;
-            Vector3 outwardNormal = new Vector3(-wallDir.z, 0f, wallDir.x);
+            Vector3 outwardNormal = new Vector3(wallDir.z, 0f, -wallDir.x);
             float bearing = Mathf.Atan2(outwardNormal.x, outwardNormal.z) * Mathf.Rad2Deg;
             if (bearing < 0f) bearing += 360f;
             Vector3 centroid = (bl + tr) * 0.5f;

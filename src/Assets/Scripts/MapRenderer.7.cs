@@ -649,11 +649,15 @@ public partial class MapRenderer : MonoBehaviour
             verts.Add(new Vector3(footprint[i].x, baseY + height, footprint[i].z));
         }
 
-        // Side faces
+        // Side faces, wound to face outward whichever way the footprint runs
+        float area = 0f;
+        for (int i = 0; i < n; i++)
+            area += footprint[(i + 1) % n].x * footprint[i].z - footprint[i].x * footprint[(i + 1) % n].z;
         for (int i = 0; i < n; i++)
         {
-            int next = (i + 1) % n;
-            int gBot = i * 2, gTop = i * 2 + 1;
+            int next = area > 0f ? i : (i + 1) % n;
+            int cur = area > 0f ? (i + 1) % n : i;
+            int gBot = cur * 2, gTop = cur * 2 + 1;
             int nBot = next * 2, nTop = next * 2 + 1;
             // Quad: bot→top→nextBot→nextTop
             tris.Add(gBot); tris.Add(gTop); tris.Add(nBot);
