@@ -21,6 +21,9 @@ public class SignageRenderer : MonoBehaviour
     private List<Vector3> _footprint;
     private float _baseHeight;
     private float _buildingHeight;
+    private Mesh _signMesh;
+    private Material _signMaterial;
+    private Texture2D _signTexture;
     
     public void Initialize(
         string brandName,
@@ -76,15 +79,19 @@ public class SignageRenderer : MonoBehaviour
         Vector3 signCenter = new Vector3(mid.x, mid.y + _baseHeight + SignElevation, mid.z);
         
         Vector3 edgeDir = (pB - pA).normalized;
-        // Perpendicular normal of the edge in the XZ plane
-        Vector3 normal = new Vector3(-edgeDir.z, 0, edgeDir.x);
+        // Perpendicular normal of the edge in the XZ plane, turned to the outside whichever way the footprint runs
+        float area = 0f;
+        for (int i = 0; i < n; i++)
+            area += _footprint[(i + 1) % n].x * _footprint[i].z - _footprint[i].x * _footprint[(i + 1) % n].z;
+        Vector3 normal = new Vector3(-edgeDir.z, 0, edgeDir.x) * (area > 0f ? 1f : -1f);
         
         // Final sign width is 72% of the longest side width, capped at MaxSignWidth
         float signWidth = Mathf.Min(maxDist * 0.72f, MaxSignWidth);
         
         // Position slightly off the wall surface to keep it visible (bias)
         Vector3 signPos = signCenter + normal * SignDepthBias;
-        Quaternion signRot = Quaternion.LookRotation(normal, Vector3.up);
+        // The quad's front face looks along its local -Z, so local +Z points back into the wall
+        Quaternion signRot = Quaternion.LookRotation(-normal, Vector3.up);
         
         // Create Quad GameObject
         GameObject quad = new GameObject("Sign_" + _brandName);
@@ -94,17 +101,24 @@ public class SignageRenderer : MonoBehaviour
         quad.transform.localScale = new Vector3(signWidth, SignHeight, 1f);
         
         MeshFilter filter = quad.AddComponent<MeshFilter>();
-        filter.sharedMesh = BuildQuadMesh();
+        filter.sharedMesh = _signMesh = BuildQuadMesh();
         
         MeshRenderer mr = quad.AddComponent<MeshRenderer>();
-        mr.sharedMaterial = BuildSignMaterial();
+        mr.sharedMaterial = _signMaterial = BuildSignMaterial();
         mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         mr.receiveShadows = false;
     }
     
+    private void OnDestroy()
+    {
+        if (_signMesh != null) Destroy(_signMesh);
+        if (_signMaterial != null) Destroy(_signMaterial);
+        if (_signTexture != null) Destroy(_signTexture);
+    }
+    
     private Material BuildSignMaterial()
     {
-        Texture2D tex = BuildSignTexture();
+        Texture2D tex = _signTexture = BuildSignTexture();
         
         Shader shader = Shader.Find("Universal Render Pipeline/Unlit") ?? 
                         Shader.Find("Unlit/Texture") ?? 
@@ -190,7 +204,7 @@ public class SignageRenderer : MonoBehaviour
         
         int totalTextW = displayStr.Length * (glyphW * scale + scale);
         int startX = (TexWidth - totalTextW) / 2;
-        int startY = (TexHeight - glyphH * scale) / 2;
+        int startY = (TexHeight - 7 * scale) / 2; // 7 rows are drawn
         
         for (int charIndex = 0; charIndex < displayStr.Length; charIndex++)
         {
