@@ -494,7 +494,11 @@ public partial class MapRenderer : MonoBehaviour
         if (_maskBuildingRootByHost.TryGetValue(maskHost, out GameObject existing))
         {
             if (existing != null)
+            {
+                foreach (MeshFilter mf in existing.GetComponentsInChildren<MeshFilter>(true))
+                    if (mf.sharedMesh != null) Destroy(mf.sharedMesh);
                 Destroy(existing);
+            }
             _maskBuildingRootByHost.Remove(maskHost);
         }
     }

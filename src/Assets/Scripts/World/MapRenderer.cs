@@ -426,6 +426,7 @@ public partial class MapRenderer : MonoBehaviour
                 _autonomousTreeCountByHost.Clear();
                 _autonomousTreeMaskTextureByHost.Clear();
                 _autonomousSourceSignatureByTexture.Clear();
+                foreach (Transform host in new List<Transform>(_maskBuildingRootByHost.Keys)) RemoveMaskSourcedBuildingsForHost(host);
                 _maskBuildingRootByHost.Clear();
                 _autonomousMaskProfileSignatureCached = null;
                 _autonomousMaskProfileHashCached = null;

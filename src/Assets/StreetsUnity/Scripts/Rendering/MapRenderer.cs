@@ -616,6 +616,7 @@ public partial class MapRenderer : MonoBehaviour
         _autonomousTreeMaskTextureByHost.Clear();
         _autonomousTreeCountByHost.Clear();
         _compositeCapTextureByHost.Clear();
+        foreach (Transform host in new List<Transform>(_maskBuildingRootByHost.Keys)) RemoveMaskSourcedBuildingsForHost(host);
         _maskBuildingRootByHost.Clear();
         TotalRoofsDetected = 0;
 
