@@ -57,7 +57,7 @@ public partial class MapRenderer : MonoBehaviour
 
             if (!PointInsidePolygonXZ(rooftopPos, footprint))
             {
-                rooftopPos = bounds.center + new Vector3((i - details * 0.5f) * 1.4f, 0f, 0f);
+                rooftopPos = new Vector3(bounds.center.x + (i - details * 0.5f) * 1.4f, rooftopMountY, bounds.center.z);
             }
 
             string buildingType = GetBuildingKind(building);

@@ -372,7 +372,7 @@ public partial class MapRenderer : MonoBehaviour
             return grout;
 
         float dust = FractalNoise(nx * 24f, ny * 24f, 2, 1049) * 0.06f;
-        Color baseTile = Hash(row, Mathf.FloorToInt(nx / 0.12f), 1051) > 0.5f ? tileA : tileB;
+        Color baseTile = Hash(row, Mathf.FloorToInt((nx + stagger) / 0.12f), 1051) > 0.5f ? tileA : tileB;
         return baseTile + new Color(dust - 0.03f, dust - 0.03f, dust - 0.03f);
     }
 
