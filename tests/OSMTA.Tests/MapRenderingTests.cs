@@ -140,8 +140,77 @@ public class MapRenderingTests
         Assert.True(Count("Parapet_2000030") > 0);
         var sign = checkers.Find("Sign_Checkers");
         Assert.InRange(sign.position.y, walls.bounds.min.y, walls.bounds.max.y);
+        FacesOut(sign, Box(checkers));
         Assert.NotNull(clicks.Find("Sign_Clicks"));
         Assert.Null(townHall.Find("Sign_"));    // no brand, no sign
+
+        // A footprint either way round: walls, collider sides, facade bearings and the sign all face outward.
+        var square = new List<Vector3> { new(0, 0, 0), new(10, 0, 0), new(10, 0, 6), new(0, 0, 6) };
+        var box = new Bounds(new Vector3(5, 3, 3), new Vector3(10, 6, 6));
+        MethodInfo Method(string name) => typeof(MapRenderer).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance);
+        foreach (var footprint in new[] { square, Enumerable.Reverse(square).ToList() })
+        {
+            var collider = (Mesh)Method("BuildExtrudedPolygonMesh").Invoke(Renderer, new object[] { footprint, 6f, 0f });
+            var args = new object[] { footprint, 6f, 0f, null, null };
+            Method("BuildPerFaceWallMesh").Invoke(Renderer, args);
+            foreach (var mesh in new[] { collider, (Mesh)args[3] })
+            {
+                var v = mesh.vertices;
+                var t = mesh.triangles;
+                for (int k = 0; k < t.Length; k += 3)
+                {
+                    Vector3 n = Vector3.Cross(v[t[k + 1]] - v[t[k]], v[t[k + 2]] - v[t[k]]);
+                    if (Mathf.Abs(n.y) < 0.01f)   // a wall
+                        Assert.True(Vector3.Dot(n, (v[t[k]] + v[t[k + 1]] + v[t[k + 2]]) / 3f - box.center) > 0f);
+                }
+            }
+            foreach (var face in (System.Collections.IList)args[4])
+            {
+                Vector3 centroid = (Vector3)face.GetType().GetField("WorldCentroid").GetValue(face);
+                float bearing = (float)face.GetType().GetField("OutwardBearing").GetValue(face);
+                Vector3 outward = new Vector3(centroid.x - box.center.x, 0f, centroid.z - box.center.z);
+                Assert.Equal(Mathf.Atan2(outward.x, outward.z) * Mathf.Rad2Deg, Mathf.DeltaAngle(0f, bearing), 1);
+            }
+            var shop = new GameObject("SignProbe");
+            shop.AddComponent<SignageRenderer>().Initialize("Spar", Color.white, Color.red, footprint, 0f, 6f);
+            game.Frames(1);
+            FacesOut(shop.transform.Find("Sign_Spar"), box);
+            UnityEngine.Object.Destroy(shop);
+        }
+    }
+
+    /// <summary>A sign stands outside its building's box and its drawn face looks away from the building.</summary>
+    static void FacesOut(Transform sign, Bounds building)
+    {
+        var quad = sign.GetComponent<MeshFilter>().sharedMesh;
+        var v = quad.vertices;
+        var t = quad.triangles;
+        Vector3 front = sign.rotation * Vector3.Cross(v[t[1]] - v[t[0]], v[t[2]] - v[t[0]]);
+        Vector3 p = sign.position;
+        Assert.True(p.x < building.min.x || p.x > building.max.x || p.z < building.min.z || p.z > building.max.z);
+        Assert.True(Vector3.Dot(front, sign.position - building.center) > 0f);
+    }
+
+    [Fact]
+    public void MaskBuildingsTakeTheirMeshesAlongWhenRemovedOrWhenTheMapIsCleared()
+    {
+        using var game = new Game();
+        var roots = (Dictionary<Transform, GameObject>)typeof(MapRenderer)
+            .GetField("_maskBuildingRootByHost", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Renderer);
+        foreach (string remove in new[] { "RemoveMaskSourcedBuildingsForHost", "ClearMap" })
+        {
+            var host = new GameObject("TileGround").transform;
+            var root = new GameObject("MaskBuildings");
+            var building = new GameObject("MaskBuilding_1");
+            building.transform.SetParent(root.transform, false);
+            var mesh = new Mesh();
+            building.AddComponent<MeshFilter>().sharedMesh = mesh;
+            roots[host] = root;
+            var method = typeof(MapRenderer).GetMethod(remove, BindingFlags.NonPublic | BindingFlags.Instance);
+            method.Invoke(Renderer, method.GetParameters().Length == 1 ? new object[] { host } : new object[0]);
+            game.Frames(1);
+            Assert.True(root == null && mesh == null);
+        }
     }
 
     /// <summary>A 512 px aerial picture at the satellite tiles' scale (~0.25 m a pixel): noisy grass, a road, roofs, tree crowns.</summary>
