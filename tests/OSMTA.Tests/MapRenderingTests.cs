@@ -211,4 +211,32 @@ public class MapRenderingTests
         Assert.False(Marked(treeMask, 84, 78));     // roof
         Assert.False(Marked(treeMask, 10, 10));     // grass
     }
+
+    [Fact]
+    public void NearestRoadPointAndNameLookPastTheQueryCell()
+    {
+        using var game = new Game();
+        var r = Renderer;
+        // A far road in the query's own 40 m cell and a nearer one just over the border in the next cell.
+        var lines = new[] { (new Vector3(0f, 0f, 5f), new Vector3(0f, 0f, 35f), "Far Road"), (new Vector3(45f, 0f, 0f), new Vector3(45f, 0f, 40f), "Near Road") };
+        foreach (var (a, b, name) in lines)
+        {
+            typeof(MapRenderer).GetMethod("AddSegmentToGrid", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(r, new object[] { a, b, r.GetRoadCenterLines().Count, 0 });
+            r.GetRoadCenterLines().Add(new List<Vector3> { a, b });
+            r.GetRoadNames().Add(name);
+        }
+        var query = new Vector3(25f, 0f, 20f);
+        Assert.Equal(20f, r.GetNearestRoadPoint(query).dist, 3);
+        Assert.Equal("Near Road", r.GetNearestRoadName(query));
+    }
+
+    [Fact]
+    public void FootprintPixelTestCountsEdgesThatRunDownward()
+    {
+        var inside = typeof(MapRenderer).GetMethod("PointInPolygonXY", BindingFlags.NonPublic | BindingFlags.Static);
+        var triangle = new List<Vector2> { new Vector2(0f, 0f), new Vector2(10f, 0f), new Vector2(5f, 10f) };
+        Assert.True((bool)inside.Invoke(null, new object[] { triangle, 5f, 5f }));
+        Assert.False((bool)inside.Invoke(null, new object[] { triangle, 9f, 5f }));
+    }
 }

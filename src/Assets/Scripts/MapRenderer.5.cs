@@ -682,7 +682,7 @@ public partial class MapRenderer : MonoBehaviour
             Vector2 pj = polygon[j];
 
             bool intersects = ((pi.y > y) != (pj.y > y)) &&
-                              (x < (pj.x - pi.x) * (y - pi.y) / Mathf.Max(0.000001f, (pj.y - pi.y)) + pi.x);
+                              (x < (pj.x - pi.x) * (y - pi.y) / (pj.y - pi.y) + pi.x);
             if (intersects) inside = !inside;
         }
 

@@ -308,7 +308,7 @@ public partial class MapRenderer : MonoBehaviour
                     }
                 }
             }
-            if (best < CELL_SIZE) break;
+            if (best <= ring * CELL_SIZE) break;   // nothing outside the searched rings lies closer
         }
         return (bestPt, best);
     }
@@ -396,7 +396,7 @@ public partial class MapRenderer : MonoBehaviour
                     }
                 }
             }
-            if (best < CELL_SIZE) break;
+            if (best <= ring * CELL_SIZE) break;   // nothing outside the searched rings lies closer
         }
         return best < 30f ? bestName : "";
     }
