@@ -120,8 +120,8 @@ public static class RoadMarkingRenderer {
             if (!twoWay) {
                 // Solid line — no dashing
                 AppendQuad(verts, uvs, tris,
-                           a - perp, a + perp,
-                           b - perp, b + perp);
+                           a + perp, a - perp,
+                           b + perp, b - perp);
                 accumulated += segLen;
                 continue;
             }
@@ -138,8 +138,8 @@ public static class RoadMarkingRenderer {
                     start = a + dir * t;
                     end   = a + dir * (t + remaining);
                     AppendQuad(verts, uvs, tris,
-                               start - perp, start + perp,
-                               end   - perp, end   + perp);
+                               start + perp, start - perp,
+                               end   + perp, end   - perp);
                     t += remaining;
                     accumulated += remaining;
                 } else {
@@ -219,7 +219,7 @@ public static class RoadMarkingRenderer {
             Vector3 yStart = centre + lateral * (-halfRoad) + travel * stripeEnd;
             Vector3 yEnd   = centre + lateral * ( halfRoad) + travel * stripeEnd;
 
-            AppendQuad(verts, uvs, tris, xStart, xEnd, yStart, yEnd);
+            AppendQuad(verts, uvs, tris, xEnd, xStart, yEnd, yStart);
         }
 
         if (verts.Count > 0)

@@ -67,6 +67,8 @@ public class MapRenderingTests
                 var v = marking.GetComponent<MeshFilter>().sharedMesh.vertices;
                 Vector3 p = marking.TransformPoint((v[0] + v[1] + v[2] + v[3]) * 0.25f);   // the first dash or stripe
                 Assert.Contains(Hits(p, "Road_", "Intersection_"), y => Mathf.Abs(y - p.y) < 2f);   // a crossing at a bridge's end reaches the road below
+                var tri = marking.GetComponent<MeshFilter>().sharedMesh.triangles;
+                Assert.True(Vector3.Cross(v[tri[1]] - v[tri[0]], v[tri[2]] - v[tri[0]]).y > 0f);   // faces up, seen from above
             }
             foreach (var pier in All("BridgeSupport_"))
                 Assert.Equal(Hits(Box(pier).center, "GroundTerrain", "TileGround").Single(), Box(pier).min.y, 1.5);   // piers stand at the deck's end points' ground
