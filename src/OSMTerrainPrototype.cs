@@ -214,6 +214,8 @@ public partial class MapRenderer : MonoBehaviour
             var mat = new Material(matTerrainBase);
             mat.SetTexture("_BaseMap", tex);
             mat.SetColor("_BaseColor", Color.white);
+            if (!materialCache.ContainsValue(mr.sharedMaterial))
+                Destroy(mr.sharedMaterial);   // the ground's own material, not a shared cached one
             mr.material = mat;
             CaptureTerrainTextureContext(transform, mr, southLat, westLon, northLat, eastLon);
             Mesh sourceMesh = mr.GetComponent<MeshFilter>()?.sharedMesh;

@@ -408,7 +408,7 @@ public partial class MapRenderer : MonoBehaviour
         matLaneWithLaneAgainst   = CreateLaneMaterial(laneBase, false, false, true,  false);
         matLaneWithRoadEdge      = CreateLaneMaterial(laneBase, false, true,  false, false);
         matLaneAgainstLaneWith   = CreateLaneMaterial(laneBase, false, false, false, true );
-        matLaneAgainstRoadEdge   = CreateLaneMaterial(laneBase, true,  false, false, true );
+        matLaneAgainstRoadEdge   = CreateLaneMaterial(laneBase, false, true,  false, true );
         matRoadEdgeLaneWith      = CreateLaneMaterial(laneBase, true,  false, false, false);
         matRoadEdgeLaneAgainst   = CreateLaneMaterial(laneBase, true,  false, true,  false);
         matRoadEdgeRoadEdge      = CreateLaneMaterial(laneBase, true,  true,  false, false);

@@ -247,8 +247,7 @@ public partial class MapRenderer : MonoBehaviour
         public IEnumerator RenderTileRoads(OSMMapData mapData, GameObject tileParent, bool skeletonMode = false,
                                            TerrainElevationFetcher.ElevationGrid elevGrid = null)
         {
-                if (elevGrid != null && GameSettings.UseTerrainElevation)
-                        _activeElevGrid = elevGrid;
+                _activeElevGrid = (elevGrid != null && GameSettings.UseTerrainElevation && !skeletonMode) ? elevGrid : null;
                 PrepareRoadPhaseMaterials(tileParent.transform);
                 if (!enableRoadEndpointStitching)
                 {
@@ -671,6 +670,8 @@ public void UpgradeTileSatelliteTexture(GameObject tileObj, Texture2D tex,
                         var bakedMat = new Material(matTerrainBase);
                         bakedMat.SetTexture("_BaseMap", bakedTex);
                         bakedMat.SetColor("_BaseColor", Color.white);
+                        if (!materialCache.ContainsValue(bakeRenderer.sharedMaterial))
+                                Destroy(bakeRenderer.sharedMaterial);   // the tile's own ground material, not a shared cached one
                         bakeRenderer.material = bakedMat;
                         CaptureTerrainTextureContext(
                                 tileObj.transform,
