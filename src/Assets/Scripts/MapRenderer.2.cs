@@ -247,7 +247,7 @@ public partial class MapRenderer : MonoBehaviour
             float[] blueResponse = new float[n];
             for (int i = 0; i < n; i++)
             {
-                blueResponse[i] = Mathf.Clamp01((rN[i] - gN[i]) * 0.5f + 0.5f);
+                blueResponse[i] = Mathf.Clamp01((bN[i] - gN[i]) * 0.5f + 0.5f);
             }
 
             float[] blueTopHat = ComputeTopHatResponse(blueResponse, downW, downH, se);

@@ -225,8 +225,8 @@ public partial class MapRenderer : MonoBehaviour
 
         // Center vertex
         float centerY = center.y;
-        if (!TrySampleTerrainYAtWorld(center, sampleMask, out centerY))
-            TrySampleTerrainYFromElevGrid(center, out centerY);
+        if (!TrySampleTerrainYAtWorld(center, sampleMask, out centerY) && !TrySampleTerrainYFromElevGrid(center, out centerY))
+            centerY = center.y;
         vertices[0] = new Vector3(center.x, centerY + elevation, center.z);
         uvs[0] = new Vector2(0.5f, 0.5f);
 
@@ -240,8 +240,8 @@ public partial class MapRenderer : MonoBehaviour
         {
             Vector3 p = perimeterPoints[i];
             float py = p.y;
-            if (!TrySampleTerrainYAtWorld(p, sampleMask, out py))
-                TrySampleTerrainYFromElevGrid(p, out py);
+            if (!TrySampleTerrainYAtWorld(p, sampleMask, out py) && !TrySampleTerrainYFromElevGrid(p, out py))
+                py = p.y;
             vertices[i + 1] = new Vector3(p.x, py + elevation, p.z);
 
             // UV based on normalized distance from center

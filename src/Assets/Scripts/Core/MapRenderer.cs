@@ -143,7 +143,11 @@ public partial class MapRenderer : MonoBehaviour
             MeshRenderer mr = go.AddComponent<MeshRenderer>();
             mr.material = mat;
 
-            if (area.Leisure == "park" || area.Natural == "wood" || area.Natural == "tree_row" || area.Landuse == "forest")
+            if (area.Leisure == "park")
+            {
+                CreateParkDecor(area, footprint, parent);
+            }
+            else if (area.Natural == "wood" || area.Natural == "tree_row" || area.Landuse == "forest")
             {
                 CreateForestDecor(area, footprint, parent);
             }
@@ -384,15 +388,18 @@ public partial class MapRenderer : MonoBehaviour
             {
                 float segment = Vector3.Distance(points[i - 1], points[i]);
                 traveled += segment;
-                if (traveled < nextAt) continue;
 
                 Vector3 dir = (points[i] - points[i - 1]).normalized;
                 Vector3 right = new Vector3(-dir.z, 0f, dir.x);
-                Vector3 lampPos = points[i] + right * (width * 0.5f + 1.5f);
-                SpawnLampPrefab(lampPos, Quaternion.LookRotation(dir, Vector3.up), parent, $"Lamp_{road.Id}_{lampIndex}", lampIndex);
-                lampIndex++;
+                while (traveled >= nextAt)
+                {
+                    // Each lamp stands where the spacing falls along this segment.
+                    Vector3 lampPos = points[i] - dir * (traveled - nextAt) + right * (width * 0.5f + 1.5f);
+                    SpawnLampPrefab(lampPos, Quaternion.LookRotation(dir, Vector3.up), parent, $"Lamp_{road.Id}_{lampIndex}", lampIndex);
+                    lampIndex++;
 
-                nextAt = traveled + lampSpacing;
+                    nextAt += lampSpacing;
+                }
             }
         }
 
@@ -443,23 +450,26 @@ public partial class MapRenderer : MonoBehaviour
             {
                 float segment = Vector3.Distance(points[i - 1], points[i]);
                 traveled += segment;
-                if (traveled < nextAt) continue;
 
                 Vector3 dir = (points[i] - points[i - 1]).normalized;
                 Vector3 right = new Vector3(-dir.z, 0f, dir.x);
-                Vector3 center = points[i];
                 float side = width * 0.5f + Mathf.Lerp(2.8f, 6.5f, vergeBias * confidence);
-
-                Vector3 leftPos = center - right * side;
-                CreateTree(leftPos, parent, road.Id, treeIndex++);
-
-                if (majorRoad || Hash((int)road.Id, i, 911) < treeBias * 0.55f)
+                while (traveled >= nextAt)
                 {
-                    Vector3 rightPos = center + right * side;
-                    CreateTree(rightPos, parent, road.Id, treeIndex++);
-                }
+                    // Each tree pair stands where the spacing falls along this segment.
+                    Vector3 center = points[i] - dir * (traveled - nextAt);
 
-                nextAt = traveled + treeSpacing;
+                    Vector3 leftPos = center - right * side;
+                    CreateTree(leftPos, parent, road.Id, treeIndex++);
+
+                    if (majorRoad || Hash((int)road.Id, i, 911) < treeBias * 0.55f)
+                    {
+                        Vector3 rightPos = center + right * side;
+                        CreateTree(rightPos, parent, road.Id, treeIndex++);
+                    }
+
+                    nextAt += treeSpacing;
+                }
             }
         }
     }

@@ -93,7 +93,7 @@ public partial class MapRenderer : MonoBehaviour
     [SerializeField, Range(0.02f, 0.6f)] private float roofSectorRoadPressureHigh = 0.18f;
     [SerializeField, Range(0.01f, 0.3f)] private float roofSectorNearRoadPenalty = 0.06f;
     [SerializeField, Range(0f, 0.2f)] private float roofSectorRecallBoostMax = 0.08f;
-    [SerializeField, Range(0.01f, 0.4f)] private float roofNearRoadWeakEdgeFactor = 1.75f;
+    [SerializeField, Range(0.01f, 4f)] private float roofNearRoadWeakEdgeFactor = 1.75f;
     [SerializeField, Range(16, 2400)] private int autonomousVegetationMinComponentPixels = 110;
     [SerializeField, Range(0.04f, 0.9f)] private float autonomousVegetationMinSaturation = 0.14f;
     [SerializeField, Range(0.01f, 0.6f)] private float autonomousVegetationMinExcessGreen = 0.08f;
