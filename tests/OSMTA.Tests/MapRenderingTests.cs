@@ -67,6 +67,8 @@ public class MapRenderingTests
                 var v = marking.GetComponent<MeshFilter>().sharedMesh.vertices;
                 Vector3 p = marking.TransformPoint((v[0] + v[1] + v[2] + v[3]) * 0.25f);   // the first dash or stripe
                 Assert.Contains(Hits(p, "Road_", "Intersection_"), y => Mathf.Abs(y - p.y) < 2f);   // a crossing at a bridge's end reaches the road below
+                var tri = marking.GetComponent<MeshFilter>().sharedMesh.triangles;
+                Assert.True(Vector3.Cross(v[tri[1]] - v[tri[0]], v[tri[2]] - v[tri[0]]).y > 0f);   // faces up, seen from above
             }
             foreach (var pier in All("BridgeSupport_"))
                 Assert.Equal(Hits(Box(pier).center, "GroundTerrain", "TileGround").Single(), Box(pier).min.y, 1.5);   // piers stand at the deck's end points' ground
@@ -311,5 +313,33 @@ public class MapRenderingTests
         Assert.True(game.Until(() => crop == null || crop.width > 1));
         Assert.Null(crop);
         Assert.Empty(Directory.GetFiles(Path.Combine(game.DataDir, "MapAssets", "SatelliteCache"), "terr5_*"));
+    }
+
+    [Fact]
+    public void NearestRoadPointAndNameLookPastTheQueryCell()
+    {
+        using var game = new Game();
+        var r = Renderer;
+        // A far road in the query's own 40 m cell and a nearer one just over the border in the next cell.
+        var lines = new[] { (new Vector3(0f, 0f, 5f), new Vector3(0f, 0f, 35f), "Far Road"), (new Vector3(45f, 0f, 0f), new Vector3(45f, 0f, 40f), "Near Road") };
+        foreach (var (a, b, name) in lines)
+        {
+            typeof(MapRenderer).GetMethod("AddSegmentToGrid", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(r, new object[] { a, b, r.GetRoadCenterLines().Count, 0 });
+            r.GetRoadCenterLines().Add(new List<Vector3> { a, b });
+            r.GetRoadNames().Add(name);
+        }
+        var query = new Vector3(25f, 0f, 20f);
+        Assert.Equal(20f, r.GetNearestRoadPoint(query).dist, 3);
+        Assert.Equal("Near Road", r.GetNearestRoadName(query));
+    }
+
+    [Fact]
+    public void FootprintPixelTestCountsEdgesThatRunDownward()
+    {
+        var inside = typeof(MapRenderer).GetMethod("PointInPolygonXY", BindingFlags.NonPublic | BindingFlags.Static);
+        var triangle = new List<Vector2> { new Vector2(0f, 0f), new Vector2(10f, 0f), new Vector2(5f, 10f) };
+        Assert.True((bool)inside.Invoke(null, new object[] { triangle, 5f, 5f }));
+        Assert.False((bool)inside.Invoke(null, new object[] { triangle, 9f, 5f }));
     }
 }
