@@ -220,10 +220,13 @@ namespace UnityEngine
     {
         private Sprite() { }
 
-        /// <summary>Creates a sprite over part of a texture (a holder: nothing reads it back).</summary>
+        /// <summary>The texture the sprite was made from.</summary>
+        public Texture2D texture { get; private set; }
+
+        /// <summary>Creates a sprite over part of a texture (a holder: only its texture is read back).</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
-            return new Sprite { name = texture != null ? texture.name : "" };
+            return new Sprite { name = texture != null ? texture.name : "", texture = texture };
         }
     }
 }

@@ -269,5 +269,12 @@ public class MinimapController : MonoBehaviour
         }
         if (_cameraRig != null)
             Object.Destroy(_cameraRig.gameObject);
+        if (_remoteBlip != null)
+        {
+            // The blip's generated sprite and texture are this controller's own.
+            Sprite blip = _remoteBlip.GetComponent<Image>().sprite;
+            Object.Destroy(blip.texture);
+            Object.Destroy(blip);
+        }
     }
 }
