@@ -62,44 +62,44 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        internal KeyControl K(string name) { return (KeyControl)buttons[name]; }
+        internal KeyControl Key(string name) { return (KeyControl)buttons[name]; }
 
         /// <summary>The A key.</summary>
-        public KeyControl aKey { get { return K("a"); } }
+        public KeyControl aKey { get { return Key("a"); } }
         /// <summary>The C key.</summary>
-        public KeyControl cKey { get { return K("c"); } }
+        public KeyControl cKey { get { return Key("c"); } }
         /// <summary>The D key.</summary>
-        public KeyControl dKey { get { return K("d"); } }
+        public KeyControl dKey { get { return Key("d"); } }
         /// <summary>The K key.</summary>
-        public KeyControl kKey { get { return K("k"); } }
+        public KeyControl kKey { get { return Key("k"); } }
         /// <summary>The M key.</summary>
-        public KeyControl mKey { get { return K("m"); } }
+        public KeyControl mKey { get { return Key("m"); } }
         /// <summary>The S key.</summary>
-        public KeyControl sKey { get { return K("s"); } }
+        public KeyControl sKey { get { return Key("s"); } }
         /// <summary>The V key.</summary>
-        public KeyControl vKey { get { return K("v"); } }
+        public KeyControl vKey { get { return Key("v"); } }
         /// <summary>The W key.</summary>
-        public KeyControl wKey { get { return K("w"); } }
+        public KeyControl wKey { get { return Key("w"); } }
         /// <summary>The space bar.</summary>
-        public KeyControl spaceKey { get { return K("space"); } }
+        public KeyControl spaceKey { get { return Key("space"); } }
         /// <summary>The Enter key.</summary>
-        public KeyControl enterKey { get { return K("enter"); } }
+        public KeyControl enterKey { get { return Key("enter"); } }
         /// <summary>The numpad Enter key.</summary>
-        public KeyControl numpadEnterKey { get { return K("numpadEnter"); } }
+        public KeyControl numpadEnterKey { get { return Key("numpadEnter"); } }
         /// <summary>The Escape key.</summary>
-        public KeyControl escapeKey { get { return K("escape"); } }
+        public KeyControl escapeKey { get { return Key("escape"); } }
         /// <summary>The up arrow.</summary>
-        public KeyControl upArrowKey { get { return K("upArrow"); } }
+        public KeyControl upArrowKey { get { return Key("upArrow"); } }
         /// <summary>The down arrow.</summary>
-        public KeyControl downArrowKey { get { return K("downArrow"); } }
+        public KeyControl downArrowKey { get { return Key("downArrow"); } }
         /// <summary>The left arrow.</summary>
-        public KeyControl leftArrowKey { get { return K("leftArrow"); } }
+        public KeyControl leftArrowKey { get { return Key("leftArrow"); } }
         /// <summary>The right arrow.</summary>
-        public KeyControl rightArrowKey { get { return K("rightArrow"); } }
+        public KeyControl rightArrowKey { get { return Key("rightArrow"); } }
         /// <summary>The left Command (meta) key.</summary>
-        public KeyControl leftCommandKey { get { return K("leftMeta"); } }
+        public KeyControl leftCommandKey { get { return Key("leftMeta"); } }
         /// <summary>The right Command (meta) key.</summary>
-        public KeyControl rightCommandKey { get { return K("rightMeta"); } }
+        public KeyControl rightCommandKey { get { return Key("rightMeta"); } }
 
         internal void RaiseText(char c) { onTextInput?.Invoke(c); }
     }

@@ -72,8 +72,8 @@ namespace UnityEngine.InputSystem
             foreach (var (control, down) in queue)
             {
                 if (!control.Set(down) || !down || !(control is KeyControl key)) continue;
-                bool ctrl = kb.K("leftCtrl").pressed || kb.K("rightCtrl").pressed || kb.K("leftMeta").pressed || kb.K("rightMeta").pressed;
-                bool shift = kb.K("leftShift").pressed || kb.K("rightShift").pressed;
+                bool ctrl = kb.Key("leftCtrl").pressed || kb.Key("rightCtrl").pressed || kb.Key("leftMeta").pressed || kb.Key("rightMeta").pressed;
+                bool shift = kb.Key("leftShift").pressed || kb.Key("rightShift").pressed;
                 if (key.name == "backspace") typed.Add('\b');
                 else if (key.ch != '\0' && !ctrl) typed.Add(shift ? key.shiftCh : key.ch);
             }
@@ -85,7 +85,7 @@ namespace UnityEngine.InputSystem
                 anyDown |= b.down;
             }
             kb.anyKey.Derive(anyHeld, anyDown);
-            kb.ctrlKey.Derive(kb.K("leftCtrl").pressed || kb.K("rightCtrl").pressed, kb.K("leftCtrl").down || kb.K("rightCtrl").down);
+            kb.ctrlKey.Derive(kb.Key("leftCtrl").pressed || kb.Key("rightCtrl").pressed, kb.Key("leftCtrl").down || kb.Key("rightCtrl").down);
             foreach (char c in typed)
             {
                 if (c == '\b') FocusedField()?.Backspace();
