@@ -83,7 +83,7 @@ namespace UnityEngine
 
         public void SetColor(string name, Color value) { _colors[name] = value; }
         /// <summary>A colour property (black when never set).</summary>
-        public Color GetColor(string name) { return _colors.TryGetValue(name, out Color c) ? c : new Color(0f, 0f, 0f, 0f); }
+        public Color GetColor(string name) { return _colors.TryGetValue(name, out Color c) ? c : Color.clear; }
         public void SetFloat(string name, float value) { _floats[name] = value; }
         /// <summary>A float property (0 when never set).</summary>
         public float GetFloat(string name) { return _floats.TryGetValue(name, out float f) ? f : 0f; }

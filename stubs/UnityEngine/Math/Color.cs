@@ -114,7 +114,7 @@ namespace UnityEngine
         /// <summary>Parses "#RGB", "#RGBA", "#RRGGBB", "#RRGGBBAA" or a basic colour name.</summary>
         public static bool TryParseHtmlString(string s, out Color color)
         {
-            color = new Color(0f, 0f, 0f, 0f);
+            color = Color.clear;
             if (string.IsNullOrEmpty(s)) return false;
             string hex;
             if (s[0] == '#') hex = s.Substring(1);

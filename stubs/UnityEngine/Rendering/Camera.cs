@@ -72,7 +72,7 @@ namespace UnityEngine
         /// <summary>Kind of light.</summary>
         public LightType type { get; set; } = LightType.Point;
         /// <summary>Light colour.</summary>
-        public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
+        public Color color { get; set; } = Color.white;
         /// <summary>Brightness.</summary>
         public float intensity { get; set; } = 1f;
     }

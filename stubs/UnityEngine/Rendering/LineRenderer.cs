@@ -30,9 +30,9 @@ namespace UnityEngine
         /// <summary>How the texture is laid along the line.</summary>
         public LineTextureMode textureMode { get; set; }
         /// <summary>Colour at the start.</summary>
-        public Color startColor { get; set; } = new Color(1f, 1f, 1f, 1f);
+        public Color startColor { get; set; } = Color.white;
         /// <summary>Colour at the end.</summary>
-        public Color endColor { get; set; } = new Color(1f, 1f, 1f, 1f);
+        public Color endColor { get; set; } = Color.white;
 
         /// <summary>Sets one point.</summary>
         public void SetPosition(int index, Vector3 position) { _positions[index] = position; }
