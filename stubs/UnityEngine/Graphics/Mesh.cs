@@ -125,9 +125,7 @@ namespace UnityEngine
             if (_vertices.Length == 0) { _bounds = default; return; }
             Vector3 min = _vertices[0], max = min;
             foreach (Vector3 v in _vertices) { min = Vector3.Min(min, v); max = Vector3.Max(max, v); }
-            var b = new Bounds();
-            b.SetMinMax(min, max);
-            _bounds = b;
+            _bounds.SetMinMax(min, max);
         }
 
         /// <summary>Area-weighted smooth normals over shared vertices.</summary>
