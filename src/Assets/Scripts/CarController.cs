@@ -125,8 +125,8 @@ public class CarController : MonoBehaviour
 
         _driveableRayMask = BuildDriveableRayMask();
         // Terrain-only mask, used to limit how far a ground road may hover above terrain.
-        int gl = LayerMask.NameToLayer("MapGround");
-        _mapGroundRayMask = 1 << (gl >= 0 ? gl : 9);
+        int groundLayer = LayerMask.NameToLayer("MapGround");
+        _mapGroundRayMask = 1 << (groundLayer >= 0 ? groundLayer : 9);
     }
 
     // ── Ground follow ──
@@ -188,25 +188,25 @@ public class CarController : MonoBehaviour
             if (kind == DrivingSurfaceKind.None)
                 continue;
 
-            float hitYEarly = _groundRayHits[i].point.y;
-            if (hitYEarly > currentY + groundProbeMaxStepUp)
+            float hitY = _groundRayHits[i].point.y;
+            if (hitY > currentY + groundProbeMaxStepUp)
                 continue;
 
             if (kind == DrivingSurfaceKind.GroundRoad
-                && TrySampleTerrainOnlyY(samplePos, out float later_probeTY)
-                && hitYEarly > later_probeTY + maxGroundRoadHoverAboveTerrain)
+                && TrySampleTerrainOnlyY(samplePos, out float probeTerrainY)
+                && hitY > probeTerrainY + maxGroundRoadHoverAboveTerrain)
                 continue;
 
-            float verticalDelta = Mathf.Abs(hitYEarly - currentY);
+            float verticalDelta = Mathf.Abs(hitY - currentY);
             bool roadTieBreak = found && IsRoadSurface(kind) && !IsRoadSurface(bestKind)
-                && Mathf.Abs(hitYEarly - bestGroundY) <= RoadSurfacePreferTolerance;
+                && Mathf.Abs(hitY - bestGroundY) <= RoadSurfacePreferTolerance;
             if (!found || roadTieBreak
                 || verticalDelta < bestVerticalDelta - 0.01f
-                || (Mathf.Abs(verticalDelta - bestVerticalDelta) <= 0.01f && hitYEarly > bestGroundY))
+                || (Mathf.Abs(verticalDelta - bestVerticalDelta) <= 0.01f && hitY > bestGroundY))
             {
                 found = true;
                 bestVerticalDelta = verticalDelta;
-                bestGroundY = hitYEarly;
+                bestGroundY = hitY;
                 bestKind = kind;
             }
         }
@@ -500,9 +500,9 @@ public class CarController : MonoBehaviour
         {
             targetY = hitY;
             if (_lastSurfaceKind == DrivingSurfaceKind.GroundRoad
-                && TrySampleTerrainOnlyY(rb.position, out float tY))
+                && TrySampleTerrainOnlyY(rb.position, out float terrainY))
             {
-                float terrainChassisY = tY + carGroundHeight;
+                float terrainChassisY = terrainY + carGroundHeight;
                 targetY = Mathf.Min(targetY, terrainChassisY + maxGroundRoadHoverAboveTerrain);
             }
             _lastStableGroundY = targetY;
@@ -520,9 +520,9 @@ public class CarController : MonoBehaviour
                     && Mathf.Abs(nearestPoint.y - rb.position.y) <= maxNearestRoadHeightDelta)
                 {
                     targetY = nearestPoint.y + carGroundHeight;
-                    if (TrySampleTerrainOnlyY(rb.position, out float tr))
+                    if (TrySampleTerrainOnlyY(rb.position, out float terrainY))
                     {
-                        float terrainChassisY = tr + carGroundHeight;
+                        float terrainChassisY = terrainY + carGroundHeight;
                         targetY = Mathf.Min(targetY, terrainChassisY + maxGroundRoadHoverAboveTerrain);
                     }
                     _lastSurfaceKind = DrivingSurfaceKind.GroundRoad;
@@ -563,9 +563,9 @@ public class CarController : MonoBehaviour
         float currentY = rb.position.y;
         float error = _smoothedHeightTarget - currentY;
 
-        float dampedDamp = Mathf.Clamp01(groundDamp);
+        float damping = Mathf.Clamp01(groundDamp);
         _verticalVel += error * groundSpring * Time.fixedDeltaTime;
-        _verticalVel *= Mathf.Pow(1f - dampedDamp, Time.fixedDeltaTime * 60f);
+        _verticalVel *= Mathf.Pow(1f - damping, Time.fixedDeltaTime * 60f);
 
         Vector3 newPos = rb.position;
         newPos.y = Mathf.MoveTowards(newPos.y, _smoothedHeightTarget,
