@@ -404,9 +404,7 @@ public class CarController : MonoBehaviour
         }
         else
         {
-            (float t, float s) = GameplayInput.ReadDriveInput();
-            throttleInput = t;
-            steerInput = s;
+            (throttleInput, steerInput) = GameplayInput.ReadDriveInput();
         }
 
         AnimateWheels();
@@ -421,10 +419,8 @@ public class CarController : MonoBehaviour
         Vector3 nearestRoad = transform.position;
         if (mapRenderer != null)
         {
-            (Vector3 nearestPoint, float dist) = mapRenderer.GetNearestRoadPoint(
+            (nearestRoad, roadDist) = mapRenderer.GetNearestRoadPoint(
                 transform.position, true, maxNearestRoadHeightDelta);
-            nearestRoad = nearestPoint;
-            roadDist = dist;
         }
 
         // ── Ground snap: keeps the chassis glued to whatever surface is below ──
