@@ -157,10 +157,10 @@ public static class CarModelBuilder
         float lbZ = cabCZ + rackLen * 0.32f;
         PbBox("LightBarBase", root, new Vector3(0f, lbY, lbZ), new Vector3(rackW * 0.7f, 0.035f, 0.06f),
             blackRubber, 0.2f, 0.4f);
-        Lum("LightBarL1", root, new Vector3(-rackW * 0.22f, lbY + 0.02f, lbZ), new Vector3(0.12f, 0.025f, 0.05f), lightBarC, 0.6f);
-        Lum("LightBarL2", root, new Vector3(-rackW * 0.08f, lbY + 0.02f, lbZ), new Vector3(0.12f, 0.025f, 0.05f), lightBarC, 0.6f);
-        Lum("LightBarR1", root, new Vector3(rackW * 0.08f, lbY + 0.02f, lbZ), new Vector3(0.12f, 0.025f, 0.05f), lightBarC, 0.6f);
-        Lum("LightBarR2", root, new Vector3(rackW * 0.22f, lbY + 0.02f, lbZ), new Vector3(0.12f, 0.025f, 0.05f), lightBarC, 0.6f);
+        EmissiveBox("LightBarL1", root, new Vector3(-rackW * 0.22f, lbY + 0.02f, lbZ), new Vector3(0.12f, 0.025f, 0.05f), lightBarC, 0.6f);
+        EmissiveBox("LightBarL2", root, new Vector3(-rackW * 0.08f, lbY + 0.02f, lbZ), new Vector3(0.12f, 0.025f, 0.05f), lightBarC, 0.6f);
+        EmissiveBox("LightBarR1", root, new Vector3(rackW * 0.08f, lbY + 0.02f, lbZ), new Vector3(0.12f, 0.025f, 0.05f), lightBarC, 0.6f);
+        EmissiveBox("LightBarR2", root, new Vector3(rackW * 0.22f, lbY + 0.02f, lbZ), new Vector3(0.12f, 0.025f, 0.05f), lightBarC, 0.6f);
         PbBox("RackFootFL", root, new Vector3(-rackW * 0.5f, rackBarH - 0.01f, cabCZ + rackLen * 0.35f), new Vector3(0.05f, 0.02f, 0.06f), blackRubber, 0.2f, 0.4f);
         PbBox("RackFootFR", root, new Vector3(rackW * 0.5f, rackBarH - 0.01f, cabCZ + rackLen * 0.35f), new Vector3(0.05f, 0.02f, 0.06f), blackRubber, 0.2f, 0.4f);
         PbBox("RackFootRL", root, new Vector3(-rackW * 0.5f, rackBarH - 0.01f, cabCZ - rackLen * 0.35f), new Vector3(0.05f, 0.02f, 0.06f), blackRubber, 0.2f, 0.4f);
@@ -239,17 +239,17 @@ public static class CarModelBuilder
         // LIGHTS
         float lightY = ZP + 0.04f;
         float lnX = 0.88f;
-        Lum("HdL", root, new Vector3(-lnX, lightY, bumpZFront + 0.09f), new Vector3(0.32f, 0.1f, 0.08f), headlightColor, 0.9f);
-        Lum("HdR", root, new Vector3(lnX, lightY, bumpZFront + 0.09f), new Vector3(0.32f, 0.1f, 0.08f), headlightColor, 0.9f);
+        EmissiveBox("HdL", root, new Vector3(-lnX, lightY, bumpZFront + 0.09f), new Vector3(0.32f, 0.1f, 0.08f), headlightColor, 0.9f);
+        EmissiveBox("HdR", root, new Vector3(lnX, lightY, bumpZFront + 0.09f), new Vector3(0.32f, 0.1f, 0.08f), headlightColor, 0.9f);
         Color drlColor = new Color(0.9f, 0.9f, 0.95f);
-        Lum("DRLL", root, new Vector3(-lnX, lightY - 0.07f, bumpZFront + 0.1f), new Vector3(0.28f, 0.025f, 0.04f), drlColor, 0.5f);
-        Lum("DRLR", root, new Vector3(lnX, lightY - 0.07f, bumpZFront + 0.1f), new Vector3(0.28f, 0.025f, 0.04f), drlColor, 0.5f);
-        Lum("TlL", root, new Vector3(-lnX, lightY, bumpZRear - 0.08f), new Vector3(0.36f, 0.09f, 0.06f), tailColor, 0.7f);
-        Lum("TlR", root, new Vector3(lnX, lightY, bumpZRear - 0.08f), new Vector3(0.36f, 0.09f, 0.06f), tailColor, 0.7f);
-        Lum("TlC", root, new Vector3(0f, lightY + 0.01f, bumpZRear - 0.08f), new Vector3(0.6f, 0.04f, 0.04f), tailColor, 0.3f);
-        Lum("IndL", root, new Vector3(-0.995f, lightY - 0.02f, bumpZRear - 0.07f),
+        EmissiveBox("DRLL", root, new Vector3(-lnX, lightY - 0.07f, bumpZFront + 0.1f), new Vector3(0.28f, 0.025f, 0.04f), drlColor, 0.5f);
+        EmissiveBox("DRLR", root, new Vector3(lnX, lightY - 0.07f, bumpZFront + 0.1f), new Vector3(0.28f, 0.025f, 0.04f), drlColor, 0.5f);
+        EmissiveBox("TlL", root, new Vector3(-lnX, lightY, bumpZRear - 0.08f), new Vector3(0.36f, 0.09f, 0.06f), tailColor, 0.7f);
+        EmissiveBox("TlR", root, new Vector3(lnX, lightY, bumpZRear - 0.08f), new Vector3(0.36f, 0.09f, 0.06f), tailColor, 0.7f);
+        EmissiveBox("TlC", root, new Vector3(0f, lightY + 0.01f, bumpZRear - 0.08f), new Vector3(0.6f, 0.04f, 0.04f), tailColor, 0.3f);
+        EmissiveBox("IndL", root, new Vector3(-0.995f, lightY - 0.02f, bumpZRear - 0.07f),
             new Vector3(0.12f, 0.06f, 0.04f), indicatorColor, 0.5f);
-        Lum("IndR", root, new Vector3(0.995f, lightY - 0.02f, bumpZRear - 0.07f),
+        EmissiveBox("IndR", root, new Vector3(0.995f, lightY - 0.02f, bumpZRear - 0.07f),
             new Vector3(0.12f, 0.06f, 0.04f), indicatorColor, 0.5f);
 
         // SIDE DETAILS
@@ -260,10 +260,10 @@ public static class CarModelBuilder
             new Vector3(0.06f, 0.1f, L - 0.7f), blackRubber, 0.1f, 0.3f);
         float tx = 1.155f;
         float wtirY = 0.1f;
-        MkW("WFL", root, new Vector3(-tx, wtirY, frontWheelZ), tireColor, rimColor, lipColor);
-        MkW("WFR", root, new Vector3(tx, wtirY, frontWheelZ), tireColor, rimColor, lipColor);
-        MkW("WRL", root, new Vector3(-tx, wtirY, rearWheelZ), tireColor, rimColor, lipColor);
-        MkW("WRR", root, new Vector3(tx, wtirY, rearWheelZ), tireColor, rimColor, lipColor);
+        MakeWheel("WFL", root, new Vector3(-tx, wtirY, frontWheelZ), tireColor, rimColor, lipColor);
+        MakeWheel("WFR", root, new Vector3(tx, wtirY, frontWheelZ), tireColor, rimColor, lipColor);
+        MakeWheel("WRL", root, new Vector3(-tx, wtirY, rearWheelZ), tireColor, rimColor, lipColor);
+        MakeWheel("WRR", root, new Vector3(tx, wtirY, rearWheelZ), tireColor, rimColor, lipColor);
 
         // MIRRORS
         float mirY = ZC + 0.114f;
@@ -288,7 +288,7 @@ public static class CarModelBuilder
             new Vector3(0.04f, 0.06f, 0.1f), blackRubber, 0.15f, 0.4f);
         PbBox("Plate", root, new Vector3(0f, ZP - 0.02f, bumpZRear - 0.07f),
             new Vector3(0.35f, 0.08f, 0.02f), new Color(0.85f, 0.85f, 0.8f), 0f, 0.3f);
-        Lum("PlateLight", root, new Vector3(0f, ZP + 0.04f, bumpZRear - 0.07f),
+        EmissiveBox("PlateLight", root, new Vector3(0f, ZP + 0.04f, bumpZRear - 0.07f),
             new Vector3(0.12f, 0.02f, 0.02f), new Color(0.9f, 0.9f, 0.85f), 0.2f);
         PbBox("FuelCap", root, new Vector3(1.01f, ZL, -0.6f),
             new Vector3(0.02f, 0.08f, 0.08f), accentColor, 0.4f, 0.6f);
@@ -326,11 +326,11 @@ public static class CarModelBuilder
         obj.transform.localScale = sc;
         Collider colliderComp = obj.GetComponent<Collider>();
         if (colliderComp != null) Object.Destroy(colliderComp);
-        Mat(obj, c, met, sm);
+        ApplyMaterial(obj, c, met, sm);
         return obj;
     }
 
-    private static GameObject Lum(string n, Transform p,
+    private static GameObject EmissiveBox(string n, Transform p,
         Vector3 pos, Vector3 sc, Color c, float emI)
     {
         GameObject obj = PbBox(n, p, pos, sc, c, 0f, 0.9f);
@@ -346,7 +346,7 @@ public static class CarModelBuilder
         return obj;
     }
 
-    private static void MkW(string n, Transform p, Vector3 pos,
+    private static void MakeWheel(string n, Transform p, Vector3 pos,
         Color tire, Color rim, Color lip)
     {
         GameObject pivot = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
@@ -355,26 +355,26 @@ public static class CarModelBuilder
         pivot.transform.localPosition = pos;
         pivot.transform.localRotation = Quaternion.Euler(0, 0, 90f);
         pivot.transform.localScale = new Vector3(0.56f, 0.11f, 0.56f);
-        Collider sc = pivot.GetComponent<Collider>();
-        if (sc) Object.Destroy(sc);
-        Mat(pivot, tire, 0f, 0.15f);
+        Collider pivotCollider = pivot.GetComponent<Collider>();
+        if (pivotCollider) Object.Destroy(pivotCollider);
+        ApplyMaterial(pivot, tire, 0f, 0.15f);
         GameObject rimGo = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
         rimGo.name = n + "_R";
         rimGo.transform.SetParent(pivot.transform, false);
         rimGo.transform.localScale = new Vector3(0.62f, 1.06f, 0.62f);
-        Collider rm = rimGo.GetComponent<Collider>();
-        if (rm) Object.Destroy(rm);
-        Mat(rimGo, rim, 0.5f, 0.7f);
+        Collider rimCollider = rimGo.GetComponent<Collider>();
+        if (rimCollider) Object.Destroy(rimCollider);
+        ApplyMaterial(rimGo, rim, 0.5f, 0.7f);
         GameObject lipGo = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
         lipGo.name = n + "_L";
         lipGo.transform.SetParent(pivot.transform, false);
         lipGo.transform.localScale = new Vector3(0.82f, 1.03f, 0.82f);
-        Collider ll = lipGo.GetComponent<Collider>();
-        if (ll) Object.Destroy(ll);
-        Mat(lipGo, lip, 0.6f, 0.8f);
+        Collider lipCollider = lipGo.GetComponent<Collider>();
+        if (lipCollider) Object.Destroy(lipCollider);
+        ApplyMaterial(lipGo, lip, 0.6f, 0.8f);
     }
 
-    private static void Mat(GameObject go, Color c, float met, float sm)
+    private static void ApplyMaterial(GameObject go, Color c, float met, float sm)
     {
         MeshRenderer mr = go.GetComponent<MeshRenderer>();
         if (mr == null) return;
