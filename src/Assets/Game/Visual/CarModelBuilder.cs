@@ -37,8 +37,8 @@ public static class CarModelBuilder
         Color darkColor = primaryColor * 0.55f;
         darkColor.a = 1f;
         Color blackRubber = new Color(0.06f, 0.06f, 0.07f);
-        Color sillMat = new Color(0.10f, 0.10f, 0.12f);
-        Color bumpMat = new Color(0.04f, 0.04f, 0.05f);
+        Color sillColor = new Color(0.10f, 0.10f, 0.12f);
+        Color bumperColor = new Color(0.04f, 0.04f, 0.05f);
         Color glassColor = new Color(0.06f, 0.09f, 0.14f);
         Color chromeColor = new Color(0.55f, 0.55f, 0.58f);
         Color tireColor = new Color(0.06f, 0.06f, 0.06f);
@@ -113,17 +113,17 @@ public static class CarModelBuilder
         PbBox("Hood", root, new Vector3(0f, ZC + 0.03f, hoodZ), new Vector3(1.92f, 0.06f, hoodLength),
             blackRubber, 0.15f, 0.4f);
         PbBox("Scoop", root, new Vector3(0f, ZC + 0.1f, hoodZ + 0.1f), new Vector3(0.45f, 0.06f, 0.7f),
-            sillMat, 0.2f, 0.5f);
+            sillColor, 0.2f, 0.5f);
         PbBox("ScoopOpen", root, new Vector3(0f, ZC + 0.11f, hoodZ + 0.45f), new Vector3(0.32f, 0.04f, 0.12f),
-            bumpMat, 0f, 0.15f);
+            bumperColor, 0f, 0.15f);
         PbBox("VentL1", root, new Vector3(-0.42f, ZC + 0.06f, hoodZ + 0.15f), new Vector3(0.18f, 0.03f, 0.35f),
-            bumpMat, 0f, 0.2f);
+            bumperColor, 0f, 0.2f);
         PbBox("VentR1", root, new Vector3(0.42f, ZC + 0.06f, hoodZ + 0.15f), new Vector3(0.18f, 0.03f, 0.35f),
-            bumpMat, 0f, 0.2f);
+            bumperColor, 0f, 0.2f);
         PbBox("VentL2", root, new Vector3(-0.42f, ZC + 0.065f, hoodZ - 0.15f), new Vector3(0.15f, 0.025f, 0.25f),
-            bumpMat, 0f, 0.2f);
+            bumperColor, 0f, 0.2f);
         PbBox("VentR2", root, new Vector3(0.42f, ZC + 0.065f, hoodZ - 0.15f), new Vector3(0.15f, 0.025f, 0.25f),
-            bumpMat, 0f, 0.2f);
+            bumperColor, 0f, 0.2f);
         PbBox("HoodLineL", root, new Vector3(-0.25f, ZC + 0.065f, hoodZ), new Vector3(0.015f, 0.01f, hoodLength - 0.1f),
             darkColor, 0.2f, 0.3f);
         PbBox("HoodLineR", root, new Vector3(0.25f, ZC + 0.065f, hoodZ), new Vector3(0.015f, 0.01f, hoodLength - 0.1f),
@@ -135,7 +135,7 @@ public static class CarModelBuilder
         PbBox("Cabin", root, new Vector3(0f, ZH, cabCZ), new Vector3(W_CAB, H_CAB, cabLen),
             blackRubber, 0.12f, 0.35f);
         PbBox("Roof", root, new Vector3(0f, ZH + 0.19f + 0.015f, cabCZ), new Vector3(1.4f, 0.025f, cabLen - 0.15f),
-            sillMat, 0.2f, 0.5f);
+            sillColor, 0.2f, 0.5f);
 
         // ROOF RACK
         float rackBarH = ZH + 0.19f + 0.04f;
@@ -150,7 +150,7 @@ public static class CarModelBuilder
         {
             float cz = cabCZ + rackLen * 0.32f * (1 - i);
             PbBox("RackCross" + (i + 1), root, new Vector3(0f, crossY, cz),
-                new Vector3(rackW + 0.04f, 0.025f, 0.05f), sillMat, 0.35f, 0.6f);
+                new Vector3(rackW + 0.04f, 0.025f, 0.05f), sillColor, 0.35f, 0.6f);
         }
         Color lightBarC = new Color(0.95f, 0.9f, 0.6f);
         float lbY = crossY + 0.025f;
@@ -192,17 +192,17 @@ public static class CarModelBuilder
         float wingZ = -2.1f;
         float wingBladeY = ZC + 0.52f;
         PbBox("WingBlade", root, new Vector3(0f, wingBladeY, wingZ),
-            new Vector3(W_LOW + 0.15f, 0.055f, 0.28f), sillMat, 0.3f, 0.6f);
+            new Vector3(W_LOW + 0.15f, 0.055f, 0.28f), sillColor, 0.3f, 0.6f);
         PbBox("WingEndL", root, new Vector3(-1.135f, wingBladeY, wingZ),
-            new Vector3(0.04f, 0.14f, 0.32f), sillMat, 0.2f, 0.5f);
+            new Vector3(0.04f, 0.14f, 0.32f), sillColor, 0.2f, 0.5f);
         PbBox("WingEndR", root, new Vector3(1.135f, wingBladeY, wingZ),
-            new Vector3(0.04f, 0.14f, 0.32f), sillMat, 0.2f, 0.5f);
+            new Vector3(0.04f, 0.14f, 0.32f), sillColor, 0.2f, 0.5f);
         float mountY = (wingBladeY + ZC) * 0.5f;
         float mountH = wingBladeY - ZC + 0.08f;
         PbBox("WingMountL", root, new Vector3(-0.5f, mountY, wingZ + 0.05f),
-            new Vector3(0.05f, mountH, 0.06f), sillMat, 0.3f, 0.55f);
+            new Vector3(0.05f, mountH, 0.06f), sillColor, 0.3f, 0.55f);
         PbBox("WingMountR", root, new Vector3(0.5f, mountY, wingZ + 0.05f),
-            new Vector3(0.05f, mountH, 0.06f), sillMat, 0.3f, 0.55f);
+            new Vector3(0.05f, mountH, 0.06f), sillColor, 0.3f, 0.55f);
         PbBox("Gurney", root, new Vector3(0f, wingBladeY + 0.035f, wingZ - 0.12f),
             new Vector3(2.25f, 0.025f, 0.04f), blackRubber, 0.1f, 0.3f);
 
@@ -211,22 +211,22 @@ public static class CarModelBuilder
         PbBox("FBumper", root, new Vector3(0f, ZP * 0.85f, bumpZFront + 0.06f),
             new Vector3(2.23f, 0.182f, 0.16f), blackRubber, 0.1f, 0.3f);
         PbBox("GrilleUp", root, new Vector3(0f, ZP + 0.06f, bumpZFront + 0.1f),
-            new Vector3(1.1f, 0.08f, 0.04f), bumpMat, 0f, 0.15f);
+            new Vector3(1.1f, 0.08f, 0.04f), bumperColor, 0f, 0.15f);
         PbBox("GrilleLow", root, new Vector3(0f, ZP - 0.08f, bumpZFront + 0.1f),
-            new Vector3(1.4f, 0.12f, 0.04f), bumpMat, 0f, 0.12f);
+            new Vector3(1.4f, 0.12f, 0.04f), bumperColor, 0f, 0.12f);
         PbBox("Splitter", root, new Vector3(0f, 0.12f, bumpZFront + 0.12f),
-            new Vector3(2.29f, 0.03f, 0.1f), sillMat, 0.2f, 0.5f);
+            new Vector3(2.29f, 0.03f, 0.1f), sillColor, 0.2f, 0.5f);
         PbBox("CanardL", root, new Vector3(-1.025f, ZP - 0.08f, bumpZFront + 0.1f),
-            new Vector3(0.04f, 0.08f, 0.15f), sillMat, 0.2f, 0.5f);
+            new Vector3(0.04f, 0.08f, 0.15f), sillColor, 0.2f, 0.5f);
         PbBox("CanardR", root, new Vector3(1.025f, ZP - 0.08f, bumpZFront + 0.1f),
-            new Vector3(0.04f, 0.08f, 0.15f), sillMat, 0.2f, 0.5f);
+            new Vector3(0.04f, 0.08f, 0.15f), sillColor, 0.2f, 0.5f);
 
         // REAR BUMPER
         float bumpZRear = -2.3f;
         PbBox("RBumper", root, new Vector3(0f, ZP * 0.85f, bumpZRear - 0.06f),
             new Vector3(2.23f, 0.168f, 0.14f), blackRubber, 0.1f, 0.3f);
         PbBox("Diffuser", root, new Vector3(0f, 0.14f, bumpZRear - 0.06f),
-            new Vector3(1.3f, 0.08f, 0.06f), sillMat, 0.2f, 0.5f);
+            new Vector3(1.3f, 0.08f, 0.06f), sillColor, 0.2f, 0.5f);
         PbBox("Exh1", root, new Vector3(-0.4f, ZP - 0.08f, bumpZRear - 0.1f),
             new Vector3(0.1f, 0.07f, 0.08f), exhaustColor, 0.6f, 0.8f);
         PbBox("Exh2", root, new Vector3(-0.2f, ZP - 0.08f, bumpZRear - 0.1f),
@@ -294,12 +294,12 @@ public static class CarModelBuilder
             new Vector3(0.02f, 0.08f, 0.08f), accentColor, 0.4f, 0.6f);
         float qvX = 1.005f;
         float qvZ = rearWheelZ + 0.7f;
-        PbBox("QVentL1", root, new Vector3(-qvX, ZL + 0.02f, qvZ), new Vector3(0.02f, 0.06f, 0.04f), bumpMat, 0f, 0.2f);
-        PbBox("QVentL2", root, new Vector3(-qvX, ZL + 0.02f, qvZ + 0.06f), new Vector3(0.02f, 0.06f, 0.04f), bumpMat, 0f, 0.2f);
-        PbBox("QVentL3", root, new Vector3(-qvX, ZL + 0.02f, qvZ + 0.12f), new Vector3(0.02f, 0.06f, 0.04f), bumpMat, 0f, 0.2f);
-        PbBox("QVentR1", root, new Vector3(qvX, ZL + 0.02f, qvZ), new Vector3(0.02f, 0.06f, 0.04f), bumpMat, 0f, 0.2f);
-        PbBox("QVentR2", root, new Vector3(qvX, ZL + 0.02f, qvZ + 0.06f), new Vector3(0.02f, 0.06f, 0.04f), bumpMat, 0f, 0.2f);
-        PbBox("QVentR3", root, new Vector3(qvX, ZL + 0.02f, qvZ + 0.12f), new Vector3(0.02f, 0.06f, 0.04f), bumpMat, 0f, 0.2f);
+        PbBox("QVentL1", root, new Vector3(-qvX, ZL + 0.02f, qvZ), new Vector3(0.02f, 0.06f, 0.04f), bumperColor, 0f, 0.2f);
+        PbBox("QVentL2", root, new Vector3(-qvX, ZL + 0.02f, qvZ + 0.06f), new Vector3(0.02f, 0.06f, 0.04f), bumperColor, 0f, 0.2f);
+        PbBox("QVentL3", root, new Vector3(-qvX, ZL + 0.02f, qvZ + 0.12f), new Vector3(0.02f, 0.06f, 0.04f), bumperColor, 0f, 0.2f);
+        PbBox("QVentR1", root, new Vector3(qvX, ZL + 0.02f, qvZ), new Vector3(0.02f, 0.06f, 0.04f), bumperColor, 0f, 0.2f);
+        PbBox("QVentR2", root, new Vector3(qvX, ZL + 0.02f, qvZ + 0.06f), new Vector3(0.02f, 0.06f, 0.04f), bumperColor, 0f, 0.2f);
+        PbBox("QVentR3", root, new Vector3(qvX, ZL + 0.02f, qvZ + 0.12f), new Vector3(0.02f, 0.06f, 0.04f), bumperColor, 0f, 0.2f);
         float wiperEdgeZ = cabCZ + cabLen * 0.5f - 0.06f;
         PbBox("WiperArea", root, new Vector3(0f, ZC + 0.01f, wiperEdgeZ), new Vector3(1.48f, 0.02f, 0.14f), blackRubber, 0.1f, 0.25f);
         float chY = ZH + 0.19f + 0.005f;
