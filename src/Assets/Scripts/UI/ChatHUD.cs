@@ -454,7 +454,7 @@ public class ChatHUD : MonoBehaviour
         escRT.anchorMax        = new Vector2(1f, 1f);
         escRT.pivot            = new Vector2(1f, 0.5f);
         escRT.sizeDelta        = new Vector2(85f, 0f);
-        escRT.anchoredPosition = new Vector2(-8f, 0f);
+        escRT.anchoredPosition = new Vector2(-PAD, 0f);
 
         var escTmp = escGo.AddComponent<TextMeshProUGUI>();
         escTmp.text       = "<color=#444455>[Esc]</color> <color=#333344>close</color>";
