@@ -37,8 +37,8 @@ public static class CarModelBuilder
         Color darkColor = primaryColor * 0.55f;
         darkColor.a = 1f;
         Color blackRubber = new Color(0.06f, 0.06f, 0.07f);
-        Color sillMat = new Color(0.10f, 0.10f, 0.12f);
-        Color bumpMat = new Color(0.04f, 0.04f, 0.05f);
+        Color sillColor = new Color(0.10f, 0.10f, 0.12f);
+        Color bumperColor = new Color(0.04f, 0.04f, 0.05f);
         Color glassColor = new Color(0.06f, 0.09f, 0.14f);
         Color chromeColor = new Color(0.55f, 0.55f, 0.58f);
         Color tireColor = new Color(0.06f, 0.06f, 0.06f);
@@ -113,17 +113,17 @@ public static class CarModelBuilder
         PbBox("Hood", root, new Vector3(0f, ZC + 0.03f, hoodZ), new Vector3(1.92f, 0.06f, hoodLength),
             blackRubber, 0.15f, 0.4f);
         PbBox("Scoop", root, new Vector3(0f, ZC + 0.1f, hoodZ + 0.1f), new Vector3(0.45f, 0.06f, 0.7f),
-            sillMat, 0.2f, 0.5f);
+            sillColor, 0.2f, 0.5f);
         PbBox("ScoopOpen", root, new Vector3(0f, ZC + 0.11f, hoodZ + 0.45f), new Vector3(0.32f, 0.04f, 0.12f),
-            bumpMat, 0f, 0.15f);
+            bumperColor, 0f, 0.15f);
         PbBox("VentL1", root, new Vector3(-0.42f, ZC + 0.06f, hoodZ + 0.15f), new Vector3(0.18f, 0.03f, 0.35f),
-            bumpMat, 0f, 0.2f);
+            bumperColor, 0f, 0.2f);
         PbBox("VentR1", root, new Vector3(0.42f, ZC + 0.06f, hoodZ + 0.15f), new Vector3(0.18f, 0.03f, 0.35f),
-            bumpMat, 0f, 0.2f);
+            bumperColor, 0f, 0.2f);
         PbBox("VentL2", root, new Vector3(-0.42f, ZC + 0.065f, hoodZ - 0.15f), new Vector3(0.15f, 0.025f, 0.25f),
-            bumpMat, 0f, 0.2f);
+            bumperColor, 0f, 0.2f);
         PbBox("VentR2", root, new Vector3(0.42f, ZC + 0.065f, hoodZ - 0.15f), new Vector3(0.15f, 0.025f, 0.25f),
-            bumpMat, 0f, 0.2f);
+            bumperColor, 0f, 0.2f);
         PbBox("HoodLineL", root, new Vector3(-0.25f, ZC + 0.065f, hoodZ), new Vector3(0.015f, 0.01f, hoodLength - 0.1f),
             darkColor, 0.2f, 0.3f);
         PbBox("HoodLineR", root, new Vector3(0.25f, ZC + 0.065f, hoodZ), new Vector3(0.015f, 0.01f, hoodLength - 0.1f),
@@ -135,7 +135,7 @@ public static class CarModelBuilder
         PbBox("Cabin", root, new Vector3(0f, ZH, cabCZ), new Vector3(W_CAB, H_CAB, cabLen),
             blackRubber, 0.12f, 0.35f);
         PbBox("Roof", root, new Vector3(0f, ZH + 0.19f + 0.015f, cabCZ), new Vector3(1.4f, 0.025f, cabLen - 0.15f),
-            sillMat, 0.2f, 0.5f);
+            sillColor, 0.2f, 0.5f);
 
         // ROOF RACK
         float rackBarH = ZH + 0.19f + 0.04f;
@@ -150,17 +150,17 @@ public static class CarModelBuilder
         {
             float cz = cabCZ + rackLen * 0.32f * (1 - i);
             PbBox("RackCross" + (i + 1), root, new Vector3(0f, crossY, cz),
-                new Vector3(rackW + 0.04f, 0.025f, 0.05f), sillMat, 0.35f, 0.6f);
+                new Vector3(rackW + 0.04f, 0.025f, 0.05f), sillColor, 0.35f, 0.6f);
         }
         Color lightBarC = new Color(0.95f, 0.9f, 0.6f);
         float lbY = crossY + 0.025f;
         float lbZ = cabCZ + rackLen * 0.32f;
         PbBox("LightBarBase", root, new Vector3(0f, lbY, lbZ), new Vector3(rackW * 0.7f, 0.035f, 0.06f),
             blackRubber, 0.2f, 0.4f);
-        Lum("LightBarL1", root, new Vector3(-rackW * 0.22f, lbY + 0.02f, lbZ), new Vector3(0.12f, 0.025f, 0.05f), lightBarC, 0.6f);
-        Lum("LightBarL2", root, new Vector3(-rackW * 0.08f, lbY + 0.02f, lbZ), new Vector3(0.12f, 0.025f, 0.05f), lightBarC, 0.6f);
-        Lum("LightBarR1", root, new Vector3(rackW * 0.08f, lbY + 0.02f, lbZ), new Vector3(0.12f, 0.025f, 0.05f), lightBarC, 0.6f);
-        Lum("LightBarR2", root, new Vector3(rackW * 0.22f, lbY + 0.02f, lbZ), new Vector3(0.12f, 0.025f, 0.05f), lightBarC, 0.6f);
+        EmissiveBox("LightBarL1", root, new Vector3(-rackW * 0.22f, lbY + 0.02f, lbZ), new Vector3(0.12f, 0.025f, 0.05f), lightBarC, 0.6f);
+        EmissiveBox("LightBarL2", root, new Vector3(-rackW * 0.08f, lbY + 0.02f, lbZ), new Vector3(0.12f, 0.025f, 0.05f), lightBarC, 0.6f);
+        EmissiveBox("LightBarR1", root, new Vector3(rackW * 0.08f, lbY + 0.02f, lbZ), new Vector3(0.12f, 0.025f, 0.05f), lightBarC, 0.6f);
+        EmissiveBox("LightBarR2", root, new Vector3(rackW * 0.22f, lbY + 0.02f, lbZ), new Vector3(0.12f, 0.025f, 0.05f), lightBarC, 0.6f);
         PbBox("RackFootFL", root, new Vector3(-rackW * 0.5f, rackBarH - 0.01f, cabCZ + rackLen * 0.35f), new Vector3(0.05f, 0.02f, 0.06f), blackRubber, 0.2f, 0.4f);
         PbBox("RackFootFR", root, new Vector3(rackW * 0.5f, rackBarH - 0.01f, cabCZ + rackLen * 0.35f), new Vector3(0.05f, 0.02f, 0.06f), blackRubber, 0.2f, 0.4f);
         PbBox("RackFootRL", root, new Vector3(-rackW * 0.5f, rackBarH - 0.01f, cabCZ - rackLen * 0.35f), new Vector3(0.05f, 0.02f, 0.06f), blackRubber, 0.2f, 0.4f);
@@ -192,17 +192,17 @@ public static class CarModelBuilder
         float wingZ = -2.1f;
         float wingBladeY = ZC + 0.52f;
         PbBox("WingBlade", root, new Vector3(0f, wingBladeY, wingZ),
-            new Vector3(W_LOW + 0.15f, 0.055f, 0.28f), sillMat, 0.3f, 0.6f);
+            new Vector3(W_LOW + 0.15f, 0.055f, 0.28f), sillColor, 0.3f, 0.6f);
         PbBox("WingEndL", root, new Vector3(-1.135f, wingBladeY, wingZ),
-            new Vector3(0.04f, 0.14f, 0.32f), sillMat, 0.2f, 0.5f);
+            new Vector3(0.04f, 0.14f, 0.32f), sillColor, 0.2f, 0.5f);
         PbBox("WingEndR", root, new Vector3(1.135f, wingBladeY, wingZ),
-            new Vector3(0.04f, 0.14f, 0.32f), sillMat, 0.2f, 0.5f);
+            new Vector3(0.04f, 0.14f, 0.32f), sillColor, 0.2f, 0.5f);
         float mountY = (wingBladeY + ZC) * 0.5f;
         float mountH = wingBladeY - ZC + 0.08f;
         PbBox("WingMountL", root, new Vector3(-0.5f, mountY, wingZ + 0.05f),
-            new Vector3(0.05f, mountH, 0.06f), sillMat, 0.3f, 0.55f);
+            new Vector3(0.05f, mountH, 0.06f), sillColor, 0.3f, 0.55f);
         PbBox("WingMountR", root, new Vector3(0.5f, mountY, wingZ + 0.05f),
-            new Vector3(0.05f, mountH, 0.06f), sillMat, 0.3f, 0.55f);
+            new Vector3(0.05f, mountH, 0.06f), sillColor, 0.3f, 0.55f);
         PbBox("Gurney", root, new Vector3(0f, wingBladeY + 0.035f, wingZ - 0.12f),
             new Vector3(2.25f, 0.025f, 0.04f), blackRubber, 0.1f, 0.3f);
 
@@ -211,22 +211,22 @@ public static class CarModelBuilder
         PbBox("FBumper", root, new Vector3(0f, ZP * 0.85f, bumpZFront + 0.06f),
             new Vector3(2.23f, 0.182f, 0.16f), blackRubber, 0.1f, 0.3f);
         PbBox("GrilleUp", root, new Vector3(0f, ZP + 0.06f, bumpZFront + 0.1f),
-            new Vector3(1.1f, 0.08f, 0.04f), bumpMat, 0f, 0.15f);
+            new Vector3(1.1f, 0.08f, 0.04f), bumperColor, 0f, 0.15f);
         PbBox("GrilleLow", root, new Vector3(0f, ZP - 0.08f, bumpZFront + 0.1f),
-            new Vector3(1.4f, 0.12f, 0.04f), bumpMat, 0f, 0.12f);
+            new Vector3(1.4f, 0.12f, 0.04f), bumperColor, 0f, 0.12f);
         PbBox("Splitter", root, new Vector3(0f, 0.12f, bumpZFront + 0.12f),
-            new Vector3(2.29f, 0.03f, 0.1f), sillMat, 0.2f, 0.5f);
+            new Vector3(2.29f, 0.03f, 0.1f), sillColor, 0.2f, 0.5f);
         PbBox("CanardL", root, new Vector3(-1.025f, ZP - 0.08f, bumpZFront + 0.1f),
-            new Vector3(0.04f, 0.08f, 0.15f), sillMat, 0.2f, 0.5f);
+            new Vector3(0.04f, 0.08f, 0.15f), sillColor, 0.2f, 0.5f);
         PbBox("CanardR", root, new Vector3(1.025f, ZP - 0.08f, bumpZFront + 0.1f),
-            new Vector3(0.04f, 0.08f, 0.15f), sillMat, 0.2f, 0.5f);
+            new Vector3(0.04f, 0.08f, 0.15f), sillColor, 0.2f, 0.5f);
 
         // REAR BUMPER
         float bumpZRear = -2.3f;
         PbBox("RBumper", root, new Vector3(0f, ZP * 0.85f, bumpZRear - 0.06f),
             new Vector3(2.23f, 0.168f, 0.14f), blackRubber, 0.1f, 0.3f);
         PbBox("Diffuser", root, new Vector3(0f, 0.14f, bumpZRear - 0.06f),
-            new Vector3(1.3f, 0.08f, 0.06f), sillMat, 0.2f, 0.5f);
+            new Vector3(1.3f, 0.08f, 0.06f), sillColor, 0.2f, 0.5f);
         PbBox("Exh1", root, new Vector3(-0.4f, ZP - 0.08f, bumpZRear - 0.1f),
             new Vector3(0.1f, 0.07f, 0.08f), exhaustColor, 0.6f, 0.8f);
         PbBox("Exh2", root, new Vector3(-0.2f, ZP - 0.08f, bumpZRear - 0.1f),
@@ -239,17 +239,17 @@ public static class CarModelBuilder
         // LIGHTS
         float lightY = ZP + 0.04f;
         float lnX = 0.88f;
-        Lum("HdL", root, new Vector3(-lnX, lightY, bumpZFront + 0.09f), new Vector3(0.32f, 0.1f, 0.08f), headlightColor, 0.9f);
-        Lum("HdR", root, new Vector3(lnX, lightY, bumpZFront + 0.09f), new Vector3(0.32f, 0.1f, 0.08f), headlightColor, 0.9f);
+        EmissiveBox("HdL", root, new Vector3(-lnX, lightY, bumpZFront + 0.09f), new Vector3(0.32f, 0.1f, 0.08f), headlightColor, 0.9f);
+        EmissiveBox("HdR", root, new Vector3(lnX, lightY, bumpZFront + 0.09f), new Vector3(0.32f, 0.1f, 0.08f), headlightColor, 0.9f);
         Color drlColor = new Color(0.9f, 0.9f, 0.95f);
-        Lum("DRLL", root, new Vector3(-lnX, lightY - 0.07f, bumpZFront + 0.1f), new Vector3(0.28f, 0.025f, 0.04f), drlColor, 0.5f);
-        Lum("DRLR", root, new Vector3(lnX, lightY - 0.07f, bumpZFront + 0.1f), new Vector3(0.28f, 0.025f, 0.04f), drlColor, 0.5f);
-        Lum("TlL", root, new Vector3(-lnX, lightY, bumpZRear - 0.08f), new Vector3(0.36f, 0.09f, 0.06f), tailColor, 0.7f);
-        Lum("TlR", root, new Vector3(lnX, lightY, bumpZRear - 0.08f), new Vector3(0.36f, 0.09f, 0.06f), tailColor, 0.7f);
-        Lum("TlC", root, new Vector3(0f, lightY + 0.01f, bumpZRear - 0.08f), new Vector3(0.6f, 0.04f, 0.04f), tailColor, 0.3f);
-        Lum("IndL", root, new Vector3(-0.995f, lightY - 0.02f, bumpZRear - 0.07f),
+        EmissiveBox("DRLL", root, new Vector3(-lnX, lightY - 0.07f, bumpZFront + 0.1f), new Vector3(0.28f, 0.025f, 0.04f), drlColor, 0.5f);
+        EmissiveBox("DRLR", root, new Vector3(lnX, lightY - 0.07f, bumpZFront + 0.1f), new Vector3(0.28f, 0.025f, 0.04f), drlColor, 0.5f);
+        EmissiveBox("TlL", root, new Vector3(-lnX, lightY, bumpZRear - 0.08f), new Vector3(0.36f, 0.09f, 0.06f), tailColor, 0.7f);
+        EmissiveBox("TlR", root, new Vector3(lnX, lightY, bumpZRear - 0.08f), new Vector3(0.36f, 0.09f, 0.06f), tailColor, 0.7f);
+        EmissiveBox("TlC", root, new Vector3(0f, lightY + 0.01f, bumpZRear - 0.08f), new Vector3(0.6f, 0.04f, 0.04f), tailColor, 0.3f);
+        EmissiveBox("IndL", root, new Vector3(-0.995f, lightY - 0.02f, bumpZRear - 0.07f),
             new Vector3(0.12f, 0.06f, 0.04f), indicatorColor, 0.5f);
-        Lum("IndR", root, new Vector3(0.995f, lightY - 0.02f, bumpZRear - 0.07f),
+        EmissiveBox("IndR", root, new Vector3(0.995f, lightY - 0.02f, bumpZRear - 0.07f),
             new Vector3(0.12f, 0.06f, 0.04f), indicatorColor, 0.5f);
 
         // SIDE DETAILS
@@ -260,10 +260,10 @@ public static class CarModelBuilder
             new Vector3(0.06f, 0.1f, L - 0.7f), blackRubber, 0.1f, 0.3f);
         float tx = 1.155f;
         float wtirY = 0.1f;
-        MkW("WFL", root, new Vector3(-tx, wtirY, frontWheelZ), tireColor, rimColor, lipColor);
-        MkW("WFR", root, new Vector3(tx, wtirY, frontWheelZ), tireColor, rimColor, lipColor);
-        MkW("WRL", root, new Vector3(-tx, wtirY, rearWheelZ), tireColor, rimColor, lipColor);
-        MkW("WRR", root, new Vector3(tx, wtirY, rearWheelZ), tireColor, rimColor, lipColor);
+        MakeWheel("WFL", root, new Vector3(-tx, wtirY, frontWheelZ), tireColor, rimColor, lipColor);
+        MakeWheel("WFR", root, new Vector3(tx, wtirY, frontWheelZ), tireColor, rimColor, lipColor);
+        MakeWheel("WRL", root, new Vector3(-tx, wtirY, rearWheelZ), tireColor, rimColor, lipColor);
+        MakeWheel("WRR", root, new Vector3(tx, wtirY, rearWheelZ), tireColor, rimColor, lipColor);
 
         // MIRRORS
         float mirY = ZC + 0.114f;
@@ -288,18 +288,18 @@ public static class CarModelBuilder
             new Vector3(0.04f, 0.06f, 0.1f), blackRubber, 0.15f, 0.4f);
         PbBox("Plate", root, new Vector3(0f, ZP - 0.02f, bumpZRear - 0.07f),
             new Vector3(0.35f, 0.08f, 0.02f), new Color(0.85f, 0.85f, 0.8f), 0f, 0.3f);
-        Lum("PlateLight", root, new Vector3(0f, ZP + 0.04f, bumpZRear - 0.07f),
+        EmissiveBox("PlateLight", root, new Vector3(0f, ZP + 0.04f, bumpZRear - 0.07f),
             new Vector3(0.12f, 0.02f, 0.02f), new Color(0.9f, 0.9f, 0.85f), 0.2f);
         PbBox("FuelCap", root, new Vector3(1.01f, ZL, -0.6f),
             new Vector3(0.02f, 0.08f, 0.08f), accentColor, 0.4f, 0.6f);
         float qvX = 1.005f;
         float qvZ = rearWheelZ + 0.7f;
-        PbBox("QVentL1", root, new Vector3(-qvX, ZL + 0.02f, qvZ), new Vector3(0.02f, 0.06f, 0.04f), bumpMat, 0f, 0.2f);
-        PbBox("QVentL2", root, new Vector3(-qvX, ZL + 0.02f, qvZ + 0.06f), new Vector3(0.02f, 0.06f, 0.04f), bumpMat, 0f, 0.2f);
-        PbBox("QVentL3", root, new Vector3(-qvX, ZL + 0.02f, qvZ + 0.12f), new Vector3(0.02f, 0.06f, 0.04f), bumpMat, 0f, 0.2f);
-        PbBox("QVentR1", root, new Vector3(qvX, ZL + 0.02f, qvZ), new Vector3(0.02f, 0.06f, 0.04f), bumpMat, 0f, 0.2f);
-        PbBox("QVentR2", root, new Vector3(qvX, ZL + 0.02f, qvZ + 0.06f), new Vector3(0.02f, 0.06f, 0.04f), bumpMat, 0f, 0.2f);
-        PbBox("QVentR3", root, new Vector3(qvX, ZL + 0.02f, qvZ + 0.12f), new Vector3(0.02f, 0.06f, 0.04f), bumpMat, 0f, 0.2f);
+        PbBox("QVentL1", root, new Vector3(-qvX, ZL + 0.02f, qvZ), new Vector3(0.02f, 0.06f, 0.04f), bumperColor, 0f, 0.2f);
+        PbBox("QVentL2", root, new Vector3(-qvX, ZL + 0.02f, qvZ + 0.06f), new Vector3(0.02f, 0.06f, 0.04f), bumperColor, 0f, 0.2f);
+        PbBox("QVentL3", root, new Vector3(-qvX, ZL + 0.02f, qvZ + 0.12f), new Vector3(0.02f, 0.06f, 0.04f), bumperColor, 0f, 0.2f);
+        PbBox("QVentR1", root, new Vector3(qvX, ZL + 0.02f, qvZ), new Vector3(0.02f, 0.06f, 0.04f), bumperColor, 0f, 0.2f);
+        PbBox("QVentR2", root, new Vector3(qvX, ZL + 0.02f, qvZ + 0.06f), new Vector3(0.02f, 0.06f, 0.04f), bumperColor, 0f, 0.2f);
+        PbBox("QVentR3", root, new Vector3(qvX, ZL + 0.02f, qvZ + 0.12f), new Vector3(0.02f, 0.06f, 0.04f), bumperColor, 0f, 0.2f);
         float wiperEdgeZ = cabCZ + cabLen * 0.5f - 0.06f;
         PbBox("WiperArea", root, new Vector3(0f, ZC + 0.01f, wiperEdgeZ), new Vector3(1.48f, 0.02f, 0.14f), blackRubber, 0.1f, 0.25f);
         float chY = ZH + 0.19f + 0.005f;
@@ -326,11 +326,11 @@ public static class CarModelBuilder
         obj.transform.localScale = sc;
         Collider colliderComp = obj.GetComponent<Collider>();
         if (colliderComp != null) Object.Destroy(colliderComp);
-        Mat(obj, c, met, sm);
+        ApplyMaterial(obj, c, met, sm);
         return obj;
     }
 
-    private static GameObject Lum(string n, Transform p,
+    private static GameObject EmissiveBox(string n, Transform p,
         Vector3 pos, Vector3 sc, Color c, float emI)
     {
         GameObject obj = PbBox(n, p, pos, sc, c, 0f, 0.9f);
@@ -346,7 +346,7 @@ public static class CarModelBuilder
         return obj;
     }
 
-    private static void MkW(string n, Transform p, Vector3 pos,
+    private static void MakeWheel(string n, Transform p, Vector3 pos,
         Color tire, Color rim, Color lip)
     {
         GameObject pivot = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
@@ -355,26 +355,26 @@ public static class CarModelBuilder
         pivot.transform.localPosition = pos;
         pivot.transform.localRotation = Quaternion.Euler(0, 0, 90f);
         pivot.transform.localScale = new Vector3(0.56f, 0.11f, 0.56f);
-        Collider sc = pivot.GetComponent<Collider>();
-        if (sc) Object.Destroy(sc);
-        Mat(pivot, tire, 0f, 0.15f);
+        Collider pivotCollider = pivot.GetComponent<Collider>();
+        if (pivotCollider) Object.Destroy(pivotCollider);
+        ApplyMaterial(pivot, tire, 0f, 0.15f);
         GameObject rimGo = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
         rimGo.name = n + "_R";
         rimGo.transform.SetParent(pivot.transform, false);
         rimGo.transform.localScale = new Vector3(0.62f, 1.06f, 0.62f);
-        Collider rm = rimGo.GetComponent<Collider>();
-        if (rm) Object.Destroy(rm);
-        Mat(rimGo, rim, 0.5f, 0.7f);
+        Collider rimCollider = rimGo.GetComponent<Collider>();
+        if (rimCollider) Object.Destroy(rimCollider);
+        ApplyMaterial(rimGo, rim, 0.5f, 0.7f);
         GameObject lipGo = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
         lipGo.name = n + "_L";
         lipGo.transform.SetParent(pivot.transform, false);
         lipGo.transform.localScale = new Vector3(0.82f, 1.03f, 0.82f);
-        Collider ll = lipGo.GetComponent<Collider>();
-        if (ll) Object.Destroy(ll);
-        Mat(lipGo, lip, 0.6f, 0.8f);
+        Collider lipCollider = lipGo.GetComponent<Collider>();
+        if (lipCollider) Object.Destroy(lipCollider);
+        ApplyMaterial(lipGo, lip, 0.6f, 0.8f);
     }
 
-    private static void Mat(GameObject go, Color c, float met, float sm)
+    private static void ApplyMaterial(GameObject go, Color c, float met, float sm)
     {
         MeshRenderer mr = go.GetComponent<MeshRenderer>();
         if (mr == null) return;
