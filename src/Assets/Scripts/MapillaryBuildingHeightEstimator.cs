@@ -121,8 +121,8 @@ public class MapillaryBuildingHeightEstimator : MonoBehaviour
         if (dist < 2.0 || dist > 200.0) return;
 
         // Map the roofline's offset from the image centre onto the vertical FOV
-        float halfVFovRad = ASSUMED_VERT_FOV_DEG * Mathf.Deg2Rad;
-        float angleAboveHorizon = (0.5f - roofFrac) * halfVFovRad;
+        float vFovRad = ASSUMED_VERT_FOV_DEG * Mathf.Deg2Rad;
+        float angleAboveHorizon = (0.5f - roofFrac) * vFovRad;
 
         // Vertical offset from camera height to roofline
         float offset = (float)(dist * System.Math.Tan(angleAboveHorizon));
