@@ -141,12 +141,12 @@ public class MapillaryFacadeProjector : MonoBehaviour
         SatelliteTileLoader satLoader, Color fallbackColor)
     {
         // 1. Ask the texture chain for a roof texture
-        Task<Texture2D> diskTask = _chain.GetRoofAsync(osmId, s, w, n, e);
-        yield return new WaitUntil(() => diskTask.IsCompleted);
+        Task<Texture2D> roofTask = _chain.GetRoofAsync(osmId, s, w, n, e);
+        yield return new WaitUntil(() => roofTask.IsCompleted);
 
-        if (!diskTask.IsFaulted && diskTask.Result != null && renderer != null)
+        if (!roofTask.IsFaulted && roofTask.Result != null && renderer != null)
         {
-            ApplyToSubmesh(renderer, roofIdx, diskTask.Result);
+            ApplyToSubmesh(renderer, roofIdx, roofTask.Result);
             yield break;
         }
 
