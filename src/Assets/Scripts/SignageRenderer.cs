@@ -199,8 +199,7 @@ public class SignageRenderer : MonoBehaviour
         int safeH = TexHeight - margin * 2;
         
         // Compute ideal scale factor (must fit in 512x128 space)
-        int scaleByH = Mathf.Max(1, safeH / (glyphH + 2)); // leaving giant vertical room for capital letters
-        int scale = scaleByH;
+        int scale = Mathf.Max(1, safeH / (glyphH + 2)); // leaving giant vertical room for capital letters
         
         int totalTextW = displayStr.Length * (glyphW * scale + scale);
         int startX = (TexWidth - totalTextW) / 2;
