@@ -59,11 +59,11 @@ namespace OSMTA.StandIns
         /// <summary>Loads an Overpass-JSON-shaped file.</summary>
         public static OsmExtract Load(string path)
         {
-            var x = Json.Load<OsmExtract>(path);
-            x.Nodes = x.Elements.Where(e => e.Type == "node").ToDictionary(e => e.Id);
-            x.Ways = x.Elements.Where(e => e.Type == "way").ToDictionary(e => e.Id);
-            x.Relations = x.Elements.Where(e => e.Type == "relation").ToArray();
-            return x;
+            var extract = Json.Load<OsmExtract>(path);
+            extract.Nodes = extract.Elements.Where(e => e.Type == "node").ToDictionary(e => e.Id);
+            extract.Ways = extract.Elements.Where(e => e.Type == "way").ToDictionary(e => e.Id);
+            extract.Relations = extract.Elements.Where(e => e.Type == "relation").ToArray();
+            return extract;
         }
 
         /// <summary>Ways with a node in the box, relations using them, all their nodes, tagged nodes in the box; nodes, ways, relations.</summary>
