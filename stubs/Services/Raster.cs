@@ -82,7 +82,7 @@ namespace OSMTA.StandIns
         /// <summary>A thick polyline: one quad per segment, round joins.</summary>
         public void Line((double X, double Y)[] pts, double width, uint c)
         {
-            double h = Math.Max(0.5, width / 2);
+            double halfWidth = Math.Max(0.5, width / 2);
             for (int i = 0; i + 1 < pts.Length; i++)
             {
                 var a = pts[i];
@@ -90,11 +90,11 @@ namespace OSMTA.StandIns
                 double len = Math.Sqrt((b.X - a.X) * (b.X - a.X) + (b.Y - a.Y) * (b.Y - a.Y));
                 if (len > 0)
                 {
-                    double nx = -(b.Y - a.Y) / len * h, ny = (b.X - a.X) / len * h;
+                    double nx = -(b.Y - a.Y) / len * halfWidth, ny = (b.X - a.X) / len * halfWidth;
                     Fill(new[] { new[] { (a.X + nx, a.Y + ny), (b.X + nx, b.Y + ny), (b.X - nx, b.Y - ny), (a.X - nx, a.Y - ny) } }, c);
                 }
             }
-            foreach (var p in pts) Disc(p.X, p.Y, h, c);
+            foreach (var p in pts) Disc(p.X, p.Y, halfWidth, c);
         }
 
         /// <summary>Encodes as PNG.</summary>
