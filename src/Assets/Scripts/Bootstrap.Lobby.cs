@@ -48,10 +48,10 @@ public partial class Bootstrap : MonoBehaviour
             new Vector2(0.23f, 0.47f), new Vector2(300, 30));
         var ipLabelGo = lobbyPanel.transform.Find("IPLabel")?.gameObject;
         if (ipLabelGo != null) ipLabelGo.SetActive(false);
-        ipInput = MakeLobbyInputField(lobbyPanel.transform,
+        lobbyCodeInput = MakeLobbyInputField(lobbyPanel.transform,
             GameSettings.LastLobbyCode, "ABC123",
             new Vector2(0.23f, 0.42f), new Vector2(300, 45));
-        ipInput.gameObject.SetActive(false);
+        lobbyCodeInput.gameObject.SetActive(false);
         MakeSimpleButton(lobbyPanel.transform, "CONNECT",
             new Color(0.2f, 0.5f, 0.7f), new Vector2(0.23f, 0.34f),
             new Vector2(200, 50), OnLobbyConnect);
@@ -193,8 +193,8 @@ public partial class Bootstrap : MonoBehaviour
         if (lobbyJoinBtn != null) lobbyJoinBtn.SetActive(true);
         if (lobbyConnectBtn != null) lobbyConnectBtn.SetActive(false);
         if (lobbyStartBtn != null) lobbyStartBtn.SetActive(false);
-        if (ipInput != null) ipInput.gameObject.SetActive(false);
-        if (ipInput != null) ipInput.text = GameSettings.LastLobbyCode;
+        if (lobbyCodeInput != null) lobbyCodeInput.gameObject.SetActive(false);
+        if (lobbyCodeInput != null) lobbyCodeInput.text = GameSettings.LastLobbyCode;
         var ipLabel = lobbyPanel.transform.Find("IPLabel")?.gameObject;
         if (ipLabel != null) ipLabel.SetActive(false);
         lobbyStatus.text = $"Dedicated server: {GameSettings.DedicatedServerEndpoint}\nChoose HOST to create a lobby or JOIN with a lobby code.";
@@ -284,12 +284,12 @@ public partial class Bootstrap : MonoBehaviour
     void OnLobbyShowJoin()
     {
         StartLobbyDiscover();
-        if (ipInput != null)
+        if (lobbyCodeInput != null)
         {
-            ipInput.gameObject.SetActive(true);
-            ipInput.text = GameSettings.LastLobbyCode;
-            ipInput.Select();
-            ipInput.ActivateInputField();
+            lobbyCodeInput.gameObject.SetActive(true);
+            lobbyCodeInput.text = GameSettings.LastLobbyCode;
+            lobbyCodeInput.Select();
+            lobbyCodeInput.ActivateInputField();
         }
         if (lobbyConnectBtn != null) lobbyConnectBtn.SetActive(true);
         if (lobbyHostBtn != null) lobbyHostBtn.SetActive(false);
@@ -308,7 +308,7 @@ public partial class Bootstrap : MonoBehaviour
         if (string.IsNullOrEmpty(playerName)) playerName = "Player";
         GameSettings.PlayerName = playerName;
 
-        string lobbyCode = ipInput.text.Trim().ToUpperInvariant();
+        string lobbyCode = lobbyCodeInput.text.Trim().ToUpperInvariant();
         if (string.IsNullOrEmpty(lobbyCode))
         {
             lobbyStatus.text = "Please enter a lobby code.";
@@ -345,7 +345,7 @@ public partial class Bootstrap : MonoBehaviour
             string codeText = string.IsNullOrEmpty(activeLobbyCode) ? lobbyCode : activeLobbyCode;
             lobbyStatus.text = $"Connected to {net.RemotePlayerName} in lobby {codeText}. Waiting for host to start...";
             if (lobbyConnectBtn != null) lobbyConnectBtn.SetActive(false);
-            if (ipInput != null) ipInput.gameObject.SetActive(false);
+            if (lobbyCodeInput != null) lobbyCodeInput.gameObject.SetActive(false);
             var ipLabel = lobbyPanel.transform.Find("IPLabel")?.gameObject;
             if (ipLabel != null) ipLabel.SetActive(false);
             ApplyVoiceSettings();
@@ -422,7 +422,7 @@ public partial class Bootstrap : MonoBehaviour
             if (lobbyConnectBtn != null) lobbyConnectBtn.SetActive(true);
             if (lobbyHostBtn != null) lobbyHostBtn.SetActive(false);
             if (lobbyJoinBtn != null) lobbyJoinBtn.SetActive(false);
-            if (ipInput != null) ipInput.gameObject.SetActive(true);
+            if (lobbyCodeInput != null) lobbyCodeInput.gameObject.SetActive(true);
             var ipLabel = lobbyPanel.transform.Find("IPLabel")?.gameObject;
             if (ipLabel != null) ipLabel.SetActive(true);
             StartLobbyDiscover();

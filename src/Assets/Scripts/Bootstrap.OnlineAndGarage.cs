@@ -135,10 +135,10 @@ public partial class Bootstrap : MonoBehaviour
         if (string.IsNullOrEmpty(code))
             return;
 
-        if (ipInput != null)
+        if (lobbyCodeInput != null)
         {
-            ipInput.gameObject.SetActive(true);
-            ipInput.text = code;
+            lobbyCodeInput.gameObject.SetActive(true);
+            lobbyCodeInput.text = code;
         }
 
         GameObject lbl = lobbyPanel.transform.Find("IPLabel")?.gameObject;

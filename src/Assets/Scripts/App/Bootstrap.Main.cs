@@ -56,7 +56,7 @@ public partial class Bootstrap : MonoBehaviour
 
     // ── Lobby ──────────────────────────────────────────────────────────────────
     private GameObject lobbyPanel, lobbyHostBtn, lobbyJoinBtn, lobbyConnectBtn, lobbyStartBtn, lobbyVoiceBtn;
-    private TMP_InputField nameInput, ipInput;
+    private TMP_InputField nameInput, lobbyCodeInput;
     private TextMeshProUGUI lobbyStatus, lobbyDiscoverStatus, lobbyVoiceStatus;
     private GameObject[] lobbyDiscoverButtons;
     private TextMeshProUGUI[] lobbyDiscoverLabels;
