@@ -265,11 +265,11 @@ public partial class Bootstrap : MonoBehaviour
         var panelBg = optionsPanel.AddComponent<Image>();
         panelBg.color = new Color(0f, 0f, 0f, 0.92f);
 
-        var titleGo = MakeText(optionsPanel.transform, "Title", "OPTIONS", 40, new Color(1f, 0.85f, 0.2f), FontStyles.Bold,
+        MakeText(optionsPanel.transform, "Title", "OPTIONS", 40, new Color(1f, 0.85f, 0.2f), FontStyles.Bold,
             new Vector2(0.5f, 0.78f), new Vector2(400, 60));
 
         // Help text above options
-        var helpGo = MakeText(optionsPanel.transform, "Hint", "< >  Adjust   |   Enter / A  Select   |   Esc / B  Back", 13,
+        MakeText(optionsPanel.transform, "Hint", "< >  Adjust   |   Enter / A  Select   |   Esc / B  Back", 13,
             new Color(1f,1f,1f,0.35f), FontStyles.Normal, new Vector2(0.5f, 0.18f), new Vector2(500, 25));
 
         optionsLabels = new TextMeshProUGUI[OPTIONS_COUNT];

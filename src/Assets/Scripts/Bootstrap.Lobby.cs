@@ -402,8 +402,8 @@ public partial class Bootstrap : MonoBehaviour
 
             StartCoroutine(StartJoinerMultiplayerGame(
                 locationData.Location,
-                locationData.HasCoordinates ? (double?)locationData.Latitude : null,
-                locationData.HasCoordinates ? (double?)locationData.Longitude : null,
+                locationData.HasCoordinates ? locationData.Latitude : null,
+                locationData.HasCoordinates ? locationData.Longitude : null,
                 () => receivedMapStateKeys,
                 () => relayTilesImported,
                 () => tilesCompleteReceived,

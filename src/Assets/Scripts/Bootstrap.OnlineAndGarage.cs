@@ -544,12 +544,12 @@ public partial class Bootstrap : MonoBehaviour
         }
 
         // Car selection slots
-        int siz = GameSettings.CarStyleNames.Length;
-        garageCarSlotBgs = new Image[siz];
+        int slotCount = GameSettings.CarStyleNames.Length;
+        garageCarSlotBgs = new Image[slotCount];
         float sW = 0.09f;
-        float totalW = siz * sW;
+        float totalW = slotCount * sW;
         float sX = 0.5f - totalW * 0.5f + sW * 0.5f;
-        for (int si = 0; si < siz; si++)
+        for (int si = 0; si < slotCount; si++)
         {
             float x = sX + si * sW;
             GameObject slotObj = new GameObject($"CarSlot_{si}");

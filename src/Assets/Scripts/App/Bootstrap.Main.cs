@@ -246,9 +246,8 @@ public partial class Bootstrap : MonoBehaviour
             Destroy(locationHistoryRoot.GetChild(i).gameObject);
         foreach (string loc in GameSettings.RecentLocations)
         {
-            string name = loc;
-            MakeSimpleButton(locationHistoryRoot, name, BTN_NORMAL, new Vector2(0.5f, 0.5f), new Vector2(500, 40),
-                () => locationInput.text = name);
+            MakeSimpleButton(locationHistoryRoot, loc, BTN_NORMAL, new Vector2(0.5f, 0.5f), new Vector2(500, 40),
+                () => locationInput.text = loc);
         }
     }
 

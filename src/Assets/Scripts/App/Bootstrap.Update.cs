@@ -323,17 +323,16 @@ public partial class Bootstrap : MonoBehaviour
                 select = kb.enterKey.wasPressedThisFrame || kb.numpadEnterKey.wasPressedThisFrame
                          || kb.spaceKey.wasPressedThisFrame;
             }
-            var pgp = Gamepad.current;
-            if (pgp != null)
+            if (gp != null)
             {
                 if (!menuStickHeld)
                 {
-                    var ps = pgp.leftStick.ReadValue();
-                    if (pgp.dpad.up.wasPressedThisFrame || ps.y > 0.5f) { up = true; menuStickHeld = true; }
-                    if (pgp.dpad.down.wasPressedThisFrame || ps.y < -0.5f) { down = true; menuStickHeld = true; }
+                    var ps = gp.leftStick.ReadValue();
+                    if (gp.dpad.up.wasPressedThisFrame || ps.y > 0.5f) { up = true; menuStickHeld = true; }
+                    if (gp.dpad.down.wasPressedThisFrame || ps.y < -0.5f) { down = true; menuStickHeld = true; }
                 }
-                else if (Mathf.Abs(pgp.leftStick.ReadValue().y) < 0.2f) menuStickHeld = false;
-                select |= pgp.buttonSouth.wasPressedThisFrame || pgp.startButton.wasPressedThisFrame;
+                else if (Mathf.Abs(gp.leftStick.ReadValue().y) < 0.2f) menuStickHeld = false;
+                select |= gp.buttonSouth.wasPressedThisFrame || gp.startButton.wasPressedThisFrame;
             }
             foreach (var device in InputSystem.devices)
             {
@@ -399,8 +398,7 @@ public partial class Bootstrap : MonoBehaviour
             // Road name (low frequency)
             if (roadNameText != null && mapRenderer != null && Time.frameCount % 30 == 0)
             {
-                string roadName = mapRenderer.GetNearestRoadName(carObject.transform.position);
-                roadNameText.text = roadName;
+                roadNameText.text = mapRenderer.GetNearestRoadName(carObject.transform.position);
             }
         }
 
@@ -482,10 +480,10 @@ public partial class Bootstrap : MonoBehaviour
 
         var lbl = MakeText(btnGo.transform, "Label", label, 26, Color.white, FontStyles.Bold,
                   null, null);
-        var txt = lbl.GetComponent<RectTransform>();
-        txt.anchorMin = Vector2.zero;
-        txt.anchorMax = Vector2.one;
-        txt.sizeDelta = Vector2.zero;
-        txt.anchoredPosition = Vector2.zero;
+        var labelRT = lbl.GetComponent<RectTransform>();
+        labelRT.anchorMin = Vector2.zero;
+        labelRT.anchorMax = Vector2.one;
+        labelRT.sizeDelta = Vector2.zero;
+        labelRT.anchoredPosition = Vector2.zero;
     }
 }
