@@ -130,8 +130,7 @@ public class TopDownCamera : MonoBehaviour
                 cam.orthographic = true;
                 cam.orthographicSize = currentZoom;
                 cam.nearClipPlane = 0.3f;
-                float topFar = GameSettings.TopDownFarClip;
-                cam.farClipPlane = topFar;
+                cam.farClipPlane = GameSettings.TopDownFarClip;
                 transform.rotation = Quaternion.Euler(90f, 0f, 0f);
                 break;
 
@@ -139,8 +138,7 @@ public class TopDownCamera : MonoBehaviour
                 cam.orthographic = false;
                 cam.fieldOfView = chaseFOV;
                 cam.nearClipPlane = 0.1f;
-                float chaseFar = GameSettings.PerspectiveFarClipChase;
-                cam.farClipPlane = chaseFar;
+                cam.farClipPlane = GameSettings.PerspectiveFarClipChase;
                 currentFOV = chaseFOV;
                 break;
 
@@ -148,8 +146,7 @@ public class TopDownCamera : MonoBehaviour
                 cam.orthographic = false;
                 cam.fieldOfView = hoodFOV;
                 cam.nearClipPlane = 0.05f;
-                float hoodFar = GameSettings.PerspectiveFarClipHood;
-                cam.farClipPlane = hoodFar;
+                cam.farClipPlane = GameSettings.PerspectiveFarClipHood;
                 currentFOV = hoodFOV;
                 break;
 
