@@ -173,11 +173,11 @@ public class FullMapView : MonoBehaviour
 
         // Ensure the FullMapView GameObject has a RectTransform that fills the screen
         // so child RectTransform anchors relative to the Canvas correctly.
-        var rt2 = gameObject.AddComponent<RectTransform>();
-        rt2.anchorMin = Vector2.zero;
-        rt2.anchorMax = Vector2.one;
-        rt2.offsetMin = Vector2.zero;
-        rt2.offsetMax = Vector2.zero;
+        var viewRT = gameObject.AddComponent<RectTransform>();
+        viewRT.anchorMin = Vector2.zero;
+        viewRT.anchorMax = Vector2.one;
+        viewRT.offsetMin = Vector2.zero;
+        viewRT.offsetMax = Vector2.zero;
 
         // Add our own overlay Canvas so we sit above the game HUD.
         var overlayCanvas = gameObject.AddComponent<Canvas>();

@@ -239,9 +239,9 @@ public class MinimapController : MonoBehaviour
             if (_remoteCar != null && _target != null)
             {
                 Vector3 d = _remoteCar.position - _target.position;
-                float worldToPixel = (orthographicSizeMeters * 2f);
-                float px = (d.x / worldToPixel) * (_minimapRadius * 2f);
-                float pz = (d.z / worldToPixel) * (_minimapRadius * 2f);
+                float worldSpan = (orthographicSizeMeters * 2f);
+                float px = (d.x / worldSpan) * (_minimapRadius * 2f);
+                float pz = (d.z / worldSpan) * (_minimapRadius * 2f);
                 float len = Mathf.Sqrt(px * px + pz * pz);
                 float maxR = (_minimapRadius - 6f);
                 if (len > maxR && len > 0f)
