@@ -119,23 +119,23 @@ public static class Program
     }
 
     /// <summary>The Inspector: sets FIELD of the first COMPONENT in the scene (active or not) to VALUE; says what it set or why not.</summary>
-    static string SetField(string[] a)
+    static string SetField(string[] words)
     {
-        if (a.Length != 3) return "usage: set COMPONENT FIELD VALUE";
-        var component = EngineHost.RootObjects.SelectMany(r => r.GetComponentsInChildren<Component>(true)).FirstOrDefault(c => c.GetType().Name == a[0]);
-        if (component == null) return $"no component {a[0]} in the scene";
-        var field = component.GetType().GetField(a[1], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        if (field == null || !(field.IsPublic || field.IsDefined(typeof(SerializeField)))) return $"{a[0]} has no serialized field {a[1]}";
+        if (words.Length != 3) return "usage: set COMPONENT FIELD VALUE";
+        var component = EngineHost.RootObjects.SelectMany(r => r.GetComponentsInChildren<Component>(true)).FirstOrDefault(c => c.GetType().Name == words[0]);
+        if (component == null) return $"no component {words[0]} in the scene";
+        var field = component.GetType().GetField(words[1], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        if (field == null || !(field.IsPublic || field.IsDefined(typeof(SerializeField)))) return $"{words[0]} has no serialized field {words[1]}";
         Type type = field.FieldType;
         try
         {
-            field.SetValue(component, type.IsEnum ? Enum.Parse(type, a[2], true) : Convert.ChangeType(a[2], type, CultureInfo.InvariantCulture));
+            field.SetValue(component, type.IsEnum ? Enum.Parse(type, words[2], true) : Convert.ChangeType(words[2], type, CultureInfo.InvariantCulture));
         }
         catch (Exception e) when (e is FormatException || e is InvalidCastException || e is ArgumentException || e is OverflowException)
         {
-            return $"{a[2]} is not a {type.Name} for {a[0]}.{a[1]}";
+            return $"{words[2]} is not a {type.Name} for {words[0]}.{words[1]}";
         }
-        return $"set {a[0]}.{a[1]} = {field.GetValue(component)}";
+        return $"set {words[0]}.{words[1]} = {field.GetValue(component)}";
     }
 
     static double Seconds(string s)
