@@ -56,7 +56,7 @@ public partial class Bootstrap : MonoBehaviour
 
     // ── Lobby ──────────────────────────────────────────────────────────────────
     private GameObject lobbyPanel, lobbyHostBtn, lobbyJoinBtn, lobbyConnectBtn, lobbyStartBtn, lobbyVoiceBtn;
-    private TMP_InputField nameInput, ipInput;
+    private TMP_InputField nameInput, lobbyCodeInput;
     private TextMeshProUGUI lobbyStatus, lobbyDiscoverStatus, lobbyVoiceStatus;
     private GameObject[] lobbyDiscoverButtons;
     private TextMeshProUGUI[] lobbyDiscoverLabels;
@@ -246,9 +246,8 @@ public partial class Bootstrap : MonoBehaviour
             Destroy(locationHistoryRoot.GetChild(i).gameObject);
         foreach (string loc in GameSettings.RecentLocations)
         {
-            string name = loc;
-            MakeSimpleButton(locationHistoryRoot, name, BTN_NORMAL, new Vector2(0.5f, 0.5f), new Vector2(500, 40),
-                () => locationInput.text = name);
+            MakeSimpleButton(locationHistoryRoot, loc, BTN_NORMAL, new Vector2(0.5f, 0.5f), new Vector2(500, 40),
+                () => locationInput.text = loc);
         }
     }
 
