@@ -321,7 +321,7 @@ public partial class MapRenderer : MonoBehaviour
         Transform parent,
         float height)
     {
-        // Prototype 3: aerial-pixel roof detection from the OSM footprint.
+        // Aerial-pixel roof detection from the OSM footprint.
         bool detected = true;
         float roofConfidence = 0.75f;
 
