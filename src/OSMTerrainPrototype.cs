@@ -569,7 +569,7 @@ public partial class MapRenderer : MonoBehaviour
 
         string highway = road.Highway;
         bool isFootpath = IsFootpath(highway);
-        float laneWidth = laneMaterialsAvailable && !isFootpath ? GetLaneAwareRoadWidth(road) : GetRoadWidth(highway);
+        float width = laneMaterialsAvailable && !isFootpath ? GetLaneAwareRoadWidth(road) : GetRoadWidth(highway);
         bool isMajor = IsMajorRoad(highway);
         bool isBridge = IsBridge(road);
         bool isTunnel = IsTunnel(road);
@@ -604,8 +604,8 @@ public partial class MapRenderer : MonoBehaviour
         else
         {
             roadMesh = isFootpath
-                ? BuildRoadMesh(points, laneWidth, 0f, roadY)
-                : BuildRoadMesh(points, laneWidth, ROAD_TILE_LENGTH, roadY);
+                ? BuildRoadMesh(points, width, 0f, roadY)
+                : BuildRoadMesh(points, width, ROAD_TILE_LENGTH, roadY);
             roadGO.AddComponent<MeshFilter>().mesh = roadMesh;
             roadGO.AddComponent<MeshRenderer>().material = roadMat;
         }
@@ -614,16 +614,16 @@ public partial class MapRenderer : MonoBehaviour
 
         // Bridge supports and abutments
         if (isBridge || totalElevOffset >= roadLayerStep * 0.5f)
-            CreateBridgeSupports(road, points, laneWidth, roadY, parent);
+            CreateBridgeSupports(road, points, width, roadY, parent);
 
         if (isTunnel || totalElevOffset <= -roadLayerStep * 0.5f)
-            CreateTunnelWalls(road, points, laneWidth, roadY, parent);
+            CreateTunnelWalls(road, points, width, roadY, parent);
 
         // Road markings (skip for footpaths)
         if (!isFootpath && !isTunnel && GameSettings.Quality >= 1)
         {
             HashSet<long> interIds = intersections != null ? new HashSet<long>(intersections.Keys) : null;
-            RoadMarkingRenderer.AddMarkings(parent, road, points, laneWidth, roadY, interIds, mapData);
+            RoadMarkingRenderer.AddMarkings(parent, road, points, width, roadY, interIds, mapData);
         }
     }
 
