@@ -595,9 +595,8 @@ public partial class MapRenderer : MonoBehaviour
         if (laneMaterialsAvailable && !isFootpath && !isTunnel && laneCount >= 2)
         {
             var laneBuilt = BuildLanedRoadMesh(points, road, roadY);
-            Mesh lanedMesh = laneBuilt.Item1;
+            roadMesh = laneBuilt.Item1;
             Material[] laneMats = laneBuilt.Item2;
-            roadMesh = lanedMesh;
             roadGO.AddComponent<MeshFilter>().mesh = roadMesh;
             roadGO.AddComponent<MeshRenderer>().materials = laneMats;
         }
