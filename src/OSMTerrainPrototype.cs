@@ -291,12 +291,12 @@ public partial class MapRenderer : MonoBehaviour
     public void StitchPreloadedTerrainEdges(Transform mapStreamerTransform, int centreTileX, int centreTileZ)
     {
         if (!GameSettings.UseTerrainElevation || mapStreamerTransform == null) return;
-        int gr = 31;
-        TerrainEdgeStitcher.StitchStreamedTileGrid(mapStreamerTransform, gr, 3);
+        int gridRes = 31;
+        TerrainEdgeStitcher.StitchStreamedTileGrid(mapStreamerTransform, gridRes, 3);
         if (groundParent != null)
         {
             TerrainEdgeStitcher.StitchCentreGroundToRing(
-                groundParent.transform, mapStreamerTransform, centreTileX, centreTileZ, gr);
+                groundParent.transform, mapStreamerTransform, centreTileX, centreTileZ, gridRes);
         }
     }
 
