@@ -135,13 +135,13 @@ public partial class MapRenderer : MonoBehaviour
         var c = localBounds.center;
         var e = localBounds.extents;
         var worldCenter = m.MultiplyPoint3x4(c);
-        var absCol = m.MultiplyVector(new Vector3(e.x, 0, 0));
-        var absRow = m.MultiplyVector(new Vector3(0, e.y, 0));
-        var absDepth = m.MultiplyVector(new Vector3(0, 0, e.z));
+        var axisX = m.MultiplyVector(new Vector3(e.x, 0, 0));
+        var axisY = m.MultiplyVector(new Vector3(0, e.y, 0));
+        var axisZ = m.MultiplyVector(new Vector3(0, 0, e.z));
         var worldExtents = new Vector3(
-            Mathf.Abs(absCol.x) + Mathf.Abs(absRow.x) + Mathf.Abs(absDepth.x),
-            Mathf.Abs(absCol.y) + Mathf.Abs(absRow.y) + Mathf.Abs(absDepth.y),
-            Mathf.Abs(absCol.z) + Mathf.Abs(absRow.z) + Mathf.Abs(absDepth.z));
+            Mathf.Abs(axisX.x) + Mathf.Abs(axisY.x) + Mathf.Abs(axisZ.x),
+            Mathf.Abs(axisX.y) + Mathf.Abs(axisY.y) + Mathf.Abs(axisZ.y),
+            Mathf.Abs(axisX.z) + Mathf.Abs(axisY.z) + Mathf.Abs(axisZ.z));
         return new Bounds(worldCenter, worldExtents * 2f);
     }
 
