@@ -227,14 +227,13 @@ public partial class MapRenderer : MonoBehaviour
             var facadeData = new System.Collections.Generic.List<MapillaryFacadeProjector.FaceData>(faceData.Count);
             foreach (var wf in faceData)
             {
-                var fd = wf;
-                double wallLat = centerLat + fd.WorldCentroid.z / (111320.0 * GameSettings.MapScale);
-                double wallLon = centerLon + fd.WorldCentroid.x / (111320.0 * Math.Cos(centerLat * Math.PI / 180.0) * GameSettings.MapScale);
+                double wallLat = centerLat + wf.WorldCentroid.z / (111320.0 * GameSettings.MapScale);
+                double wallLon = centerLon + wf.WorldCentroid.x / (111320.0 * Math.Cos(centerLat * Math.PI / 180.0) * GameSettings.MapScale);
                 facadeData.Add(new MapillaryFacadeProjector.FaceData
                 {
                     Lat = wallLat,
                     Lon = wallLon,
-                    Bearing = fd.OutwardBearing
+                    Bearing = wf.OutwardBearing
                 });
             }
             facadeProjector.EnqueueBuilding(building.Id, mr, facadeData, baseColor, roofColor, resolved.FacadePriority);
