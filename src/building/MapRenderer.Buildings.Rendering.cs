@@ -50,9 +50,9 @@ public partial class MapRenderer : MonoBehaviour
             if (pSize.x < 0.1f || pSize.z < 0.1f) continue;
 
             // Compare area ratio and aspect ratio, penalize wrong building type
-            float spRatio = fpWidth / fpDepth;
-            float ppRatio = pSize.x / pSize.z;
-            float rat = Mathf.Min(Mathf.Abs(spRatio - ppRatio), Mathf.Abs(spRatio - 1f / ppRatio));
+            float fpAspect = fpWidth / fpDepth;
+            float prefabAspect = pSize.x / pSize.z;
+            float aspectMismatch = Mathf.Min(Mathf.Abs(fpAspect - prefabAspect), Mathf.Abs(fpAspect - 1f / prefabAspect));
             float pArea = pSize.x * pSize.z;
             if (pArea < 0.01f) continue;
             float areaRatio = fpArea / pArea;
@@ -62,7 +62,7 @@ public partial class MapRenderer : MonoBehaviour
             float hRatio = Mathf.Abs(pSize.y - height) / Mathf.Max(height, 1f);
 
             // Sum of aspect, area, type and height mismatches
-            float score = rat * 1.5f + Mathf.Abs(Mathf.Log(areaRatio)) + typePenalty + hRatio;
+            float score = aspectMismatch * 1.5f + Mathf.Abs(Mathf.Log(areaRatio)) + typePenalty + hRatio;
 
             if (score < bestScore)
             {
