@@ -149,20 +149,20 @@ public partial class MapRenderer : MonoBehaviour
         float lotWidth = maxA - minA;
         float lotDepth = maxB - minB;
 
-        float scaleXZ = lotWidth / actualW;
+        float scaleX = lotWidth / actualW;
         float scaleZ = lotDepth / actualD;
         float scaleY = height / actualH;
 
         // Guardrail: if footprint is far larger than the prefab,
         // skip this prefab so procedural walls take over
-        if (scaleXZ > 10f || scaleZ > 10f)
+        if (scaleX > 10f || scaleZ > 10f)
         {
             Destroy(go);
             return false;
         }
 
         go.transform.localScale = new Vector3(
-            Mathf.Clamp(scaleXZ, 0.2f, 15f),
+            Mathf.Clamp(scaleX, 0.2f, 15f),
             Mathf.Clamp(scaleY, 0.2f, 15f),
             Mathf.Clamp(scaleZ, 0.2f, 15f));
 
