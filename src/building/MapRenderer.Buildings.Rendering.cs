@@ -454,17 +454,17 @@ public partial class MapRenderer : MonoBehaviour
                     for (int side = -1; side <= 1 && created < maxProceduralInfillBuildings; side += 2)
                     {
                         float r0 = Hash((int)road.Id, created + side * TerrainTileProjectionZoom, 401);
-                        float width01 = Mathf.Lerp(10f, 18f, r0);
-                        float depth = Mathf.Lerp(9f, 20f, Hash((int)road.Id, created + side * 31, 409));
+                        float buildingDepth = Mathf.Lerp(10f, 18f, r0);
+                        float buildingWidth = Mathf.Lerp(9f, 20f, Hash((int)road.Id, created + side * 31, 409));
                         float height = Mathf.Lerp(5f, 18f, Hash((int)road.Id, created + side * 47, 419));
-                        Vector3 position = roadPoint + perp * side * (halfWidth + infillSetback + width01 * 0.5f);
-                        float roadClearance = Mathf.Max(6.5f, width01 * 0.42f + 2.5f);
+                        Vector3 position = roadPoint + perp * side * (halfWidth + infillSetback + buildingDepth * 0.5f);
+                        float roadClearance = Mathf.Max(6.5f, buildingDepth * 0.42f + 2.5f);
 
-                        if (!IsValidInfillPosition(position, mapData, buildingCenters, depth * 0.7f, roadClearance))
+                        if (!IsValidInfillPosition(position, mapData, buildingCenters, buildingWidth * 0.7f, roadClearance))
                             continue;
 
                         bool isMajorRoad = IsMajorRoad(road.Highway);
-                        CreateProceduralInfillBuilding(position, dir, depth, width01, height, parent, created, isMajorRoad);
+                        CreateProceduralInfillBuilding(position, dir, buildingWidth, buildingDepth, height, parent, created, isMajorRoad);
                         buildingCenters.Add(position);
                         created++;
                     }
