@@ -407,7 +407,6 @@ public partial class MapRenderer : MonoBehaviour
 
     private Vector3 SampleTerrainSurfaceY(Vector3 point, int groundMask)
     {
-        bool _;
         return SampleTerrainSurfaceY(point, groundMask, out _);
     }
 
