@@ -388,7 +388,7 @@ public partial class MapRenderer : MonoBehaviour
 
                 if (before >= 0 && after >= 0)
                 {
-                    float frac = (float)(i - before) / (float)(after - before);
+                    float frac = (float)(i - before) / (after - before);
                     float newY = Mathf.Lerp(result[before].y, result[after].y, frac);
                     result[i] = new Vector3(result[i].x, newY, result[i].z);
                 }
