@@ -320,8 +320,7 @@ public partial class MapRenderer : MonoBehaviour
         float y = 0f;
         if (_activeElevGrid != null && _worldBaseElevSet)
         {
-            var grid = _activeElevGrid;
-            float ag = grid.GetElevationAt(lat, lon);
+            float ag = _activeElevGrid.GetElevationAt(lat, lon);
             y = ElevationWorldAlignment.ApplyElevationDeltaToY((ag - _worldBaseElev) * GameSettings.MapScale);
         }
 
