@@ -320,8 +320,8 @@ public partial class MapRenderer : MonoBehaviour
         float y = 0f;
         if (_activeElevGrid != null && _worldBaseElevSet)
         {
-            float ag = _activeElevGrid.GetElevationAt(lat, lon);
-            y = ElevationWorldAlignment.ApplyElevationDeltaToY((ag - _worldBaseElev) * GameSettings.MapScale);
+            float elevation = _activeElevGrid.GetElevationAt(lat, lon);
+            y = ElevationWorldAlignment.ApplyElevationDeltaToY((elevation - _worldBaseElev) * GameSettings.MapScale);
         }
 
         return new Vector3(x, y, z);
@@ -422,8 +422,8 @@ public partial class MapRenderer : MonoBehaviour
         if (_activeElevGrid != null && _worldBaseElevSet)
         {
             var (sLat, sLon) = WorldToGeo(point);
-            float ag = _activeElevGrid.GetElevationAt(sLat, sLon);
-            float yFallback = ElevationWorldAlignment.ApplyElevationDeltaToY((ag - _worldBaseElev) * GameSettings.MapScale);
+            float elevation = _activeElevGrid.GetElevationAt(sLat, sLon);
+            float yFallback = ElevationWorldAlignment.ApplyElevationDeltaToY((elevation - _worldBaseElev) * GameSettings.MapScale);
             return new Vector3(point.x, yFallback, point.z);
         }
         return point;
