@@ -18,52 +18,52 @@ public partial class MapRenderer : MonoBehaviour
         string kind = GetBuildingKind(building);
         float colorNoise = Mathf.Lerp(-0.08f, 0.08f, BuildingVariant(building, 23));
 
-        Color BC;
+        Color baseColor;
         switch (kind)
         {
             case "apartments":
             case "residential":
-                BC = new Color(0.84f + colorNoise, 0.76f + colorNoise, 0.62f + colorNoise);
+                baseColor = new Color(0.84f + colorNoise, 0.76f + colorNoise, 0.62f + colorNoise);
                 break;
             case "commercial":
             case "office":
-                BC = new Color(0.60f + colorNoise, 0.66f + colorNoise, 0.74f + colorNoise);
+                baseColor = new Color(0.60f + colorNoise, 0.66f + colorNoise, 0.74f + colorNoise);
                 break;
             case "industrial":
             case "warehouse":
-                BC = new Color(0.55f + colorNoise, 0.52f + colorNoise, 0.5f + colorNoise);
+                baseColor = new Color(0.55f + colorNoise, 0.52f + colorNoise, 0.5f + colorNoise);
                 break;
             case "retail":
             case "supermarket":
-                BC = new Color(0.82f + colorNoise, 0.77f + colorNoise, 0.62f + colorNoise);
+                baseColor = new Color(0.82f + colorNoise, 0.77f + colorNoise, 0.62f + colorNoise);
                 break;
             case "church":
             case "cathedral":
-                BC = new Color(0.9f + colorNoise, 0.87f + colorNoise, 0.8f + colorNoise);
+                baseColor = new Color(0.9f + colorNoise, 0.87f + colorNoise, 0.8f + colorNoise);
                 break;
             case "school":
             case "university":
-                BC = new Color(0.74f + colorNoise, 0.6f + colorNoise, 0.46f + colorNoise);
+                baseColor = new Color(0.74f + colorNoise, 0.6f + colorNoise, 0.46f + colorNoise);
                 break;
             case "garage":
             case "garages":
             case "shed":
-                BC = new Color(0.5f + colorNoise, 0.48f + colorNoise, 0.46f + colorNoise);
+                baseColor = new Color(0.5f + colorNoise, 0.48f + colorNoise, 0.46f + colorNoise);
                 break;
             case "house":
             case "detached":
             case "semidetached_house":
-                BC = new Color(0.86f + colorNoise, 0.79f + colorNoise, 0.68f + colorNoise);
+                baseColor = new Color(0.86f + colorNoise, 0.79f + colorNoise, 0.68f + colorNoise);
                 break;
             case "terrace":
-                BC = new Color(0.74f + colorNoise, 0.58f + colorNoise, 0.48f + colorNoise);
+                baseColor = new Color(0.74f + colorNoise, 0.58f + colorNoise, 0.48f + colorNoise);
                 break;
             default:
-                BC = new Color(0.66f + colorNoise, 0.62f + colorNoise, 0.56f + colorNoise);
+                baseColor = new Color(0.66f + colorNoise, 0.62f + colorNoise, 0.56f + colorNoise);
                 break;
         }
 
-        Color col = BC;
+        Color col = baseColor;
         if (!string.IsNullOrEmpty(building.BuildingColour) && ColorUtility.TryParseHtmlString(building.BuildingColour, out Color tc))
             col = tc;
 
