@@ -33,7 +33,7 @@ public partial class MapRenderer : MonoBehaviour
         {
             "house" or "detached" or "semidetached_house" or "garage" or "garages" or "shed" => "small",
             "terrace" => "long",
-            "apartments" or "residential" => height > ROAD_TILE_LENGTH ? "tall" : "block",
+            "apartments" or "residential" => height > 12f ? "tall" : "block",
             "commercial" or "office" or "retail" or "supermarket" => "commercial",
             "industrial" or "warehouse" => "industrial",
             "school" or "university" or "church" or "library" => "commercial",
@@ -453,7 +453,7 @@ public partial class MapRenderer : MonoBehaviour
 
                     for (int side = -1; side <= 1 && created < maxProceduralInfillBuildings; side += 2)
                     {
-                        float r0 = Hash((int)road.Id, created + side * TerrainTileProjectionZoom, 401);
+                        float r0 = Hash((int)road.Id, created + side * 19, 401);
                         float buildingDepth = Mathf.Lerp(10f, 18f, r0);
                         float buildingWidth = Mathf.Lerp(9f, 20f, Hash((int)road.Id, created + side * 31, 409));
                         float height = Mathf.Lerp(5f, 18f, Hash((int)road.Id, created + side * 47, 419));
@@ -506,7 +506,7 @@ public partial class MapRenderer : MonoBehaviour
                 Vector3 candidate = new Vector3(
                     Mathf.Lerp(bounds.min.x, bounds.max.x, Hash((int)area.Id, k * 17, 1201)),
                     0f,
-                    Mathf.Lerp(bounds.min.z, bounds.max.z, Hash((int)area.Id, k * TerrainTileProjectionZoom, 1211)));
+                    Mathf.Lerp(bounds.min.z, bounds.max.z, Hash((int)area.Id, k * 19, 1211)));
 
                 if (!PointInsidePolygonXZ(candidate, polygon))
                     continue;
@@ -519,10 +519,10 @@ public partial class MapRenderer : MonoBehaviour
                 bool industrial = area.Landuse == "industrial" || area.Landuse == "brownfield";
                 float width = industrial
                     ? Mathf.Lerp(14f, 28f, Hash((int)area.Id, k * 23, 1223))
-                    : commercial ? Mathf.Lerp(ROAD_TILE_LENGTH, 22f, Hash((int)area.Id, k * 23, 1223))
+                    : commercial ? Mathf.Lerp(12f, 22f, Hash((int)area.Id, k * 23, 1223))
                                   : Mathf.Lerp(8f, 15f, Hash((int)area.Id, k * 23, 1223));
                 float depth = industrial
-                    ? Mathf.Lerp(ROAD_TILE_LENGTH, 24f, Hash((int)area.Id, k * 29, 1231))
+                    ? Mathf.Lerp(12f, 24f, Hash((int)area.Id, k * 29, 1231))
                     : commercial ? Mathf.Lerp(10f, 18f, Hash((int)area.Id, k * 29, 1231))
                                   : Mathf.Lerp(8f, 14f, Hash((int)area.Id, k * 29, 1231));
                 float height = industrial

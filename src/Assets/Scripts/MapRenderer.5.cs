@@ -121,7 +121,7 @@ public partial class MapRenderer : MonoBehaviour
             float directionPenalty = Mathf.Abs(Vector3.Dot(segment.Direction, bridge));
             if (alignment < 0.5f || directionPenalty > 0.82f) continue;
 
-            float score = gap + (1f - alignment) * 16f + directionPenalty * ROAD_TILE_LENGTH;
+            float score = gap + (1f - alignment) * 16f + directionPenalty * 12f;
             if (score >= bestScore) continue;
 
             bestScore = score;

@@ -384,7 +384,7 @@ public partial class MapRenderer : MonoBehaviour
 		canopy.name = $"EntranceCanopy_{building.Id}";
 		canopy.transform.position = center + outward * 1.0f + Vector3.up * (baseHeight + 2.7f);
 		canopy.transform.rotation = Quaternion.LookRotation(dir, Vector3.up);
-		canopy.transform.localScale = new Vector3(0.16f, 0.18f, Mathf.Clamp(longest * 0.34f, 2.2f, MIN_BUILDING_ROAD_CLEARANCE));
+		canopy.transform.localScale = new Vector3(0.16f, 0.18f, Mathf.Clamp(longest * 0.34f, 2.2f, 5.5f));
 		canopy.GetComponent<MeshRenderer>().material = CloneMat(matBuilding, trimColor);
 
 		var doors = CreateLightPrimitive(PrimitiveType.Cube, $"EntranceDoors_{building.Id}", parent);

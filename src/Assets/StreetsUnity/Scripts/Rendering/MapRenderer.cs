@@ -129,7 +129,7 @@ public partial class MapRenderer : MonoBehaviour
             }
 
             float baseHalfWidthPx = Mathf.Clamp(GetLaneAwareRoadWidth(road) * 0.5f * pixelScale * 0.95f, 1.25f, 24f);
-            float wideHalfWidthPx = Mathf.Clamp(GetLaneAwareRoadWidth(road) * 0.5f * pixelScale * 1.7f, 2.5f, CELL_SIZE);
+            float wideHalfWidthPx = Mathf.Clamp(GetLaneAwareRoadWidth(road) * 0.5f * pixelScale * 1.7f, 2.5f, 40f);
             foreach (long nodeId in road.NodeIds)
             {
                 if (roadWidthByNode.TryGetValue(nodeId, out float existing))
@@ -199,7 +199,7 @@ public partial class MapRenderer : MonoBehaviour
                 continue;
             }
 
-            float wideHalfWidthPx = Mathf.Clamp(GetLaneAwareRoadWidth(road) * 0.5f * pixelScale * 1.7f, 2.5f, CELL_SIZE);
+            float wideHalfWidthPx = Mathf.Clamp(GetLaneAwareRoadWidth(road) * 0.5f * pixelScale * 1.7f, 2.5f, 40f);
             float maskHalfWidthPx = wideHalfWidthPx * 0.95f;
 
             for (int i = 0; i < road.NodeIds.Count - 1; i++)
