@@ -135,13 +135,13 @@ public partial class MapRenderer : MonoBehaviour
         var c = localBounds.center;
         var e = localBounds.extents;
         var worldCenter = m.MultiplyPoint3x4(c);
-        var absCol = m.MultiplyVector(new Vector3(e.x, 0, 0));
-        var absRow = m.MultiplyVector(new Vector3(0, e.y, 0));
-        var absDepth = m.MultiplyVector(new Vector3(0, 0, e.z));
+        var axisX = m.MultiplyVector(new Vector3(e.x, 0, 0));
+        var axisY = m.MultiplyVector(new Vector3(0, e.y, 0));
+        var axisZ = m.MultiplyVector(new Vector3(0, 0, e.z));
         var worldExtents = new Vector3(
-            Mathf.Abs(absCol.x) + Mathf.Abs(absRow.x) + Mathf.Abs(absDepth.x),
-            Mathf.Abs(absCol.y) + Mathf.Abs(absRow.y) + Mathf.Abs(absDepth.y),
-            Mathf.Abs(absCol.z) + Mathf.Abs(absRow.z) + Mathf.Abs(absDepth.z));
+            Mathf.Abs(axisX.x) + Mathf.Abs(axisY.x) + Mathf.Abs(axisZ.x),
+            Mathf.Abs(axisX.y) + Mathf.Abs(axisY.y) + Mathf.Abs(axisZ.y),
+            Mathf.Abs(axisX.z) + Mathf.Abs(axisY.z) + Mathf.Abs(axisZ.z));
         return new Bounds(worldCenter, worldExtents * 2f);
     }
 
@@ -291,12 +291,12 @@ public partial class MapRenderer : MonoBehaviour
     public void StitchPreloadedTerrainEdges(Transform mapStreamerTransform, int centreTileX, int centreTileZ)
     {
         if (!GameSettings.UseTerrainElevation || mapStreamerTransform == null) return;
-        int gr = 31;
-        TerrainEdgeStitcher.StitchStreamedTileGrid(mapStreamerTransform, gr, 3);
+        int gridRes = 31;
+        TerrainEdgeStitcher.StitchStreamedTileGrid(mapStreamerTransform, gridRes, 3);
         if (groundParent != null)
         {
             TerrainEdgeStitcher.StitchCentreGroundToRing(
-                groundParent.transform, mapStreamerTransform, centreTileX, centreTileZ, gr);
+                groundParent.transform, mapStreamerTransform, centreTileX, centreTileZ, gridRes);
         }
     }
 
@@ -569,7 +569,7 @@ public partial class MapRenderer : MonoBehaviour
 
         string highway = road.Highway;
         bool isFootpath = IsFootpath(highway);
-        float laneWidth = laneMaterialsAvailable && !isFootpath ? GetLaneAwareRoadWidth(road) : GetRoadWidth(highway);
+        float width = laneMaterialsAvailable && !isFootpath ? GetLaneAwareRoadWidth(road) : GetRoadWidth(highway);
         bool isMajor = IsMajorRoad(highway);
         bool isBridge = IsBridge(road);
         bool isTunnel = IsTunnel(road);
@@ -595,17 +595,16 @@ public partial class MapRenderer : MonoBehaviour
         if (laneMaterialsAvailable && !isFootpath && !isTunnel && laneCount >= 2)
         {
             var laneBuilt = BuildLanedRoadMesh(points, road, roadY);
-            Mesh lanedMesh = laneBuilt.Item1;
+            roadMesh = laneBuilt.Item1;
             Material[] laneMats = laneBuilt.Item2;
-            roadMesh = lanedMesh;
             roadGO.AddComponent<MeshFilter>().mesh = roadMesh;
             roadGO.AddComponent<MeshRenderer>().materials = laneMats;
         }
         else
         {
             roadMesh = isFootpath
-                ? BuildRoadMesh(points, laneWidth, 0f, roadY)
-                : BuildRoadMesh(points, laneWidth, ROAD_TILE_LENGTH, roadY);
+                ? BuildRoadMesh(points, width, 0f, roadY)
+                : BuildRoadMesh(points, width, ROAD_TILE_LENGTH, roadY);
             roadGO.AddComponent<MeshFilter>().mesh = roadMesh;
             roadGO.AddComponent<MeshRenderer>().material = roadMat;
         }
@@ -614,16 +613,16 @@ public partial class MapRenderer : MonoBehaviour
 
         // Bridge supports and abutments
         if (isBridge || totalElevOffset >= roadLayerStep * 0.5f)
-            CreateBridgeSupports(road, points, laneWidth, roadY, parent);
+            CreateBridgeSupports(road, points, width, roadY, parent);
 
         if (isTunnel || totalElevOffset <= -roadLayerStep * 0.5f)
-            CreateTunnelWalls(road, points, laneWidth, roadY, parent);
+            CreateTunnelWalls(road, points, width, roadY, parent);
 
         // Road markings (skip for footpaths)
         if (!isFootpath && !isTunnel && GameSettings.Quality >= 1)
         {
             HashSet<long> interIds = intersections != null ? new HashSet<long>(intersections.Keys) : null;
-            RoadMarkingRenderer.AddMarkings(parent, road, points, laneWidth, roadY, interIds, mapData);
+            RoadMarkingRenderer.AddMarkings(parent, road, points, width, roadY, interIds, mapData);
         }
     }
 

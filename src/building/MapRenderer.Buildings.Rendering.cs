@@ -33,7 +33,7 @@ public partial class MapRenderer : MonoBehaviour
         {
             "house" or "detached" or "semidetached_house" or "garage" or "garages" or "shed" => "small",
             "terrace" => "long",
-            "apartments" or "residential" => height > ROAD_TILE_LENGTH ? "tall" : "block",
+            "apartments" or "residential" => height > 12f ? "tall" : "block",
             "commercial" or "office" or "retail" or "supermarket" => "commercial",
             "industrial" or "warehouse" => "industrial",
             "school" or "university" or "church" or "library" => "commercial",
@@ -50,9 +50,9 @@ public partial class MapRenderer : MonoBehaviour
             if (pSize.x < 0.1f || pSize.z < 0.1f) continue;
 
             // Compare area ratio and aspect ratio, penalize wrong building type
-            float spRatio = fpWidth / fpDepth;
-            float ppRatio = pSize.x / pSize.z;
-            float rat = Mathf.Min(Mathf.Abs(spRatio - ppRatio), Mathf.Abs(spRatio - 1f / ppRatio));
+            float fpAspect = fpWidth / fpDepth;
+            float prefabAspect = pSize.x / pSize.z;
+            float aspectMismatch = Mathf.Min(Mathf.Abs(fpAspect - prefabAspect), Mathf.Abs(fpAspect - 1f / prefabAspect));
             float pArea = pSize.x * pSize.z;
             if (pArea < 0.01f) continue;
             float areaRatio = fpArea / pArea;
@@ -62,7 +62,7 @@ public partial class MapRenderer : MonoBehaviour
             float hRatio = Mathf.Abs(pSize.y - height) / Mathf.Max(height, 1f);
 
             // Sum of aspect, area, type and height mismatches
-            float score = rat * 1.5f + Mathf.Abs(Mathf.Log(areaRatio)) + typePenalty + hRatio;
+            float score = aspectMismatch * 1.5f + Mathf.Abs(Mathf.Log(areaRatio)) + typePenalty + hRatio;
 
             if (score < bestScore)
             {
@@ -149,20 +149,20 @@ public partial class MapRenderer : MonoBehaviour
         float lotWidth = maxA - minA;
         float lotDepth = maxB - minB;
 
-        float scaleXZ = lotWidth / actualW;
+        float scaleX = lotWidth / actualW;
         float scaleZ = lotDepth / actualD;
         float scaleY = height / actualH;
 
         // Guardrail: if footprint is far larger than the prefab,
         // skip this prefab so procedural walls take over
-        if (scaleXZ > 10f || scaleZ > 10f)
+        if (scaleX > 10f || scaleZ > 10f)
         {
             Destroy(go);
             return false;
         }
 
         go.transform.localScale = new Vector3(
-            Mathf.Clamp(scaleXZ, 0.2f, 15f),
+            Mathf.Clamp(scaleX, 0.2f, 15f),
             Mathf.Clamp(scaleY, 0.2f, 15f),
             Mathf.Clamp(scaleZ, 0.2f, 15f));
 
@@ -227,14 +227,13 @@ public partial class MapRenderer : MonoBehaviour
             var facadeData = new System.Collections.Generic.List<MapillaryFacadeProjector.FaceData>(faceData.Count);
             foreach (var wf in faceData)
             {
-                var fd = wf;
-                double wallLat = centerLat + fd.WorldCentroid.z / (111320.0 * GameSettings.MapScale);
-                double wallLon = centerLon + fd.WorldCentroid.x / (111320.0 * Math.Cos(centerLat * Math.PI / 180.0) * GameSettings.MapScale);
+                double wallLat = centerLat + wf.WorldCentroid.z / (111320.0 * GameSettings.MapScale);
+                double wallLon = centerLon + wf.WorldCentroid.x / (111320.0 * Math.Cos(centerLat * Math.PI / 180.0) * GameSettings.MapScale);
                 facadeData.Add(new MapillaryFacadeProjector.FaceData
                 {
                     Lat = wallLat,
                     Lon = wallLon,
-                    Bearing = fd.OutwardBearing
+                    Bearing = wf.OutwardBearing
                 });
             }
             facadeProjector.EnqueueBuilding(building.Id, mr, facadeData, baseColor, roofColor, resolved.FacadePriority);
@@ -454,18 +453,18 @@ public partial class MapRenderer : MonoBehaviour
 
                     for (int side = -1; side <= 1 && created < maxProceduralInfillBuildings; side += 2)
                     {
-                        float r0 = Hash((int)road.Id, created + side * TerrainTileProjectionZoom, 401);
-                        float width01 = Mathf.Lerp(10f, 18f, r0);
-                        float depth = Mathf.Lerp(9f, 20f, Hash((int)road.Id, created + side * 31, 409));
+                        float r0 = Hash((int)road.Id, created + side * 19, 401);
+                        float buildingDepth = Mathf.Lerp(10f, 18f, r0);
+                        float buildingWidth = Mathf.Lerp(9f, 20f, Hash((int)road.Id, created + side * 31, 409));
                         float height = Mathf.Lerp(5f, 18f, Hash((int)road.Id, created + side * 47, 419));
-                        Vector3 position = roadPoint + perp * side * (halfWidth + infillSetback + width01 * 0.5f);
-                        float roadClearance = Mathf.Max(6.5f, width01 * 0.42f + 2.5f);
+                        Vector3 position = roadPoint + perp * side * (halfWidth + infillSetback + buildingDepth * 0.5f);
+                        float roadClearance = Mathf.Max(6.5f, buildingDepth * 0.42f + 2.5f);
 
-                        if (!IsValidInfillPosition(position, mapData, buildingCenters, depth * 0.7f, roadClearance))
+                        if (!IsValidInfillPosition(position, mapData, buildingCenters, buildingWidth * 0.7f, roadClearance))
                             continue;
 
                         bool isMajorRoad = IsMajorRoad(road.Highway);
-                        CreateProceduralInfillBuilding(position, dir, depth, width01, height, parent, created, isMajorRoad);
+                        CreateProceduralInfillBuilding(position, dir, buildingWidth, buildingDepth, height, parent, created, isMajorRoad);
                         buildingCenters.Add(position);
                         created++;
                     }
@@ -507,7 +506,7 @@ public partial class MapRenderer : MonoBehaviour
                 Vector3 candidate = new Vector3(
                     Mathf.Lerp(bounds.min.x, bounds.max.x, Hash((int)area.Id, k * 17, 1201)),
                     0f,
-                    Mathf.Lerp(bounds.min.z, bounds.max.z, Hash((int)area.Id, k * TerrainTileProjectionZoom, 1211)));
+                    Mathf.Lerp(bounds.min.z, bounds.max.z, Hash((int)area.Id, k * 19, 1211)));
 
                 if (!PointInsidePolygonXZ(candidate, polygon))
                     continue;
@@ -520,10 +519,10 @@ public partial class MapRenderer : MonoBehaviour
                 bool industrial = area.Landuse == "industrial" || area.Landuse == "brownfield";
                 float width = industrial
                     ? Mathf.Lerp(14f, 28f, Hash((int)area.Id, k * 23, 1223))
-                    : commercial ? Mathf.Lerp(ROAD_TILE_LENGTH, 22f, Hash((int)area.Id, k * 23, 1223))
+                    : commercial ? Mathf.Lerp(12f, 22f, Hash((int)area.Id, k * 23, 1223))
                                   : Mathf.Lerp(8f, 15f, Hash((int)area.Id, k * 23, 1223));
                 float depth = industrial
-                    ? Mathf.Lerp(ROAD_TILE_LENGTH, 24f, Hash((int)area.Id, k * 29, 1231))
+                    ? Mathf.Lerp(12f, 24f, Hash((int)area.Id, k * 29, 1231))
                     : commercial ? Mathf.Lerp(10f, 18f, Hash((int)area.Id, k * 29, 1231))
                                   : Mathf.Lerp(8f, 14f, Hash((int)area.Id, k * 29, 1231));
                 float height = industrial

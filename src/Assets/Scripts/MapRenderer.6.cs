@@ -320,9 +320,8 @@ public partial class MapRenderer : MonoBehaviour
         float y = 0f;
         if (_activeElevGrid != null && _worldBaseElevSet)
         {
-            var grid = _activeElevGrid;
-            float ag = grid.GetElevationAt(lat, lon);
-            y = ElevationWorldAlignment.ApplyElevationDeltaToY((ag - _worldBaseElev) * GameSettings.MapScale);
+            float elevation = _activeElevGrid.GetElevationAt(lat, lon);
+            y = ElevationWorldAlignment.ApplyElevationDeltaToY((elevation - _worldBaseElev) * GameSettings.MapScale);
         }
 
         return new Vector3(x, y, z);
@@ -388,7 +387,7 @@ public partial class MapRenderer : MonoBehaviour
 
                 if (before >= 0 && after >= 0)
                 {
-                    float frac = (float)(i - before) / (float)(after - before);
+                    float frac = (float)(i - before) / (after - before);
                     float newY = Mathf.Lerp(result[before].y, result[after].y, frac);
                     result[i] = new Vector3(result[i].x, newY, result[i].z);
                 }
@@ -407,7 +406,6 @@ public partial class MapRenderer : MonoBehaviour
 
     private Vector3 SampleTerrainSurfaceY(Vector3 point, int groundMask)
     {
-        bool _;
         return SampleTerrainSurfaceY(point, groundMask, out _);
     }
 
@@ -424,8 +422,8 @@ public partial class MapRenderer : MonoBehaviour
         if (_activeElevGrid != null && _worldBaseElevSet)
         {
             var (sLat, sLon) = WorldToGeo(point);
-            float ag = _activeElevGrid.GetElevationAt(sLat, sLon);
-            float yFallback = ElevationWorldAlignment.ApplyElevationDeltaToY((ag - _worldBaseElev) * GameSettings.MapScale);
+            float elevation = _activeElevGrid.GetElevationAt(sLat, sLon);
+            float yFallback = ElevationWorldAlignment.ApplyElevationDeltaToY((elevation - _worldBaseElev) * GameSettings.MapScale);
             return new Vector3(point.x, yFallback, point.z);
         }
         return point;
