@@ -42,8 +42,8 @@ public partial class MapRenderer : MonoBehaviour
 
         int total = width * height;
         bool[] visited = new bool[total];
-        Queue<int> queue = new Queue<int>(TEX_SIZE);
-        List<int> component = new List<int>(TEX_SIZE);
+        Queue<int> queue = new Queue<int>(256);
+        List<int> component = new List<int>(256);
         bool[] keep = new bool[total];
         bool[] inComponent = new bool[total];
         bool[] faceSeed = new bool[total];
@@ -313,8 +313,8 @@ public partial class MapRenderer : MonoBehaviour
         bool[] visited = new bool[total];
         bool[] keep = new bool[total];
         bool[] recruited = new bool[total];
-        Queue<int> queue = new Queue<int>(TEX_SIZE);
-        List<int> component = new List<int>(TEX_SIZE);
+        Queue<int> queue = new Queue<int>(256);
+        List<int> component = new List<int>(256);
         bool[] needFace = new bool[total];
         bool[] faceSeed = new bool[total];
         float[] scoreMap = new float[total];

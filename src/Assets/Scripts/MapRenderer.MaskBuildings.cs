@@ -546,7 +546,7 @@ public partial class MapRenderer : MonoBehaviour
 
         foreach (var comp in components)
         {
-            if (comp.HasOsmOverlap || comp.AreaM2 < CELL_SIZE) continue;
+            if (comp.HasOsmOverlap || comp.AreaM2 < 40f) continue;
 
             float terrainY = comp.WorldCentroid.y;
             bool hasCentroidGroundY = TrySampleTerrainYFromElevGrid(comp.WorldCentroid, out float terrCentroid)

@@ -552,7 +552,7 @@ public partial class MapRenderer : MonoBehaviour
         }
 
         int[] stack = new int[denseMask.Length];
-        List<AutonomousRoofPinComponent> components = new List<AutonomousRoofPinComponent>(TEX_SIZE);
+        List<AutonomousRoofPinComponent> components = new List<AutonomousRoofPinComponent>(256);
         int nextCompId = 0;
         for (int startIdx = 0; startIdx < denseMask.Length; startIdx++)
         {

@@ -379,7 +379,7 @@ public partial class MapRenderer : MonoBehaviour
     Color GenerateGrassPixel(float nx, float ny, int x, int y)
     {
         float macroP = FractalNoise(nx * 16f, ny * 16f, 3, 55);
-        float grainP = FractalNoise(nx * CELL_SIZE, ny * CELL_SIZE, 2, 66);
+        float grainP = FractalNoise(nx * 40f, ny * 40f, 2, 66);
         float clayP = FractalNoise(nx * 6f, ny * 6f, 2, 77);
 
         Color g1 = new Color(0.28f, 0.38f, 0.18f);
@@ -421,7 +421,7 @@ public partial class MapRenderer : MonoBehaviour
         Color c = new Color(baseC.r + aggregate, baseC.g + aggregate, baseC.b + aggregate);
 
         // Large horizontal striations
-        float striation = FractalNoise(nx * ROAD_TILE_LENGTH, ny * ROAD_TILE_LENGTH, 3, 122);
+        float striation = FractalNoise(nx * 12f, ny * 12f, 3, 122);
         float streakN = FractalNoise(nx * 60f, ny * 60f, 2, 133);
         if (Mathf.Abs(striation - 0.5f) < 0.02f && streakN > 0.4f)
             c *= 0.6f;

@@ -267,8 +267,8 @@ public partial class MapRenderer : MonoBehaviour
         float colorThreshold = autonomousRoofNeighborColorTolerance * autonomousRoofNeighborColorTolerance;
         float colorThresholdWide = colorThreshold * 2.6f;
         bool[] componentBinary = new bool[n];
-        var queue = new Queue<int>(TEX_SIZE);
-        var component = new List<int>(TEX_SIZE);
+        var queue = new Queue<int>(256);
+        var component = new List<int>(256);
 
         for (int i = 0; i < n; i++)
         {

@@ -276,7 +276,7 @@ public partial class MapRenderer : MonoBehaviour
 
         Bounds bounds = GetFootprintBounds(footprint);
         float area_m2 = bounds.size.x * bounds.size.z;
-        if (area_m2 < CELL_SIZE)
+        if (area_m2 < 40f)
         {
             return;
         }
