@@ -315,7 +315,7 @@ public partial class MapRenderer : MonoBehaviour
         bool[] recruited = new bool[total];
         Queue<int> queue = new Queue<int>(256);
         List<int> component = new List<int>(256);
-        bool[] needFace = new bool[total];
+        bool[] inComponent = new bool[total];
         bool[] faceSeed = new bool[total];
         float[] scoreMap = new float[total];
 
@@ -389,7 +389,7 @@ public partial class MapRenderer : MonoBehaviour
             for (int j = 0; j < component.Count; j++)
             {
                 int idx = component[j];
-                needFace[idx] = true;
+                inComponent[idx] = true;
             }
 
             queue.Clear();
@@ -419,7 +419,7 @@ public partial class MapRenderer : MonoBehaviour
                         int nx = cx + ox;
                         if (nx < 0 || nx >= width) continue;
                         int nextIdx = ny * width + nx;
-                        if (!needFace[nextIdx] || faceSeed[nextIdx]) continue;
+                        if (!inComponent[nextIdx] || faceSeed[nextIdx]) continue;
                         bool wasLightHint = lightRoofHint != null && nextIdx < lightRoofHint.Length && lightRoofHint[nextIdx];
                         bool wasGreenHint = greenRoofHint != null && nextIdx < greenRoofHint.Length && greenRoofHint[nextIdx];
                         bool wasDarkHint  = darkRoofHint  != null && nextIdx < darkRoofHint.Length  && darkRoofHint[nextIdx];
@@ -493,7 +493,7 @@ public partial class MapRenderer : MonoBehaviour
             for (int j = 0; j < component.Count; j++)
             {
                 int idx = component[j];
-                needFace[idx] = false;
+                inComponent[idx] = false;
                 faceSeed[idx] = false;
             }
         }
@@ -655,9 +655,9 @@ public partial class MapRenderer : MonoBehaviour
         double metersPerDegLon = 111320.0 * Math.Cos(centerLat * Math.PI / 180.0);
         double sceneWidthMeters = (ctx.EastLon - ctx.WestLon) * metersPerDegLon;
         double sceneHeightMeters = (ctx.NorthLat - ctx.SouthLat) * 111111.0;
-        double m2PerPixelX = sceneWidthMeters / width;
-        double m2PerPixelY = sceneHeightMeters / height;
-        return m2PerPixelX * m2PerPixelY * stride * stride;
+        double metersPerPixelX = sceneWidthMeters / width;
+        double metersPerPixelY = sceneHeightMeters / height;
+        return metersPerPixelX * metersPerPixelY * stride * stride;
     }
 
     private static float SobelMagnitudeFromLuma(float[] luma, int width, int height, int x, int y)
@@ -881,16 +881,16 @@ public partial class MapRenderer : MonoBehaviour
         }
 
         float[] eroded = BoxErode2D(downsampled, dsWidth, dsHeight, dsRadius);
-        float[] openedThenClosed = BoxDilate2D(eroded, dsWidth, dsHeight, dsRadius);
+        float[] opened = BoxDilate2D(eroded, dsWidth, dsHeight, dsRadius);
 
         float[] dilated = BoxDilate2D(downsampled, dsWidth, dsHeight, dsRadius);
-        float[] erodedThenOpened = BoxErode2D(dilated, dsWidth, dsHeight, dsRadius);
+        float[] closed = BoxErode2D(dilated, dsWidth, dsHeight, dsRadius);
 
         float[] dsWhiteResp = new float[dsWidth * dsHeight];
         for (int i = 0; i < dsWhiteResp.Length; i++)
         {
-            float whiteTopHat = Mathf.Max(0f, downsampled[i] - openedThenClosed[i]);
-            float closingDark = Mathf.Max(0f, erodedThenOpened[i] - downsampled[i]);
+            float whiteTopHat = Mathf.Max(0f, downsampled[i] - opened[i]);
+            float closingDark = Mathf.Max(0f, closed[i] - downsampled[i]);
             dsWhiteResp[i] = Mathf.Max(whiteTopHat, closingDark);
         }
 
@@ -963,7 +963,7 @@ public partial class MapRenderer : MonoBehaviour
 
     private static float ScoreRoofPalettePixel(float h, float s, float v, float r, float g, float b)
     {
-        float warmRed = v > 0.56f && s < 0.26f ? 1f : 0f;
+        float brightNeutral = v > 0.56f && s < 0.26f ? 1f : 0f;
         float neutralRoof = v > 0.24f && v < 0.82f && s < 0.32f && Mathf.Abs(r - g) < 0.18f && Mathf.Abs(g - b) < 0.18f ? 1f : 0f;
         float brickRoof = h > 0.02f && h < 0.10f && s > 0.22f && s < 0.86f && v > 0.16f && v < 0.92f && r > g * 0.96f ? 1f : 0f;
         float darkRoof = v > 0.08f && v < 0.46f && s < 0.34f && Mathf.Abs(r - g) < 0.12f && Mathf.Abs(g - b) < 0.12f ? 1f : 0f;
@@ -973,7 +973,7 @@ public partial class MapRenderer : MonoBehaviour
         float panelRoof = Mathf.Clamp01((0.34f - s) * 2.5f) * Mathf.Clamp01((v - 0.16f) * 1.7f);
         float clayTile = h > 0.01f && h < 0.19f ? Mathf.Clamp01((s - 0.10f) * 1.4f) * Mathf.Clamp01(v * 1.2f) : 0f;
 
-        return Mathf.Clamp01(Mathf.Max(warmRed,
+        return Mathf.Clamp01(Mathf.Max(brightNeutral,
             Mathf.Max(neutralRoof,
                 Mathf.Max(brickRoof,
                     Mathf.Max(darkRoof,

@@ -134,9 +134,9 @@ public partial class MapRenderer : MonoBehaviour
         Color32[] roadPixels = null;
         if (context.RoadExclusionMask != null)
         {
-            int roadWidth = context.RoadExclusionMask.width;
-            int roadHeight = context.RoadExclusionMask.height;
-            if (roadWidth == width && roadHeight == height)
+            int roadMaskWidth = context.RoadExclusionMask.width;
+            int roadMaskHeight = context.RoadExclusionMask.height;
+            if (roadMaskWidth == width && roadMaskHeight == height)
             {
                 try { roadPixels = context.RoadExclusionMask.GetPixels32(); }
                 catch { roadPixels = null; }
@@ -360,8 +360,8 @@ public partial class MapRenderer : MonoBehaviour
 
         int[] ndx = { -1, +1, 0, 0 };
         int[] ndy = { 0, 0, -1, +1 };
-        int[,] ea = { { 0, 0 }, { 1, 1 }, { 0, 1 }, { 0, 1 } };
-        int[,] eb = { { 0, 1 }, { 0, 1 }, { 0, 0 }, { 1, 1 } };
+        int[,] edgeCornerDx = { { 0, 0 }, { 1, 1 }, { 0, 1 }, { 0, 1 } };
+        int[,] edgeCornerDy = { { 0, 1 }, { 0, 1 }, { 0, 0 }, { 1, 1 } };
 
         for (int gy = comp.MinGy; gy <= comp.MaxGy; gy++)
         {
@@ -379,8 +379,8 @@ public partial class MapRenderer : MonoBehaviour
                                     && filteredGrid[ny * gridW + nx];
                     if (isInside) continue;
 
-                    Vector3 cA = cornerWorld(gx + ea[k, 0], gy + eb[k, 0]);
-                    Vector3 cB = cornerWorld(gx + ea[k, 1], gy + eb[k, 1]);
+                    Vector3 cA = cornerWorld(gx + edgeCornerDx[k, 0], gy + edgeCornerDy[k, 0]);
+                    Vector3 cB = cornerWorld(gx + edgeCornerDx[k, 1], gy + edgeCornerDy[k, 1]);
 
                     float botA = cA.y - 0.35f;
                     float botB = cB.y - 0.35f;

@@ -39,23 +39,23 @@ public partial class MapRenderer : MonoBehaviour
             luma32[k] = Luma(pixels[k]);
 
         Color32[] roadPixels = null;
-        int roadWidth = 0;
-        int roadHeight = 0;
+        int roadMaskWidth = 0;
+        int roadMaskHeight = 0;
         bool hasExplicitRoadMask = false;
         if (roadExclusionMask != null)
         {
             try
             {
                 roadPixels = roadExclusionMask.GetPixels32();
-                roadWidth = Mathf.Max(1, roadExclusionMask.width);
-                roadHeight = Mathf.Max(1, roadExclusionMask.height);
-                hasExplicitRoadMask = roadPixels != null && roadPixels.Length >= roadWidth * roadHeight;
+                roadMaskWidth = Mathf.Max(1, roadExclusionMask.width);
+                roadMaskHeight = Mathf.Max(1, roadExclusionMask.height);
+                hasExplicitRoadMask = roadPixels != null && roadPixels.Length >= roadMaskWidth * roadMaskHeight;
             }
             catch
             {
                 roadPixels = null;
-                roadWidth = 0;
-                roadHeight = 0;
+                roadMaskWidth = 0;
+                roadMaskHeight = 0;
                 hasExplicitRoadMask = false;
             }
         }
@@ -138,9 +138,9 @@ public partial class MapRenderer : MonoBehaviour
                 bool roadMaskHit = false;
                 if (hasExplicitRoadMask)
                 {
-                    int rx = Mathf.Clamp(Mathf.RoundToInt(sx / Mathf.Max(1f, W - 1f) * (roadWidth - 1f)), 0, roadWidth - 1);
-                    int ry = Mathf.Clamp(Mathf.RoundToInt(sy / Mathf.Max(1f, H - 1f) * (roadHeight - 1f)), 0, roadHeight - 1);
-                    Color32 rp = roadPixels[ry * roadWidth + rx];
+                    int rx = Mathf.Clamp(Mathf.RoundToInt(sx / Mathf.Max(1f, W - 1f) * (roadMaskWidth - 1f)), 0, roadMaskWidth - 1);
+                    int ry = Mathf.Clamp(Mathf.RoundToInt(sy / Mathf.Max(1f, H - 1f) * (roadMaskHeight - 1f)), 0, roadMaskHeight - 1);
+                    Color32 rp = roadPixels[ry * roadMaskWidth + rx];
                     roadMaskHit = rp.r > 16 || rp.g > 16 || rp.b > 16 || rp.a > 16;
                 }
 
@@ -225,8 +225,8 @@ public partial class MapRenderer : MonoBehaviour
             int sectorIndex = useSectorGridRoofRecovery ? GetSectorIndex(x, y, sectorCell, sectorsX) : 0;
             float sectorRoadPressure = useSectorGridRoofRecovery && sectorRoadDensity != null && sectorIndex >= 0 && sectorIndex < sectorRoadDensity.Length ? sectorRoadDensity[sectorIndex] : 0f;
             float sectorBoost = useSectorGridRoofRecovery && sectorEdgeBoost != null && sectorIndex >= 0 && sectorIndex < sectorEdgeBoost.Length ? sectorEdgeBoost[sectorIndex] : 0f;
-            float rowSizeFactor = localVarN[i] < 0.0012f ? 0.14f : localVarN[i] < 0.0025f ? Mathf.Lerp(0.14f, 0f, (localVarN[i] - 0.0012f) / 0.0013f) : 0f;
-            float adaptivePaletteMin = Mathf.Clamp(roofPaletteMinScore + rowSizeFactor + (nearRoadN[i] ? roofSectorNearRoadPenalty * Mathf.Clamp01(sectorRoadPressure * 2f) : 0f) - sectorBoost, 0.06f, 0.9f);
+            float lowVariancePenalty = localVarN[i] < 0.0012f ? 0.14f : localVarN[i] < 0.0025f ? Mathf.Lerp(0.14f, 0f, (localVarN[i] - 0.0012f) / 0.0013f) : 0f;
+            float adaptivePaletteMin = Mathf.Clamp(roofPaletteMinScore + lowVariancePenalty + (nearRoadN[i] ? roofSectorNearRoadPenalty * Mathf.Clamp01(sectorRoadPressure * 2f) : 0f) - sectorBoost, 0.06f, 0.9f);
             bool paletteGate = !useRoofColorPaletteModel || paletteScoreN[i] >= adaptivePaletteMin;
             bool strongRoofEvidence = paletteScoreN[i] >= Mathf.Max(roofPaletteMinScore * 1.15f, 0.4f);
             bool blobRoofSeed = baseGradN[i] >= autonomousRoofEdgeSeedThreshold * 1.25f;

@@ -54,8 +54,8 @@ public partial class MapRenderer : MonoBehaviour
         float[] gs = new float[sampledCount];
         float[] bs = new float[sampledCount];
         float[] vmaxArr = new float[sampledCount];
+        float[] satArr = new float[sampledCount];
         float[] exgArr = new float[sampledCount];
-        float[] exrgbArr = new float[sampledCount];
         float[] hueArr = new float[sampledCount];
 
         for (int sy = 0; sy < sampledH; sy++)
@@ -79,8 +79,8 @@ public partial class MapRenderer : MonoBehaviour
                 gs[index] = g;
                 bs[index] = b;
                 vmaxArr[index] = maxComponent;
-                exgArr[index] = sat;
-                exrgbArr[index] = exg;
+                satArr[index] = sat;
+                exgArr[index] = exg;
                 hueArr[index] = h;
 
                 bool hueTreeTone = h > 0.14f && h < 0.48f;
@@ -118,8 +118,8 @@ public partial class MapRenderer : MonoBehaviour
             int maxX = minX;
             int minY = start / sampledW;
             int maxY = minY;
-            float greenScore = exrgbArr[start];
-            float satScore = exgArr[start];
+            float greenScore = exgArr[start];
+            float satScore = satArr[start];
 
             while (queue.Count > 0)
             {
@@ -144,7 +144,7 @@ public partial class MapRenderer : MonoBehaviour
                         int nIndex = ny * sampledW + nx;
                         if (visited[nIndex]) continue;
                         bool nearCandidateTone = hueArr[nIndex] > 0.16f && hueArr[nIndex] < 0.46f;
-                        if (!(exrgbArr[nIndex] > autonomousTreeMinExcessGreen * 0.6f || nearCandidateTone) || !(exgArr[nIndex] > 0.06f) || !(vmaxArr[nIndex] > 0.04f))
+                        if (!(exgArr[nIndex] > autonomousTreeMinExcessGreen * 0.6f || nearCandidateTone) || !(satArr[nIndex] > 0.06f) || !(vmaxArr[nIndex] > 0.04f))
                         {
                             continue;
                         }
@@ -164,8 +164,8 @@ public partial class MapRenderer : MonoBehaviour
                         meanG += (gs[nIndex] - meanG) * iCount;
                         meanB += (bs[nIndex] - meanB) * iCount;
                         meanValue += (vmaxArr[nIndex] - meanValue) * iCount;
-                        greenScore += exrgbArr[nIndex];
-                        satScore += exgArr[nIndex];
+                        greenScore += exgArr[nIndex];
+                        satScore += satArr[nIndex];
                     }
                 }
             }
@@ -418,7 +418,7 @@ public partial class MapRenderer : MonoBehaviour
             float treeFrac = vegCount[sector] / inv;
             float lightFrac = lightCount[sector] / inv;
             float greenFrac = greenHintCount[sector] / inv;
-            float dirtyFrac = darkCount[sector] / inv;
+            float darkFrac = darkCount[sector] / inv;
             float panelFrac = panelCount[sector] / inv;
             float edgeFrac = edgeCount[sector] / inv;
             float avgPalette = paletteSum[sector] / inv;
@@ -427,7 +427,7 @@ public partial class MapRenderer : MonoBehaviour
             float recoveryScore = Mathf.Max(avgPalette,
                 Mathf.Max(lightFrac,
                 Mathf.Max(greenFrac,
-                Mathf.Max(dirtyFrac * 0.95f,
+                Mathf.Max(darkFrac * 0.95f,
                 Mathf.Max(panelFrac * 1.2f, edgeFrac * 0.75f)))));
             float roofLikelihood = Mathf.Clamp01((recoveryScore - treeFrac * 0.5f) * (1f - pressure));
 

@@ -156,11 +156,11 @@ public partial class MapRenderer : MonoBehaviour
         // Spawn map-authored trees after the area surfaces have been built.
         if (GameSettings.TreesEnabled && mapData.TreeNodes != null)
         {
-            int swerveIndex = 0;
+            int treeIndex = 0;
             foreach (var n in mapData.TreeNodes)
             {
                 Vector3 p = GeoToWorld(n.Latitude, n.Longitude);
-                CreateTree(p, parent, (long)n.Id, swerveIndex++);
+                CreateTree(p, parent, (long)n.Id, treeIndex++);
             }
         }
     }
