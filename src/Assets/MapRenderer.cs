@@ -504,7 +504,7 @@ public partial class MapRenderer : MonoBehaviour
     {
         int h = x * 374761393 + y * 668265263 + seed * 1274126177;
         h = (h ^ (h >> 13)) * 1274126177;
-        return (int)((h ^ (h >> 16)) & 0x7fffffff) / (float)0x7fffffff;
+        return ((h ^ (h >> 16)) & 0x7fffffff) / (float)0x7fffffff;
     }
 
     static float ValueNoise(float px, float py, int seed = 0)

@@ -136,7 +136,7 @@ public partial class MapRenderer : MonoBehaviour
 
         for (int i = 0; i < satW * satH; i++)
         {
-            Color baseCol = (Color)satPixels[i];
+            Color baseCol = satPixels[i];
             bool isRoof = roofPixels != null && roofPixels[i].r > 128;
             bool isTree = treePixels != null && treePixels[i].r > 128;
 
@@ -676,8 +676,6 @@ public partial class MapRenderer : MonoBehaviour
             int added = 0;
             float compScale = Mathf.Clamp01((Mathf.Sqrt(Mathf.Max(1, comp.CellCount)) - 3f) / 30f);
             float baseHeight = Mathf.Lerp(autonomousRoofPinMinHeight, autonomousRoofPinMaxHeight, compScale * 0.65f);
-            float w = availW;
-            float d = availD;
 
             for (int gy = comp.MinY; gy <= comp.MaxY; gy++)
             {
@@ -740,7 +738,7 @@ public partial class MapRenderer : MonoBehaviour
                         transform = Matrix4x4.TRS(
                             new Vector3(local.x, localBaseY + autonomousRoofPinYBias + (pinHeight * 0.5f), local.z),
                             Quaternion.identity,
-                            new Vector3(w, pinHeight, d))
+                            new Vector3(availW, pinHeight, availD))
                     });
                     added++;
                 }

@@ -463,10 +463,9 @@ public partial class MapRenderer : MonoBehaviour
         var mat = new Material(baseMat);
         mat.mainTexture = tex;
         if (mat.HasProperty("_BaseMap")) mat.SetTexture("_BaseMap", tex);
-        var white = Color.white;
-        mat.color = white;
-        if (mat.HasProperty("_BaseColor")) mat.SetColor("_BaseColor", white);
-        if (mat.HasProperty("_Color")) mat.SetColor("_Color", white);
+        mat.color = Color.white;
+        if (mat.HasProperty("_BaseColor")) mat.SetColor("_BaseColor", Color.white);
+        if (mat.HasProperty("_Color")) mat.SetColor("_Color", Color.white);
         if (mat.HasProperty("_Smoothness")) mat.SetFloat("_Smoothness", smoothness);
         return mat;
     }

@@ -72,8 +72,7 @@ public partial class MapRenderer : MonoBehaviour
                 float minComponent = Mathf.Min(r, Mathf.Min(g, b));
                 float sat = maxComponent <= 0.0001f ? 0f : (maxComponent - minComponent) / maxComponent;
                 float exg = 2f * g - r - b;
-                Color rgbColor = new Color(r, g, b);
-                Color.RGBToHSV(rgbColor, out float h, out _, out _);
+                Color.RGBToHSV(new Color(r, g, b), out float h, out _, out _);
                 int index = sy * sampledW + sx;
                 rs[index] = r;
                 gs[index] = g;

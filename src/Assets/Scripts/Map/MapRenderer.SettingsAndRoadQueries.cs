@@ -142,7 +142,7 @@ public partial class MapRenderer : MonoBehaviour
         public string sourceSignature;
         public string generatedUtc;
         public float buildTimeMs;
-        public int schemaVersion = 1;
+        public int schemaVersion = AutonomousMaskCacheSchemaVersion;
         public double southLat;
         public double westLon;
         public double northLat;
