@@ -54,8 +54,8 @@ public partial class MapRenderer : MonoBehaviour
         float[] gs = new float[sampledCount];
         float[] bs = new float[sampledCount];
         float[] vmaxArr = new float[sampledCount];
+        float[] satArr = new float[sampledCount];
         float[] exgArr = new float[sampledCount];
-        float[] exrgbArr = new float[sampledCount];
         float[] hueArr = new float[sampledCount];
 
         for (int sy = 0; sy < sampledH; sy++)
@@ -72,15 +72,14 @@ public partial class MapRenderer : MonoBehaviour
                 float minComponent = Mathf.Min(r, Mathf.Min(g, b));
                 float sat = maxComponent <= 0.0001f ? 0f : (maxComponent - minComponent) / maxComponent;
                 float exg = 2f * g - r - b;
-                Color rgbColor = new Color(r, g, b);
-                Color.RGBToHSV(rgbColor, out float h, out _, out _);
+                Color.RGBToHSV(new Color(r, g, b), out float h, out _, out _);
                 int index = sy * sampledW + sx;
                 rs[index] = r;
                 gs[index] = g;
                 bs[index] = b;
                 vmaxArr[index] = maxComponent;
-                exgArr[index] = sat;
-                exrgbArr[index] = exg;
+                satArr[index] = sat;
+                exgArr[index] = exg;
                 hueArr[index] = h;
 
                 bool hueTreeTone = h > 0.14f && h < 0.48f;
@@ -118,8 +117,8 @@ public partial class MapRenderer : MonoBehaviour
             int maxX = minX;
             int minY = start / sampledW;
             int maxY = minY;
-            float greenScore = exrgbArr[start];
-            float satScore = exgArr[start];
+            float greenScore = exgArr[start];
+            float satScore = satArr[start];
 
             while (queue.Count > 0)
             {
@@ -144,7 +143,7 @@ public partial class MapRenderer : MonoBehaviour
                         int nIndex = ny * sampledW + nx;
                         if (visited[nIndex]) continue;
                         bool nearCandidateTone = hueArr[nIndex] > 0.16f && hueArr[nIndex] < 0.46f;
-                        if (!(exrgbArr[nIndex] > autonomousTreeMinExcessGreen * 0.6f || nearCandidateTone) || !(exgArr[nIndex] > 0.06f) || !(vmaxArr[nIndex] > 0.04f))
+                        if (!(exgArr[nIndex] > autonomousTreeMinExcessGreen * 0.6f || nearCandidateTone) || !(satArr[nIndex] > 0.06f) || !(vmaxArr[nIndex] > 0.04f))
                         {
                             continue;
                         }
@@ -164,8 +163,8 @@ public partial class MapRenderer : MonoBehaviour
                         meanG += (gs[nIndex] - meanG) * iCount;
                         meanB += (bs[nIndex] - meanB) * iCount;
                         meanValue += (vmaxArr[nIndex] - meanValue) * iCount;
-                        greenScore += exrgbArr[nIndex];
-                        satScore += exgArr[nIndex];
+                        greenScore += exgArr[nIndex];
+                        satScore += satArr[nIndex];
                     }
                 }
             }
@@ -418,7 +417,7 @@ public partial class MapRenderer : MonoBehaviour
             float treeFrac = vegCount[sector] / inv;
             float lightFrac = lightCount[sector] / inv;
             float greenFrac = greenHintCount[sector] / inv;
-            float dirtyFrac = darkCount[sector] / inv;
+            float darkFrac = darkCount[sector] / inv;
             float panelFrac = panelCount[sector] / inv;
             float edgeFrac = edgeCount[sector] / inv;
             float avgPalette = paletteSum[sector] / inv;
@@ -427,7 +426,7 @@ public partial class MapRenderer : MonoBehaviour
             float recoveryScore = Mathf.Max(avgPalette,
                 Mathf.Max(lightFrac,
                 Mathf.Max(greenFrac,
-                Mathf.Max(dirtyFrac * 0.95f,
+                Mathf.Max(darkFrac * 0.95f,
                 Mathf.Max(panelFrac * 1.2f, edgeFrac * 0.75f)))));
             float roofLikelihood = Mathf.Clamp01((recoveryScore - treeFrac * 0.5f) * (1f - pressure));
 
