@@ -226,7 +226,7 @@ public partial class Bootstrap : MonoBehaviour
         for (int i = 0; i < garageStatBars.Length && i < statNames.Length; i++)
         {
             int filled = Mathf.RoundToInt(stats[i] * 10f);
-            string bar = new string('█', filled) + new string('░', OPTIONS_COUNT - filled);
+            string bar = new string('█', filled) + new string('░', 10 - filled);
             garageStatBars[i].text = statNames[i] + "  <color=#F0A020>" + bar;
         }
 

@@ -470,7 +470,7 @@ public class CarController : MonoBehaviour
                                           nearestRoad.z - transform.position.z);
             // Pull grows with how far past the off-road threshold the car is.
             float constraint = Mathf.Clamp01((roadDist - offRoadThreshold) / Mathf.Max(1f, offRoadThreshold));
-            float pullForce = roadPullStrength * RoadSurfacePreferTolerance * constraint;
+            float pullForce = roadPullStrength * 0.2f * constraint;
             rb.AddForce(toRoad.normalized * pullForce * rb.mass, ForceMode.Force);
         }
 
