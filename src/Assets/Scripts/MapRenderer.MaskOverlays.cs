@@ -643,9 +643,9 @@ public partial class MapRenderer : MonoBehaviour
             return null;
         }
 
-        int maxVertexBudget = Mathf.Clamp(autonomousRoofPinMaxPerComponent * 30, 1800, 48000);
+        int maxPinInstances = Mathf.Clamp(autonomousRoofPinMaxPerComponent * 30, 1800, 48000);
         int groundMask = 1 << MapGroundLayerIndex();
-        List<CombineInstance> combine = new List<CombineInstance>(Mathf.Min(maxVertexBudget, components.Count * 72));
+        List<CombineInstance> combine = new List<CombineInstance>(Mathf.Min(maxPinInstances, components.Count * 72));
 
         // Estimate world-space spacing per grid cell so the pin grid aligns with the pixel grid.
         float worldPerPixelX = 1f;
@@ -671,7 +671,7 @@ public partial class MapRenderer : MonoBehaviour
 
         foreach (AutonomousRoofPinComponent comp in components)
         {
-            if (combine.Count >= maxVertexBudget) break;
+            if (combine.Count >= maxPinInstances) break;
 
             int added = 0;
             float compScale = Mathf.Clamp01((Mathf.Sqrt(Mathf.Max(1, comp.CellCount)) - 3f) / 30f);
@@ -679,10 +679,10 @@ public partial class MapRenderer : MonoBehaviour
 
             for (int gy = comp.MinY; gy <= comp.MaxY; gy++)
             {
-                if (added >= autonomousRoofPinMaxPerComponent || combine.Count >= maxVertexBudget) break;
+                if (added >= autonomousRoofPinMaxPerComponent || combine.Count >= maxPinInstances) break;
                 for (int gx = comp.MinX; gx <= comp.MaxX; gx++)
                 {
-                    if (added >= autonomousRoofPinMaxPerComponent || combine.Count >= maxVertexBudget) break;
+                    if (added >= autonomousRoofPinMaxPerComponent || combine.Count >= maxPinInstances) break;
                     int idx = gy * gridW + gx;
                     if (idx < 0 || idx >= compIds.Length || compIds[idx] != comp.Id)
                     {
