@@ -193,7 +193,8 @@ public class OnlineTests
         erin.Send("tiles_complete", new { count = tiles.Count, ready = true });
         Assert.True(game.Until(() => game.Shows("km/h"), 120));
         Assert.True(game.Shows("Durbanville [ONLINE]"));
-        Assert.All(tiles, t => Assert.Single(Directory.GetFiles(game.DataDir, JsonDocument.Parse(t).RootElement.GetProperty("CacheKey").GetString() + ".json", SearchOption.AllDirectories)));
+        // The relay delivers in real time while frames run as fast as they can: wait for the relayed tiles to be stored.
+        Assert.True(game.Until(() => tiles.All(t => Directory.GetFiles(game.DataDir, JsonDocument.Parse(t).RootElement.GetProperty("CacheKey").GetString() + ".json", SearchOption.AllDirectories).Length == 1), 10));
         Assert.True(Active("Road") > 0);
         Transform remote = Game.Find("RemoteCar").transform;
         Vector3 p = Game.Find("PlayerCar").transform.position + new Vector3(20f, 0f, 0f);
